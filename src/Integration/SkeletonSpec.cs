@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using WindowCapture.Capture;
 using WindowCapture.Helpers;
 using WindowCapture.Models;
 

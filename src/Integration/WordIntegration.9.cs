@@ -687,7 +687,7 @@ namespace WindowCapture.Integration
         public static string ConclusionHeading(Models.WorkKind kind)
         {
             // A laboratory work always gets ВЫВОД, whatever the kind's own conclusion title says.
-            return kind == Models.WorkKind.Laboratory ? "ВЫВОД" : Models.WorkKinds.ConclusionTitle(kind).ToUpperInvariant();
+            return kind == Models.WorkKind.Lab ? "ВЫВОД" : Models.WorkKinds.ConclusionTitle(kind).ToUpperInvariant();
         }
     }
 }

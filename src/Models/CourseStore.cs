@@ -155,7 +155,7 @@ namespace WindowCapture.Models
                     }
                     // The file is written as UTF-8 without a BOM, and a backup of the previous
                     // file is kept.
-                    AtomicFile.WriteText(FilePath, json, new UTF8Encoding(false), createBackup: true);
+                    AtomicFile.WriteText(FilePath, json, new UTF8Encoding(false), keepPrevious: true);
                     return true;
                 }
                 catch (Exception e)

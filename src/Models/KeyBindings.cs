@@ -21,7 +21,7 @@ namespace WindowCapture.Models
         /// The hints key moves to F2 only when the capture hotkey is exactly bare F1, so the two
         /// never collide; any modifier on F1 leaves hints on F1.
         /// </summary>
-        public static System.Windows.Forms.Keys HintsKey => Settings.ActivationKey == System.Windows.Forms.Keys.F1 && Settings.ActivationModifiers == 0 ? System.Windows.Forms.Keys.F2 : System.Windows.Forms.Keys.F1;
+        public static System.Windows.Forms.Keys HintsKey => Settings.ActivationKey == (int)System.Windows.Forms.Keys.F1 && Settings.ActivationModifiers == 0 ? System.Windows.Forms.Keys.F2 : System.Windows.Forms.Keys.F1;
         public static string HintsKeyName => HintsKey == System.Windows.Forms.Keys.F2 ? "F2" : "F1";
         
         // Keyboard keys

@@ -20,7 +20,7 @@ namespace WindowCapture.Models
                 {
                     // Null slides and slides without a label are skipped; the first occurrence
                     // fixes the order, so figures come back in slide order without duplicates.
-                    string label = slide == null ? null : slide.Label;
+                    string label = slide == null ? null : slide.FigureLabel;
                     if (label != null && !names.Contains(label)) names.Add(label);
                 }
                 return names;
