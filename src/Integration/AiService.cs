@@ -586,12 +586,13 @@ namespace WindowCapture.Integration
             });
         }
 
-        public static void Release()
+        public static void Release(Action released = null)
         {
             // The server holds the subscription for this computer; releasing it lets another
             // computer use it without a takeover. There is nothing to release in developer mode.
             if (AiService.Mode == AiService.Backend.Server)
-                ServerBackend.ReleaseAsync();
+                ServerBackend.ReleaseAsync(released);
+            else released?.Invoke();
         }
 
         // Определяет тип работы по фрагменту текста документа.

@@ -860,10 +860,11 @@ namespace WindowCapture.Integration
         /// Освободить слот на сервере. Без ожидания ответа: если интернет уже пропал,
         /// бессмысленно держать программу в памяти на закрытии.
         /// </summary>
-        public static void ReleaseAsync()
+        /// <paramref name="released"/> runs after the request has read the key, on the pool thread.
+        public static void ReleaseAsync(Action released = null)
         {
             LicenseInfo license = LicenseInfo.Instance;
-            if (!license.HasKey) return;
+            if (!license.HasKey) { released?.Invoke(); return; }
             // Runs on a pool thread and nothing waits for it. Failures end up in the log or are
             // swallowed, so a call during shutdown never blocks closing.
             System.Threading.ThreadPool.QueueUserWorkItem(delegate
@@ -874,6 +875,7 @@ namespace WindowCapture.Integration
                         delegate { }, true);
                 }
                 catch { /* уже закрываемся */ }
+                released?.Invoke();
             });
         }
 

@@ -163,20 +163,20 @@ namespace WindowCapture.UI {
 
         /// <summary>
         /// Asks the model for a caption, then on the UI thread picks the target document and
-        /// bookmark, applies any textual marks, and queues the background insert. Both the result
-        /// and the failure callbacks go through QueueQuickAiUi, so they drop out once the request
-        /// is no longer active.
+        /// bookmark, applies any textual marks, and queues the background insert. The result, a
+        /// failure included, goes through QueueQuickAiUi, so it drops out once the request is no
+        /// longer active.
         /// </summary>
         private void RunQuickAi(QuickAiRequest request, string previousContext, bool takeover) {
             Integration.AiService.DescribeAsync(request.ImageForModel, previousContext,
                 aiResult => QueueQuickAiUi(request, delegate {
                     if (!IsQuickAiActive(request)) return;
-                    string aiText = aiResult.Text;
+                    string aiText = aiResult.Description;
                     // An empty caption ends the run without touching the document. The model's
                     // reason is shown when one is given.
                     if (string.IsNullOrEmpty(aiText)) {
-                        App.PerformanceLogger.Event("вставка", "ПУСТО: {0}", aiResult.Reason ?? "пустой ответ");
-                        NotifyUser("Генерация", "Нет ответа от модели: " + (aiResult.Reason ?? "пустой ответ"), ToolTipIcon.Warning, 5000);
+                        App.PerformanceLogger.Event("вставка", "ПУСТО: {0}", aiResult.Message ?? "пустой ответ");
+                        NotifyUser("Генерация", "Нет ответа от модели: " + (aiResult.Message ?? "пустой ответ"), ToolTipIcon.Warning, 5000);
                         FinishQuickAi(request);
                         return;
                     }
@@ -345,11 +345,7 @@ namespace WindowCapture.UI {
                         });
                     }) { IsBackground = true, Name = "WindowCapture image-mark painter" }.Start();
                 }),
-                msg => QueueQuickAiUi(request, delegate {
-                    if (!IsQuickAiActive(request)) return;
-                    FinishQuickAi(request);
-                    NotifyUser("Генерация", msg ?? "Отмена генерации", ToolTipIcon.Warning, 5000);
-                }), takeover, null, request.Marked, request.Marks, request.Focus);
+                null, takeover, null, request.Marked, request.Marks, request.Focus);
         }
 
         /// <summary>

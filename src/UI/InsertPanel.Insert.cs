@@ -520,11 +520,11 @@ namespace WindowCapture.UI
             AiService.SectionAsync(kind, run.Source, run.Template, result =>
             {
                 if (result.Ok)
-                    AssemblyInsertSection(run, kind, title, result.Text, next);
+                    AssemblyInsertSection(run, kind, title, result.SectionText, next);
                 else
                 {
                     run.Trouble = true;
-                    run.Skip(kind, title + not + ": " + (result.Short ?? "нет связи с нейросетью") + " — «Отдельные действия» → «" + title + "»");
+                    run.Skip(kind, title + not + ": " + (result.Message ?? "нет связи с нейросетью") + " — «Отдельные действия» → «" + title + "»");
                     next();
                 }
             }, false, run.Kind);
@@ -585,11 +585,11 @@ namespace WindowCapture.UI
             AiService.BibliographyAsync(docText, result =>
             {
                 if (result.Ok)
-                    AssemblySourcesFound(run, result.Text, need, options);
+                    AssemblySourcesFound(run, result.Bibliography, need, options);
                 else
                 {
                     run.Trouble = true;
-                    run.Skip("bibliography", head + ": " + (result.Short ?? "нет связи с нейросетью") + " — «Отдельные действия» → «Список литературы»");
+                    run.Skip("bibliography", head + ": " + (result.Message ?? "нет связи с нейросетью") + " — «Отдельные действия» → «Список литературы»");
                     AssemblyListings(run);
                 }
             }, false, options, run.Kind);

@@ -786,9 +786,8 @@ namespace WindowCapture.UI
                 "Отключить здесь", "Оставить");
             if (!ok) return;
 
-            // The AI service is released before the stored license is cleared.
-            AiService.Release();
-            LicenseInfo.Instance.Clear();
+            // The stored license is cleared once the release request has been sent with its key.
+            AiService.Release(LicenseInfo.Instance.Clear);
             Render("Подписка отключена на этом компьютере.", Dim);
         }
 
