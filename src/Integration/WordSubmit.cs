@@ -195,7 +195,7 @@ namespace WindowCapture.Integration
             try { f.ReadOnly = Convert.ToBoolean(Com.Get(doc, "ReadOnly")); } catch { }
 
             f.Kind = ReadProperty(doc, "AutoformatWorkKind");
-            f.Course = ReadProperty(doc, "AutoformatCourse");
+            f.Course = ReadProperty(doc, "AutoformatCourseName");
             f.Number = ReadProperty(doc, "AutoformatNumber");
             f.Topic = ReadProperty(doc, "AutoformatTopic");
             f.CourseName = ReadProperty(doc, "AutoformatCourseName");

@@ -248,7 +248,7 @@ namespace WindowCapture.UI
         private FormatTemplate ResolveTemplate(object doc)
         {
             // Rules in priority order: the template set by the window, then plain GOST when Gost
-            // is set, then the course named in the document's "AutoformatCourse" property,
+            // is set, then the course named in the document's "AutoformatCourseName" property,
             // otherwise null.
             if (Template != null) return Template;
             if (Gost)
@@ -259,7 +259,7 @@ namespace WindowCapture.UI
             }
             try
             {
-                string ab = WordSubmit.ReadProperty(doc, "AutoformatCourse");
+                string ab = WordSubmit.ReadProperty(doc, "AutoformatCourseName");
                 Course course = CourseStore.Load().Find(ab);
                 // A course without TemplateId, or with a TemplateId that matches no stored
                 // template, also yields null.
