@@ -127,7 +127,7 @@ namespace WindowCapture.App
         {
             try
             {
-                Type t = Type.GetTypeFromProgID("WScript.Shell");
+                Type t = Native.ComActivation.TypeFromProgID("WScript.Shell");
                 if (t == null) return;
                 object shell = Activator.CreateInstance(t);
                 object link = Com.Call(shell, "CreateShortcut", ShortcutPath);

@@ -18,6 +18,16 @@ namespace WindowCapture.Integration
         /// <summary>Знаков текста перед рисунком, отправляемых контекстом (последние).</summary>
         [DataMember] public int ContextCharLimit { get; set; }
 
+        /// <summary>Ключ Gemini API для режима своего ключа; пусто — режим не настроен.</summary>
+        [DataMember] public string ApiKey { get; set; }
+
+        /// <summary>Основная модель и запасная, к которой идёт запрос при отказе основной.</summary>
+        [DataMember] public string Model { get; set; }
+        [DataMember] public string FallbackModel { get; set; }
+
+        /// <summary>Адрес Gemini API (без /v1beta).</summary>
+        [DataMember] public string Endpoint { get; set; }
+
         public GeminiSettings() { Defaults(); }
 
         // DataContractJsonSerializer не вызывает конструктор: поле, которого нет в файле,
@@ -30,6 +40,10 @@ namespace WindowCapture.Integration
             ImageMaxSide = 1920;
             ImageJpegQuality = 85;
             ContextCharLimit = 1200;
+            ApiKey = "";
+            Model = "gemini-2.5-flash";
+            FallbackModel = "gemini-2.0-flash";
+            Endpoint = "https://generativelanguage.googleapis.com";
         }
     }
 }
