@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using WindowCapture.Integration;
 
 namespace System.Runtime.CompilerServices
 {
@@ -12,11 +15,13 @@ namespace WindowCapture.Tests
 {
     /// <summary>
     /// Points %APPDATA% and %LOCALAPPDATA% (XDG folders under Mono) at a fresh folder before any test
-    /// touches the program's settings, so no test reads or writes the user's own files.
+    /// touches the program's settings, so no test reads or writes the user's own files; and points the
+    /// server client at a free loopback port, where the server tests start the stand-in.
     /// </summary>
     static class TestEnvironment
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "autoformat-tests-" + Guid.NewGuid().ToString("N"));
+        public static int ServerPort { get; private set; }
 
         [ModuleInitializer]
         internal static void Init()
@@ -24,6 +29,13 @@ namespace WindowCapture.Tests
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            ServerPort = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            // BaseUrl itself rather than AUTOFORMAT_SERVER: with the variable set Updater skips its check
+            // (Updater.cs:86), and the update tests run that check against the stand-in.
+            ServerBackend.BaseUrl = "http://127.0.0.1:" + ServerPort;
         }
 
         public static string AppData => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WindowCapture");
