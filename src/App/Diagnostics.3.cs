@@ -22,7 +22,7 @@ namespace WindowCapture.App {
       // The failure counter is reset for each run, so RESULT reports only this run.
       layoutFails = 0;
       Type word = null;
-      try { word = Type.GetTypeFromProgID("Word.Application"); }
+      try { word = Native.ComActivation.TypeFromProgID("Word.Application"); }
       catch (Exception ex) { PerformanceLogger.Error("вёрстка", "поиск Word", ex); }
       // Without Word the check returns before the try, so no RESULT line is written.
       if (word == null) {

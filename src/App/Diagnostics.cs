@@ -141,7 +141,7 @@ namespace WindowCapture.App
         static void CheckSectionGuard()
         {
             Type t = null;
-            try { t = Type.GetTypeFromProgID("Word.Application"); } catch { }
+            try { t = ComActivation.TypeFromProgID("Word.Application"); } catch { }
             if (t == null) { PerformanceLogger.Event("разделы", "Word не установлен — проверять нечем"); return; }
 
             var before = new System.Collections.Generic.HashSet<int>();

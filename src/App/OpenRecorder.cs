@@ -793,7 +793,7 @@ namespace WindowCapture.App
         static void PanelActions()
         {
             panelFails = 0;
-            Type type = Type.GetTypeFromProgID("Word.Application");
+            Type type = ComActivation.TypeFromProgID("Word.Application");
             if (type == null) { PerformanceLogger.Event("панель", "Word не установлен — проверять нечем"); return; }
             string marker = Guid.NewGuid().ToString("N");
             // Records the Word processes that already exist, so that afterwards only the one

@@ -689,7 +689,7 @@ namespace WindowCapture.Integration
                 for (int i = 1; i <= n; i++)
                 {
                     dynamic tr = Com.Get(Com.Call(tables, "Item", i), "Range");
-                    spans.Add(new[] { Com.GetInt(tr, "Start"), Com.GetInt(tr, "End") });
+                    spans.Add(new int[] { Com.GetInt(tr, "Start"), Com.GetInt(tr, "End") });
                 }
             }
             catch { }

@@ -1,7 +1,6 @@
 using System;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using WindowCapture.Clipboard;
 
 namespace WindowCapture.Integration
 {

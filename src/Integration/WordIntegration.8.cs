@@ -232,7 +232,7 @@ namespace WindowCapture.Integration {
                     // The template is closed without saving, even if insertion throws, so
                     // MaterializeTitleFormatting changes never reach the file.
                     tpl.GetType().InvokeMember("Close", BindingFlags.InvokeMethod, null, tpl, new object[] { 0 /* wdDoNotSaveChanges */ });
-                    Marshal.ReleaseComObject(tpl);
+                    try { Marshal.ReleaseComObject(tpl); } catch { }
                 }
                 if (replacements != null && len > start) foreach (var kv in replacements) {
                     int cbefore = Com.GetInt(Com.Get(doc, "Content"), "End");

@@ -83,7 +83,7 @@ namespace WindowCapture.Integration
             try
             {
                 // A registered ProgID counts as installed; the application is not started here.
-                Type word = Type.GetTypeFromProgID("Word.Application");
+                Type word = ComActivation.TypeFromProgID("Word.Application");
                 return word != null;
             }
             catch
@@ -107,7 +107,7 @@ namespace WindowCapture.Integration
 
             try
             {
-                object app = Marshal.GetActiveObject("Word.Application");
+                object app = ComActivation.GetActiveObject("Word.Application");
                 LastConnectError = null;
                 return app;
             }
@@ -379,7 +379,7 @@ namespace WindowCapture.Integration
                 if (app == null)
                 {
                     // Word не запущен — запускаем новый экземпляр.
-                    Type wordType = Type.GetTypeFromProgID("Word.Application");
+                    Type wordType = ComActivation.TypeFromProgID("Word.Application");
                     if (wordType == null)
                     {
                         LastConnectError = "Microsoft Word не установлен.";
