@@ -23,24 +23,6 @@ namespace WindowCapture.Tests
             return dir;
         }
 
-        /// <summary>A minimal .docx: one paragraph per string, "|" splits a paragraph into runs.</summary>
-        static string MakeDocx(string path, params string[] paragraphs)
-        {
-            const string main = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
-            string body = string.Concat(paragraphs.Select(p => "<w:p>" + string.Concat(p.Split('|').Select(r =>
-                "<w:r><w:t xml:space=\"preserve\">" + SecurityElement.Escape(r) + "</w:t></w:r>")) + "</w:p>"));
-            using (Package package = Package.Open(path, FileMode.Create))
-            {
-                PackagePart part = package.CreatePart(new Uri("/word/document.xml", UriKind.Relative),
-                    "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml");
-                package.CreateRelationship(part.Uri, TargetMode.Internal,
-                    "http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument");
-                using (var w = new StreamWriter(part.GetStream(FileMode.Create)))
-                    w.Write("<?xml version=\"1.0\" encoding=\"UTF-8\"?><w:document xmlns:w=\"" + main + "\"><w:body>" + body + "</w:body></w:document>");
-            }
-            return path;
-        }
-
         [Fact]
         public void SnapshotHistorySavesListsAndLoadsAnEntry()
         {
@@ -73,14 +55,14 @@ namespace WindowCapture.Tests
         public void DocxTextReadsTheParagraphsOfADocx()
         {
             string dir = NewFolder("docx");
-            string path = MakeDocx(Path.Combine(dir, "методичка.docx"), "Лабораторная работа № 1", "", "Цель: изучить| циклы.");
+            string path = TestDocs.MakeDocx(Path.Combine(dir, "методичка.docx"), "Лабораторная работа № 1", "", "Цель: изучить| циклы.");
             string reason;
             Assert.Equal("Лабораторная работа № 1\nЦель: изучить циклы.", DocxText.Read(path, out reason).Replace("\r", ""));
             Assert.Null(reason);
 
             Assert.Null(DocxText.Read(Path.Combine(dir, "нет.docx"), out reason));
             Assert.Equal("Файл не найден.", reason);
-            Assert.Null(DocxText.Read(MakeDocx(Path.Combine(dir, "пустой.docx"), " "), out reason));
+            Assert.Null(DocxText.Read(TestDocs.MakeDocx(Path.Combine(dir, "пустой.docx"), " "), out reason));
             Assert.Equal("В документе не нашлось текста.", reason);
         }
 
@@ -88,12 +70,12 @@ namespace WindowCapture.Tests
         public void AssignmentSourceReadsADocxAndRefusesOneWithoutATask()
         {
             string dir = NewFolder("assignment");
-            string path = MakeDocx(Path.Combine(dir, "задание.docx"), "Задание: напишите программу,", "которая сортирует массив.");
+            string path = TestDocs.MakeDocx(Path.Combine(dir, "задание.docx"), "Задание: напишите программу,", "которая сортирует массив.");
             AssignmentSource source = AssignmentSource.Read(path);
             Assert.Equal("Задание: напишите программу,\nкоторая сортирует массив.", source.Text.Replace("\r", "").Trim());
             Assert.Empty(source.Images);
 
-            var error = Assert.Throws<IOException>(() => AssignmentSource.Read(MakeDocx(Path.Combine(dir, "мало.docx"), "Задание 1")));
+            var error = Assert.Throws<IOException>(() => AssignmentSource.Read(TestDocs.MakeDocx(Path.Combine(dir, "мало.docx"), "Задание 1")));
             Assert.Equal("В документе не найдено задание.", error.Message);
         }
 
@@ -110,7 +92,7 @@ namespace WindowCapture.Tests
             TitlePageTemplateBuilder.StorageDirectory = NewFolder("title-templates");
             string dir = NewFolder("title-sample");
             lines[4] = "Ива|нов Иван Иванович";   // Word often splits a name across runs
-            string sample = MakeDocx(Path.Combine(dir, "титул.docx"), lines);
+            string sample = TestDocs.MakeDocx(Path.Combine(dir, "титул.docx"), lines);
             string template, error;
             System.Collections.Generic.List<string> missed;
             Assert.True(TitlePageTemplateBuilder.Create(sample, analysis, out template, out missed, out error), error);

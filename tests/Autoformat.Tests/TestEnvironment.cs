@@ -36,6 +36,8 @@ namespace WindowCapture.Tests
             // BaseUrl itself rather than AUTOFORMAT_SERVER: with the variable set Updater skips its check
             // (Updater.cs:86), and the update tests run that check against the stand-in.
             ServerBackend.BaseUrl = "http://127.0.0.1:" + ServerPort;
+            // Word is reached through its stand-in, copied beside the tests by the project reference.
+            Environment.SetEnvironmentVariable("AUTOFORMAT_COM_STANDIN", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Word.StandIn.dll"));
         }
 
         public static string AppData => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WindowCapture");
