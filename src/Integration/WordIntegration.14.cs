@@ -66,8 +66,6 @@ namespace WindowCapture.Integration
                 Com.TrySet(toc, "LowerHeadingLevel", 3);
                 // Headings made by the program and by «Оформить» carry outline levels, not always heading styles.
                 Com.TrySet(toc, "UseOutlineLevels", true);
-                Com.Call(toc, "Update");
-                PlainContents(Com.Get(toc, "Range"), template);
 
                 if (lead.Length == 0)
                 {
@@ -80,6 +78,9 @@ namespace WindowCapture.Integration
                             Com.TrySet(Com.Get(after, "ParagraphFormat"), "PageBreakBefore", -1);
                     }
                 }
+                // Updated after the text behind it went to a new page, so the page numbers are those of now.
+                Com.Call(toc, "Update");
+                PlainContents(Com.Get(toc, "Range"), template);
                 PerformanceLogger.Event("документ", "содержание вставлено {0}, с позиции {1}", at > 0 ? "за титульным листом" : "в начало документа", headingStart);
                 return true;
             }
