@@ -8,7 +8,7 @@ using Xunit;
 namespace WindowCapture.Tests
 {
     /// <summary>courses.json, the naming rule of submitted files and work-kind detection from a title page.</summary>
-    [Collection("courses")]
+    [Collection("word")]
     public class CourseTests
     {
         static string FreshCoursesFile()

@@ -13,7 +13,7 @@ namespace WindowCapture.Tests
     /// «Готово к сдаче?» and «Сдать» on a document in the Word stand-in: the ready check and its fixes, submission into
     /// «Сдача» under the naming rule, and showing a finding's place in Word. The calls are made as SubmitView makes them.
     /// </summary>
-    [Collection("courses")]
+    [Collection("word")]
     public class SubmitTests
     {
         static string NewFolder(string name)
