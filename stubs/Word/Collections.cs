@@ -118,6 +118,15 @@ namespace WordStandIn
         public ParagraphFormat Format { get { return new ParagraphFormat(r); } }
         public object Style { get { return r.Style; } set { r.Style = value; } }
 
+        // Word's Paragraph answers its format directly too (NormControl reads them so).
+        public object Alignment { get { return Format.Alignment; } set { Format.Alignment = value; } }
+        public object LeftIndent { get { return Format.LeftIndent; } set { Format.LeftIndent = value; } }
+        public object RightIndent { get { return Format.RightIndent; } set { Format.RightIndent = value; } }
+        public object FirstLineIndent { get { return Format.FirstLineIndent; } set { Format.FirstLineIndent = value; } }
+        public object LineSpacing { get { return Format.LineSpacing; } set { Format.LineSpacing = value; } }
+        public object LineSpacingRule { get { return Format.LineSpacingRule; } set { Format.LineSpacingRule = value; } }
+        public object PageBreakBefore { get { return Format.PageBreakBefore; } set { Format.PageBreakBefore = value; } }
+
         public Paragraph Next(params object[] a)
         {
             int i = r.story.ParaIndex(r.start) + Arg.Int(a, 0, 1);

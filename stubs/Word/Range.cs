@@ -648,14 +648,19 @@ namespace WordStandIn
         }
 
         /// <summary>Puts the replacement in place of [s, e) in the format of the match's first character; the
-        /// story's final mark stays when both end with a paragraph mark. Gives the length now taken.</summary>
+        /// story's final mark stays when both end with a paragraph mark; a paragraph mark put in place of one keeps
+        /// that paragraph's format, as in Word. Gives the length now taken.</summary>
         int Replace(int s, int e, string with)
         {
             var st = r.story;
             CharFormat f = s < st.Length ? st.Chars[s].F : null;
             if (e == st.Length && e > s && st.Chars[e - 1].C == '\r' && with.EndsWith("\r")) { e--; with = with.Substring(0, with.Length - 1); }
+            Ch mark = null;
+            for (int i = s; i < e; i++) if (st.Chars[i].C == '\r') mark = st.Chars[i];
             st.Delete(s, e);
-            st.InsertChars(s, st.Make(s, with, f));
+            var put = st.Make(s, with, f);
+            if (mark != null) for (int i = 0; i < put.Count; i++) if (put[i].C == '\r') put[i] = put[i].With(mark.P);
+            st.InsertChars(s, put);
             return with.Length;
         }
 

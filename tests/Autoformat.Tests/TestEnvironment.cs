@@ -5,6 +5,9 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using WindowCapture.Integration;
 
+// The tests share the program's static state (settings, the running Word, the server stand-in): one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace System.Runtime.CompilerServices
 {
     [AttributeUsage(AttributeTargets.Method, Inherited = false)]
@@ -23,8 +26,14 @@ namespace WindowCapture.Tests
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "autoformat-tests-" + Guid.NewGuid().ToString("N"));
         public static int ServerPort { get; private set; }
 
+        /// <summary>
+        /// Under Mono the module initializer does not hold back the test threads that start meanwhile, so the work
+        /// is done in the class constructor: a test touching TestEnvironment waits until it is done.
+        /// </summary>
         [ModuleInitializer]
-        internal static void Init()
+        internal static void Init() { RuntimeHelpers.RunClassConstructor(typeof(TestEnvironment).TypeHandle); }
+
+        static TestEnvironment()
         {
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
