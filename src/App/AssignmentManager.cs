@@ -321,6 +321,32 @@ namespace WindowCapture.App
                 " — " + Clip(step.Instruction, 260);
         }
 
+        /// <summary>
+        /// Описание рисунка похоже на снимок результата текущего этапа: этап просит снимок, и в
+        /// описании встречается слово из названия этапа или его ожидаемого результата (по первым
+        /// пяти буквам, чтобы окончания не мешали).
+        /// </summary>
+        internal static bool LooksLikeRenderStyleTask(string text)
+        {
+            if (!Active || string.IsNullOrWhiteSpace(text)) return false;
+            AssignmentStep step = progress.Plan.Steps[progress.Current];
+            if (!step.ScreenshotRequired || step.ManualEvidence) return false;
+            string said = " " + TopicKey(text);
+            foreach (string word in TopicKey(step.Title + " " + step.Evidence).Split(' '))
+                if (word.Length >= 5 && said.Contains(" " + word.Substring(0, 5))) return true;
+            return false;
+        }
+
+        /// <summary>Рисунок текущего этапа ушёл в документ: подсказка говорит об этом.</summary>
+        internal static void MarkInserted(string text)
+        {
+            if (!Active) return;
+            PerformanceLogger.Event("задание", "рисунок этапа {0} вставлен в документ", progress.Current + 1);
+            Status = "Рисунок этапа вставлен в документ" + (string.IsNullOrWhiteSpace(text) ? "." : ": «" + Clip(text, 120) + "».")
+                + " Переход к следующему этапу — по вашему подтверждению.";
+            Refresh();
+        }
+
         static string Clip(string value, int limit)
         {
             string text = (value ?? "").Replace("\r", " ").Replace("\n", " ").Trim();

@@ -27,6 +27,13 @@ namespace WindowCapture.App
             public List<string> Marks;
             public Rectangle? Focus;
             public string PictureTag;
+            /// <summary>
+            /// Description already received from the model; the job then inserts it without asking
+            /// the service again.
+            /// </summary>
+            public string Description;
+            /// <summary>The target document is open read-only: the picture goes in, saving needs another name.</summary>
+            public bool ReadOnly;
             public void Dispose()
             {
                 if (Image != null) Image.Dispose();
@@ -64,13 +71,31 @@ namespace WindowCapture.App
         public static void Enqueue(Bitmap image, Bitmap modelImage, WordDocumentInfo document, bool? marked = null, List<string> marks = null,
             bool showIndicator = true, Rectangle? focus = null, string pictureTag = null, Action<bool> done = null)
         {
-            Job job;
+            Add(new Job { Image = image, ModelImage = modelImage, Document = document,
+                Marked = marked, Marks = marks, Focus = focus, PictureTag = pictureTag, Done = done }, showIndicator);
+        }
+
+        /// <summary>
+        /// Вставка с описанием, которое модель уже дала (быстрая вставка без очереди описаний):
+        /// сервис второй раз не спрашивается. <paramref name="bookmarkValidation"/> — сколько раз
+        /// документ уже сверялся, <paramref name="picturesLocked"/> — документ открыт только для чтения.
+        /// </summary>
+        public static void Enqueue(Bitmap image, Bitmap modelImage, WordDocumentInfo document, bool? marked, List<string> marks,
+            bool showIndicator, Rectangle? focus, string pictureTag, string description, int bookmarkValidation, bool picturesLocked)
+        {
+            PerformanceLogger.Event("вставка", "описание уже получено ({0} знаков), документ сверен {1} раз{2}",
+                (description ?? "").Length, bookmarkValidation, picturesLocked ? ", открыт только для чтения" : "");
+            Add(new Job { Image = image, ModelImage = modelImage, Document = document, Marked = marked, Marks = marks,
+                Focus = focus, PictureTag = pictureTag, Description = description, ReadOnly = picturesLocked }, showIndicator);
+        }
+
+        private static void Add(Job job, bool showIndicator)
+        {
             lock (gate)
             {
                 // Numbers start at 1 and only tag log lines; they are assigned under the lock so
                 // they follow queue order.
-                job = new Job { Image = image, ModelImage = modelImage, Document = document, Number = ++counter,
-                    Marked = marked, Marks = marks, Focus = focus, PictureTag = pictureTag, Done = done };
+                job.Number = ++counter;
                 jobs.Enqueue(job);
             }
 
@@ -97,8 +122,12 @@ namespace WindowCapture.App
                 job = jobs.Dequeue();
             }
             // Describe only starts the request; running stays true until Complete, which the
-            // callback reaches later.
-            try { Describe(job, false); }
+            // callback reaches later. A description that came with the job goes straight in.
+            try
+            {
+                if (job.Description != null) Insert(job, new AiService.AiResult { Ok = true, Description = job.Description }, false);
+                else Describe(job, false);
+            }
             catch (Exception ex)
             {
                 PerformanceLogger.Error("вставка", "фон №" + job.Number, ex);
@@ -191,6 +220,7 @@ namespace WindowCapture.App
             {
                 PerformanceLogger.Event("вставка", "фон №{0}: ГОТОВО, {1} знаков описания, подпись {2}",
                     job.Number, (result.Description ?? "").Length, string.IsNullOrWhiteSpace(result.Caption) ? "без названия" : "«" + result.Caption + "»");
+                if (job.ReadOnly) Notify("Документ только для чтения", "Рисунок вставлен, но «" + document.Name + "» открыт только для чтения — сохраните его под другим именем.", System.Windows.Forms.ToolTipIcon.Warning);
                 Complete(job, true);
             }
             else

@@ -54,8 +54,8 @@ namespace WindowCapture.App
             Func<Color, bool> isBlue = c => c.B > 150 && c.R < 90 && c.G < 120;
             Action<string, bool, Color> cd = (name, ok, col) =>
             {
-                if (ok) PerformanceLogger.Pass("два редактора", "{0}", name);
-                else { PerformanceLogger.Fail("два редактора", "{0}: {1},{2},{3}", name, col.R, col.G, col.B); fails++; }
+                if (ok) PerformanceLogger.Event("два редактора", "PASS: {0}", name);
+                else { PerformanceLogger.Event("два редактора", "FAIL: {0}: {1},{2},{3}", name, col.R, col.G, col.B); fails++; }
             };
 
             var work = ScreenGeometry.ActiveWorkingArea;
@@ -402,8 +402,8 @@ namespace WindowCapture.App
             };
             Action<string, bool> expect = (name, ok) =>
             {
-                if (ok) PerformanceLogger.Pass("сочетание", "{0}", name);
-                else { PerformanceLogger.Fail("сочетание", "{0}", name); fails++; }
+                if (ok) PerformanceLogger.Event("сочетание", "PASS: {0}", name);
+                else { PerformanceLogger.Event("сочетание", "FAIL: {0}", name); fails++; }
             };
             try
             {

@@ -12,7 +12,7 @@ using WindowCapture.Integration;
 using WindowCapture.Models;
 using WindowCapture.Native;
 using WindowCapture.UI;
-using UpdateInfo = Updater.Info;
+using UpdateInfo = WindowCapture.App.Updater.Info;
 
 namespace WindowCapture.App
 {
@@ -327,7 +327,7 @@ namespace WindowCapture.App
             try
             {
                 if (marks != null) marks.ShowCall = clock.Elapsed.TotalMilliseconds;
-                if (t.Modal) Dialogs.Show(form);
+                if (t.Modal) Dialogs.Show(form, null);
                 else
                 {
                     if (t.Present != null) t.Present(form);

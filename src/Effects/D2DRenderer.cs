@@ -62,6 +62,8 @@ namespace WindowCapture.Effects
         /// Once it is cleared, the surfaces still alive work again.
         /// </summary>
         public bool IsAvailable { get { return !ForceDisabled && available && renderTarget != null; } }
+        /// <summary>The surface is up and holds the shot: a frame can be drawn through Direct2D now.</summary>
+        public bool IsReady { get { return IsAvailable && !Lost && cachedBitmap != null; } }
         public event EventHandler? Evicted;
         public event EventHandler? DeviceLost;
         /// <summary>

@@ -28,12 +28,13 @@ namespace WindowCapture.Helpers
             }
         }
 
-        /// <summary>Ставит окну значок программы.</summary>
+        /// <summary>Ставит окну значок программы и волну появления (<see cref="WindowReveal"/>).</summary>
         public static void Apply(Form form)
         {
             if (form == null) return;
             Icon icon = Instance;
             if (icon != null) form.Icon = icon;
+            WindowReveal.Attach(form);
         }
 
         /// <summary>

@@ -535,6 +535,10 @@ namespace WindowCapture.Helpers
         {
             if (!Enabled || form == null || form.IsDisposed || !form.IsHandleCreated || !form.Visible) return false;
             if (form.Width < 8 || form.Height < 8) return false;
+            // Without a screen DC (a host without GDI, such as Mono) there is no layered surface to wave on.
+            IntPtr screen = WinApi.GetDC(IntPtr.Zero);
+            if (screen == IntPtr.Zero) return false;
+            WinApi.ReleaseDC(IntPtr.Zero, screen);
             return form.Bounds.IntersectsWith(SystemInformation.VirtualScreen);
         }
 

@@ -73,6 +73,12 @@ namespace WindowCapture.UI
                 g.CompositingMode = CompositingMode.SourceOver;
                 paint(g);
             }
+            Push();
+        }
+
+        /// <summary>Hands the frame as it stands to the layered window.</summary>
+        private void Push()
+        {
             // GDI+ drawing must be flushed into the DIB before GDI reads it from memoryDc.
             WinApi.GdiFlush();
             IntPtr screen = WinApi.GetDC(IntPtr.Zero);
@@ -86,6 +92,63 @@ namespace WindowCapture.UI
                     throw new System.ComponentModel.Win32Exception();
             }
             finally { WinApi.ReleaseDC(IntPtr.Zero, screen); }
+        }
+
+        /// <summary>Share of the stage the last shadow mask took, 0…1.</summary>
+        private double maskFraction;
+
+        /// <summary>
+        /// Lays the shadow a window casts round <paramref name="bounds"/> (screen coordinates,
+        /// corners of <paramref name="radius"/>) into the frame on screen, outside the outline only,
+        /// so the picture inside stays as painted. The surface carries no DWM shadow of its own,
+        /// so a window moving on it gets this one; <paramref name="strength"/> 0…1 fades it (a
+        /// window filling its working area casts none).
+        /// </summary>
+        internal void StampShadowMask(Rectangle bounds, double strength, int radius)
+        {
+            Rectangle local = new Rectangle(bounds.X - stage.X, bounds.Y - stage.Y, bounds.Width, bounds.Height);
+            Rectangle covered = Rectangle.Intersect(local, new Rectangle(Point.Empty, stage.Size));
+            maskFraction = stage.Width <= 0 || stage.Height <= 0 ? 0
+                : Math.Max(0, covered.Width) * (double)Math.Max(0, covered.Height) / ((double)stage.Width * stage.Height);
+            double s = Math.Max(0, Math.Min(1, strength));
+            if (s <= 0.003 || local.Width < 2 || local.Height < 2) return;
+            int spread = Helpers.Dpi.Px(14);
+            using (Graphics g = Graphics.FromImage(frame))
+            using (GraphicsPath outline = Helpers.Draw.RoundedRect(local, Math.Max(0, radius)))
+            {
+                g.SmoothingMode = SmoothingMode.AntiAlias;
+                g.SetClip(outline, CombineMode.Exclude);
+                // Rings from the far edge inward, each a little darker: a soft falloff of at most
+                // alpha 60 against the outline, shifted down a little as light from above casts it.
+                for (int i = spread; i >= 1; i -= 2)
+                {
+                    double near = 1 - (double)i / (spread + 1);
+                    int alpha = (int)(60 * s * near * near);
+                    if (alpha < 1) continue;
+                    Rectangle ring = Rectangle.Inflate(local, i, i);
+                    ring.Offset(0, Helpers.Dpi.Px(2));
+                    using (GraphicsPath path = Helpers.Draw.RoundedRect(ring, Math.Max(0, radius) + i))
+                    using (Pen pen = new Pen(Color.FromArgb(alpha, 0, 0, 0), 2f))
+                        g.DrawPath(pen, path);
+                }
+            }
+            Push();
+        }
+
+        /// <summary>Share of the stage the last <see cref="StampShadowMask"/> covered, 0…1.</summary>
+        internal double MaskFraction() { return maskFraction; }
+
+        /// <summary>
+        /// How much of the DWM corner a film frame draws itself at progress <paramref name="k"/>:
+        /// none on the first frame (it is the window's own print, which already holds its corner),
+        /// the whole radius once the picture is rescaled, reached over the first tenth of the film.
+        /// </summary>
+        internal static double FrameDwmFraction(double k)
+        {
+            if (k <= 0) return 0;
+            if (k >= 0.1) return 1;
+            double u = k / 0.1;
+            return u * u * (3 - 2 * u);
         }
 
         protected override void Dispose(bool disposing)

@@ -125,7 +125,7 @@ namespace WindowCapture.UI {
         /// </summary>
         internal static Integration.WordDocumentInfo ResolveLiveDocument(IList<Integration.WordDocumentInfo> documents,
                                                                          Integration.WordDocumentInfo remembered,
-                                                                         bool allowFallback) {
+                                                                         bool allowFallback = false) {
             if (documents == null || documents.Count == 0) return null;
             if (remembered == null) return allowFallback ? documents[0] : null;
             for (int i = 0; i < documents.Count; i++) {

@@ -18,7 +18,10 @@ namespace WindowCapture.UI
             // of AnimateBounds.
             if (maximizeAnimating) return;
             Rectangle start = base.Bounds;
-            bool restore = WindowState == FormWindowState.Maximized;
+            // Where no window manager keeps the maximized state, the window still counts as
+            // maximized while it fills the working area it was maximized to.
+            bool restore = WindowState == FormWindowState.Maximized
+                || (maximizedInPlace && base.Bounds == Screen.FromControl(this).WorkingArea);
             // The saved bounds are used only when their width is positive, that is, after an
             // animated maximize; otherwise RestoreBounds is the fallback.
             Rectangle target = restore
@@ -27,7 +30,7 @@ namespace WindowCapture.UI
             // Bounds are saved only when maximizing, so a later restore returns to the size the
             // window had before the first maximize.
             if (!restore) boundsBeforeMaximize = start;
-            AnimateBounds(start, target, () => { });
+            AnimateBounds(start, target, () => { maximizedInPlace = !restore; if (!restore) WindowState = FormWindowState.Maximized; });
         }
 
         /// <summary>Анимация изменения границ окна: снимок начальной сцены показывается на отдельной
@@ -135,7 +138,7 @@ namespace WindowCapture.UI
                     // The shadow bounds interpolate between start and target and are inflated by
                     // artPad scaled by 1 - k, so the padding shrinks to zero by the last frame.
                     Rectangle fb = Rectangle.Round(RectangleF.Inflate(Lerp(start, target, crt),
-                        artPad * (1 - k), artPad * (1 - k)));
+                        (float)(artPad * (1 - k)), (float)(artPad * (1 - k))));
                     int fdwm = (int)Math.Round(dwmRadius * AnimationSurface.FrameDwmFraction(k));
                     surface.StampShadowMask(fb, PaletteLerp(start, target, crt), fdwm); EditorMotion.Report("стекло рамка", surface.MaskFraction());
                     Rectangle fhb = Rectangle.Round(Lerp(hintsBeforeBounds, hintsAfterBounds, crt));

@@ -12,13 +12,13 @@ namespace WindowCapture.UI
 {
     public partial class InsertPanel : Panel
     {
-        private sealed partial class jb
+        private sealed partial class BibliographyStep
         {
             public void OnSources(AiService.AiResult r)
             {
                 // A newer request has superseded this run, so this answer is dropped before
                 // anything touches the document or the "tried" mark.
-                if (!cad.IsCurrentRequest(run.Version)) { cad.StaleStep(run, "источники"); return; }
+                if (!panel.IsCurrentRequest(run.Version)) { panel.StaleStep(run, "источники"); return; }
                 int placed = 0; bool set = false;
                 try
                 {
@@ -53,7 +53,7 @@ namespace WindowCapture.UI
                     { run.Skip("bibliography", "подбор по теме нового не нашёл (всё найденное уже есть в списке) — добавьте сами; повторное «Оформить работу» подбирать заново не будет"); return; }
                     // Only the entries not set aside, with their citations, go on to insertion.
                     var add = found.Without(fresh);
-                    cad.Pumped("Вставляю источники и ссылки…");
+                    panel.Pumped("Вставляю источники и ссылки…");
                     var ins = WordIntegration.InsertBibliography(run.D, add.Entries, add.Citations, run.Template, options.Alphabetical);
                     if (ins == null)
                     {
@@ -82,7 +82,7 @@ namespace WindowCapture.UI
                             WordIntegration.LastConnectError ?? "без причины");
                     // Runs after success, skip and failure alike, so the assembly continues. A
                     // stale answer returns before the try block and never reaches this.
-                    cad.AssemblyListings(run);
+                    panel.AssemblyListings(run);
                 }
             }
         }

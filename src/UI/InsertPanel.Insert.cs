@@ -287,7 +287,7 @@ namespace WindowCapture.UI
             string added = WordIntegration.ReadDocProperty(d, AssignmentProperty);
             if (!string.IsNullOrEmpty(added))
             {
-                var pick = AssignmentManager.History().Find(p => string.Equals(p.Title, added, StringComparison.Ordinal));
+                var pick = AssignmentManager.History().Find(p => p.Plan != null && string.Equals(p.Plan.Title, added, StringComparison.Ordinal));
                 if (pick != null)
                 {
                     why = "добавлено к работе раньше";

@@ -21,11 +21,11 @@ namespace WindowCapture.UI
             /// </summary>
             public void OnChosen(bool selected)
             {
-                byh.ShowTemplateState();
+                panel.ShowTemplateState();
                 // Formatting runs only when a template was selected and the format flag is set.
                 // Otherwise the host closes with no message.
-                if (selected && format) byh.FormatDocument(null, false);
-                else if (byh.Host != null) byh.Host.Finish(null, Dim);
+                if (selected && format) panel.FormatDocument(null, false);
+                else if (panel.Host != null) panel.Host.Finish(null, Dim);
             }
         }
 
