@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Drawing.Text;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using WindowCapture.App;
@@ -64,113 +63,6 @@ namespace WindowCapture
                 return false;
             }
             return true;
-        }
-
-        /// <summary>
-        /// Под Mono именованные мьютексы и события не видны другим процессам. Там первый экземпляр
-        /// слушает петлевой порт, свой для каждого пользователя, и передаёт присланное имя сигнала
-        /// своему же событию (внутри процесса имена работают); второй запуск узнаёт экземпляр по
-        /// приветствию на этом порту. В Windows ничего из этого не включается.
-        /// </summary>
-        static class MonoRelay
-        {
-            const string Hello = "Autoformat";
-            static TcpListener listener;
-
-            static bool OnMono { get { return Type.GetType("Mono.Runtime") != null; } }
-
-            /// <summary>Порт из имени пользователя (FNV-1a), в диапазоне 20000–39999.</summary>
-            static int Port
-            {
-                get
-                {
-                    uint h = 2166136261;
-                    foreach (char c in Environment.UserName ?? "") { h ^= c; h *= 16777619; }
-                    return 20000 + (int)(h % 20000);
-                }
-            }
-
-            /// <summary>Соединение с экземпляром: null, если на порту не он.</summary>
-            static TcpClient Connect(out StreamReader reader, out StreamWriter writer)
-            {
-                reader = null; writer = null;
-                var client = new TcpClient();
-                try
-                {
-                    if (!client.ConnectAsync(IPAddress.Loopback, Port).Wait(1000)) { client.Close(); return null; }
-                    NetworkStream stream = client.GetStream();
-                    stream.ReadTimeout = 2000;
-                    reader = new StreamReader(stream);
-                    writer = new StreamWriter(stream) { AutoFlush = true };
-                    if (reader.ReadLine() == Hello) return client;
-                }
-                catch (Exception) { }
-                client.Close();
-                return null;
-            }
-
-            /// <summary>Отвечает ли на порту работающий экземпляр.</summary>
-            internal static bool Answering()
-            {
-                if (!OnMono) return false;
-                StreamReader reader; StreamWriter writer;
-                using (TcpClient client = Connect(out reader, out writer))
-                {
-                    if (client == null) return false;
-                    try { writer.WriteLine(""); } catch (Exception) { }
-                    return true;
-                }
-            }
-
-            /// <summary>Передаёт сигнал экземпляру; true — событие установлено.</summary>
-            internal static bool Send(string signal)
-            {
-                if (!OnMono) return false;
-                StreamReader reader; StreamWriter writer;
-                using (TcpClient client = Connect(out reader, out writer))
-                {
-                    if (client == null) return false;
-                    try { writer.WriteLine(signal); return reader.ReadLine() == "ok"; }
-                    catch (Exception) { return false; }
-                }
-            }
-
-            internal static void Listen()
-            {
-                if (!OnMono) return;
-                try { listener = new TcpListener(IPAddress.Loopback, Port); listener.Start(); }
-                catch (Exception ex) { PerformanceLogger.Error("app", "порт экземпляра " + Port, ex); return; }
-                var thread = new Thread(delegate ()
-                {
-                    while (true)
-                    {
-                        TcpClient client;
-                        try { client = listener.AcceptTcpClient(); }
-                        catch (Exception) { return; }
-                        using (client)
-                        {
-                            try
-                            {
-                                NetworkStream stream = client.GetStream();
-                                stream.ReadTimeout = 2000;
-                                var reader = new StreamReader(stream);
-                                var writer = new StreamWriter(stream) { AutoFlush = true };
-                                writer.WriteLine(Hello);
-                                string name = reader.ReadLine();
-                                // Only the tray's own signals are passed on.
-                                bool ok = false;
-                                if (name == TrayApp.ShowSignalName || name == TrayApp.CaptureSignalName)
-                                    using (var signal = EventWaitHandle.OpenExisting(name)) ok = signal.Set();
-                                if (!string.IsNullOrEmpty(name)) PerformanceLogger.Event("app", "сигнал через порт: {0} — {1}", name, ok ? "передан" : "не передан");
-                                writer.WriteLine(ok ? "ok" : "no");
-                            }
-                            catch (Exception ex) { PerformanceLogger.Error("app", "сигнал через порт", ex); }
-                        }
-                    }
-                }) { IsBackground = true, Name = "instance-relay" };
-                thread.Start();
-                PerformanceLogger.Event("app", "экземпляр слушает порт {0} (Mono)", Port);
-            }
         }
 
         [STAThread]
@@ -297,8 +189,7 @@ namespace WindowCapture
                 }
                 catch (Exception ex)
                 {
-                    if (MonoRelay.Send(TrayApp.CaptureSignalName)) PerformanceLogger.Event("app", "--capture: сигнал отправлен через порт экземпляра");
-                    else PerformanceLogger.Event("app", "--capture: экземпляр не найден ({0})", ex.Message);
+                    PerformanceLogger.Event("app", "--capture: экземпляр не найден ({0})", ex.Message);
                 }
                 PerformanceLogger.Stop();
                 return;
@@ -375,9 +266,6 @@ namespace WindowCapture
             // session. Disposal at the end of the using block releases the handle.
             using (var single = new Mutex(true, TrayApp.InstanceMutexName, out createdNew))
             {
-                // Под Mono мьютекс виден только своему процессу: работающий экземпляр узнаётся по
-                // ответу на его петлевом порту.
-                if (createdNew && MonoRelay.Answering()) createdNew = false;
                 // A second start with --new-work hands the folder over; if that fails, it shows
                 // the window itself.
                 if (!createdNew && newWork)
@@ -409,7 +297,7 @@ namespace WindowCapture
                             shown = signal.Set();
                         }
                     }
-                    catch { shown = MonoRelay.Send(TrayApp.ShowSignalName); }
+                    catch { shown = false; }
                     // This return skips PerformanceLogger.Stop, so the log is ended only by the
                     // ApplicationExit handler, if at all.
                     if (!shown) MessageBox.Show("Autoformat уже запущен — значок находится в области уведомлений, рядом с часами.", "Autoformat", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -420,8 +308,6 @@ namespace WindowCapture
                 if (!Installer.IsInstalled) PerformanceLogger.Event("app", "портативный режим; установка доступна из меню в трее");
                 TrayApp tray;
                 using (PerformanceLogger.Time("app", "TrayApp()")) tray = new TrayApp();
-                // The tray's signal events exist now, so the relay can pass signals on to them.
-                MonoRelay.Listen();
                 // Time is measured from the process start, so the figure also covers runtime
                 // startup before Main.
                 PerformanceLogger.Event("app", "готов к работе за {0} мс от старта процесса",
