@@ -32,6 +32,8 @@ namespace WindowCapture.App
             /// the service again.
             /// </summary>
             public string Description;
+            /// <summary>The model's caption that came with <see cref="Description"/>; null — the picture gets its number only.</summary>
+            public string Caption;
             /// <summary>The target document is open read-only: the picture goes in, saving needs another name.</summary>
             public bool ReadOnly;
             public void Dispose()
@@ -78,15 +80,16 @@ namespace WindowCapture.App
         /// <summary>
         /// Вставка с описанием, которое модель уже дала (быстрая вставка без очереди описаний):
         /// сервис второй раз не спрашивается. <paramref name="bookmarkValidation"/> — сколько раз
-        /// документ уже сверялся, <paramref name="picturesLocked"/> — документ открыт только для чтения.
+        /// документ уже сверялся, <paramref name="picturesLocked"/> — документ открыт только для чтения,
+        /// <paramref name="caption"/> — подпись, которую модель дала вместе с описанием.
         /// </summary>
         public static void Enqueue(Bitmap image, Bitmap modelImage, WordDocumentInfo document, bool? marked, List<string> marks,
-            bool showIndicator, Rectangle? focus, string pictureTag, string description, int bookmarkValidation, bool picturesLocked)
+            bool showIndicator, Rectangle? focus, string pictureTag, string description, int bookmarkValidation, bool picturesLocked, string caption = null)
         {
             PerformanceLogger.Event("вставка", "описание уже получено ({0} знаков), документ сверен {1} раз{2}",
                 (description ?? "").Length, bookmarkValidation, picturesLocked ? ", открыт только для чтения" : "");
             Add(new Job { Image = image, ModelImage = modelImage, Document = document, Marked = marked, Marks = marks,
-                Focus = focus, PictureTag = pictureTag, Description = description, ReadOnly = picturesLocked }, showIndicator);
+                Focus = focus, PictureTag = pictureTag, Description = description, Caption = caption, ReadOnly = picturesLocked }, showIndicator);
         }
 
         private static void Add(Job job, bool showIndicator)
@@ -125,7 +128,7 @@ namespace WindowCapture.App
             // callback reaches later. A description that came with the job goes straight in.
             try
             {
-                if (job.Description != null) Insert(job, new AiService.AiResult { Ok = true, Description = job.Description }, false);
+                if (job.Description != null) Insert(job, new AiService.AiResult { Ok = true, Description = job.Description, Caption = job.Caption }, false);
                 else Describe(job, false);
             }
             catch (Exception ex)

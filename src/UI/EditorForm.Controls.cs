@@ -218,7 +218,7 @@ namespace WindowCapture.UI {
                                 }
                                 App.BackgroundInsert.Enqueue(request.Image, request.ImageForModel, request.Document,
                                     request.Marked, request.Marks, false, request.Focus, request.PictureTag,
-                                    aiText, bookmarkValidation, picturesLocked);
+                                    aiText, bookmarkValidation, picturesLocked, aiResult.Caption);
                                 CommitAssignmentCapture();
                                 FinishQuickAi(request);
                                 FlyAwayAndClose();
@@ -294,7 +294,7 @@ namespace WindowCapture.UI {
                         }
                         App.BackgroundInsert.Enqueue(request.Image, request.ImageForModel, match.Info,
                             request.Marked, request.Marks, false, request.Focus, request.PictureTag, aiText,
-                            bookmarkValidation, picturesLocked);
+                            bookmarkValidation, picturesLocked, aiResult.Caption);
                         // Failing to mark the caption as inserted must not stop the run. The
                         // insert is already queued.
                         try { App.AssignmentManager.MarkInserted(aiText); } catch { }
@@ -335,7 +335,7 @@ namespace WindowCapture.UI {
                             request.Image = paint.Image;
                             App.BackgroundInsert.Enqueue(request.Image, request.ImageForModel, request.Document,
                                 request.Marked, request.Marks, false, request.Focus, request.PictureTag, aiText,
-                                bookmarkValidation, picturesLocked);
+                                bookmarkValidation, picturesLocked, aiResult.Caption);
                             try { App.AssignmentManager.MarkInserted(aiText); } catch { }
                             Integration.WordIntegration.RememberInsertedSubtask(match.Selection, aiText);
                             CommitAssignmentCapture();
