@@ -19,7 +19,7 @@ namespace WindowCapture.App
     public sealed class TrayApp : Form
     {
         /// <summary>Один экземпляр на пользователя: имя мьютекса в пространстве сеанса.</summary>
-        public const string InstanceMutexName = @"Local\Autoformat.Instance";
+        public const string InstanceMutexName = @"Local\WindowCapture.TrayInstance";
         /// <summary>Повторный запуск без аргументов просит первый экземпляр показаться.</summary>
         public const string ShowSignalName = @"Local\Autoformat.Show";
         /// <summary>Запуск с --capture просит первый экземпляр сделать снимок.</summary>
@@ -48,7 +48,7 @@ namespace WindowCapture.App
         private readonly EventWaitHandle showSignal, captureSignal, newWorkSignal;
         private readonly RegisteredWaitHandle[] waits = new RegisteredWaitHandle[3];
         private readonly System.Windows.Forms.Timer updateTimer = new System.Windows.Forms.Timer { Interval = UpdateCheckDelayMs };
-        private bool exiting;
+        private bool exiting, loaded;
 
         public TrayApp()
         {
@@ -141,10 +141,14 @@ namespace WindowCapture.App
             }
         }
 
-        /// <summary>Окно формы не показывается никогда: нужен только его дескриптор.</summary>
+        /// <summary>
+        /// Окно формы пользователь не видит: оно показывается один раз за краем экрана, чтобы
+        /// прошла загрузка (Mono до неё не запускает таймеры потока), и сразу прячется.
+        /// </summary>
         protected override void SetVisibleCore(bool value)
         {
             if (!IsHandleCreated) CreateHandle();
+            if (!loaded) { loaded = true; base.SetVisibleCore(true); }
             base.SetVisibleCore(false);
         }
 
