@@ -285,5 +285,33 @@ namespace WindowCapture.Tests
                 finally { CloseAll<ToastNotification>(); }
             }
         }
+
+        [Fact]
+        public void ToastShownFromTheRunningTrayLeavesByItself()
+        {
+            CloseAll<ToastNotification>();
+            int shown = -1, left = -1;
+            using (var tray = new TrayApp())
+            {
+                tray.HandleCreated += delegate
+                {
+                    tray.BeginInvoke(new Action(delegate
+                    {
+                        tray.ShowNotification("Рисунок вставлен", "Рисунок 1", ToolTipIcon.Info, 800);
+                        shown = ToastNotification.DiagOpen.Length;
+                    }));
+                };
+                using (new System.Threading.Timer(delegate
+                {
+                    tray.BeginInvoke(new Action(delegate { left = ToastNotification.DiagOpen.Length; tray.Close(); }));
+                }, null, 3000, Timeout.Infinite))
+                {
+                    Application.Run(tray);   // as Program runs the tray instance
+                }
+            }
+            CloseAll<ToastNotification>();
+            Assert.Equal(1, shown);
+            Assert.Equal(0, left);
+        }
     }
 }
