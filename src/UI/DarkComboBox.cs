@@ -209,7 +209,10 @@ namespace WindowCapture.UI
 
         private void Choose(int index)
         {
-            if (popup != null) popup.Close();
+            // Closed as Esc closes it: Mono keeps a drop-down closed by Close() as the keyboard's
+            // target, and the next input would reach it after it is disposed.
+            var esc = Message.Create(IntPtr.Zero, 0x100 /* WM_KEYDOWN */, (IntPtr)Keys.Escape, IntPtr.Zero);
+            if (popup != null) popup.PreProcessMessage(ref esc);
             SelectedIndex = index;
             Focus();
         }

@@ -149,5 +149,35 @@ namespace WindowCapture.Tests
                 Assert.Equal(1, cancels);
             }
         }
+
+        [Fact]
+        public void ComboItemChosenWithTheMouseLeavesTheDialogRunningAndTheKeysToTheBox()
+        {
+            var box = new DarkComboBox { Bounds = new Rectangle(10, 10, 220, 28) };
+            box.Items.AddRange(new[] { "Лабораторная работа", "Практическая работа", "Курсовая работа", "Реферат" });
+            box.SelectedIndex = 0;
+            using (var form = new Form { StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(100, 100, 320, 200), ShowInTaskbar = false })
+            using (Watchdog(f => f == form))
+            {
+                form.Controls.Add(box);
+                form.Shown += delegate
+                {
+                    Call(box, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));   // opens the list
+                    var list = (Control)typeof(DarkComboBox).GetField("openList", Hidden).GetValue(box);
+                    int row = (int)list.GetType().GetProperty("Row", Hidden).GetValue(list);
+                    Call(list, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 5, row + row / 2, 0));   // the second item
+                    // The next key goes through the dialog's own loop, posted to Mono's queue (XplatUI is
+                    // internal) since Xvfb has no window manager to make the dialog the active window.
+                    Type xplat = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI");
+                    Type msg = typeof(Control).Assembly.GetType("System.Windows.Forms.Msg");
+                    xplat.GetMethods(BindingFlags.Static | BindingFlags.NonPublic).First(m => m.Name == "PostMessage" && m.GetParameters()[0].ParameterType == typeof(IntPtr))
+                        .Invoke(null, new object[] { box.Handle, Enum.ToObject(msg, 0x100 /* WM_KEYDOWN */), (IntPtr)Keys.Down, IntPtr.Zero });
+                    var close = new Timer { Interval = 300, Enabled = true };
+                    close.Tick += delegate { close.Dispose(); form.Close(); };
+                };
+                form.ShowDialog();
+            }
+            Assert.Equal(2, box.SelectedIndex);
+        }
     }
 }
