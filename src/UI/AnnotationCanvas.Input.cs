@@ -59,9 +59,6 @@ namespace WindowCapture.UI
         private Timer caretTimer;
         private TextBlockPopup popup;
 
-        /// <summary>A text or bubble is being typed: the keyboard belongs to the canvas.</summary>
-        internal bool IsEditingText { get { return editing != null; } }
-
         private float Tolerance { get { return Dpi.PxF(7f) / S; } }
 
         // ── Mouse ──

@@ -142,7 +142,7 @@ namespace WindowCapture.UI
             {
                 stepTitle.Text = "Этап " + (index + 1) + " из " + count + ": " + step.Title;
                 instruction.Text = AssignmentPlan.ForTextBox(step.Instruction).Trim();
-                evidence.Text = step.ManualEvidence ? step.EvidenceForDisplay : "Нужен снимок: " + step.EvidenceForDisplay;
+                evidence.Text = step.ScreenshotRequired && !step.ManualEvidence ? "Нужен снимок: " + step.EvidenceForDisplay : step.EvidenceForDisplay;
             }
             else
             {

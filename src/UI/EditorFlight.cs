@@ -524,9 +524,7 @@ namespace WindowCapture.UI
             PointF mainHead = head[side], mainTail = tail[side];
             PointF main1, main2;
             SideControls(mainHead, mainTail, pull, bend, out main1, out main2);
-            // 24 + 1 + 24 + 1 + 24 = 74 slots, but the loops fill only 24 + 24 + 25 = 73. The last
-            // slot stays at (0,0), and the sampling loop below never reaches it.
-            const int sub = 24, total = sub + 1 + sub + 1 + sub;
+            const int sub = 24, total = sub + sub + sub + 1;
             PointF[] shape = new PointF[total];
             int at = 0;
             // The previous corner's rounding is taken only from its middle (s from 0.5 to 1), so

@@ -201,7 +201,6 @@ namespace WindowCapture.UI {
         internal Rectangle CropRect { get { return cropRect; } }
         internal Rectangle AutoDetectedRect { get { return autoDetectedRect; } }
         internal bool AltMode { get { return altPressed; } }
-        internal GraphicsPath ClipPath { get { return clipPath; } }
         internal float ZoomLevel { get { return zoomLevel; } }
         internal AnnotationCanvas DiagnosticsCanvas { get { return canvas; } }
         internal InsertPanel DiagnosticsInsertPanel { get { return insertPanel; } }
@@ -548,7 +547,7 @@ namespace WindowCapture.UI {
         /// </summary>
         private void ToggleHints() {
             Size viewport = scrollContainer != null ? scrollContainer.ClientSize : ClientSize;
-            if (!HintSheetWanted && HintLayoutFor(viewport, Dpi.UiScale) == 0) { ShowEditorGuide(); return; }
+            if (HintLayoutFor(viewport, Dpi.UiScale) == 0) { ShowEditorGuide(); return; }
             if (HintSheetWanted) { hintsHiddenByUser = true; hintsForced = false; }
             else { hintsHiddenByUser = false; hintsForced = true; }
             InvalidateHintsCache();

@@ -39,7 +39,6 @@ namespace WindowCapture.UI
         public string Where;
         /// <summary>Пояснение символа, абзац текста или название раздела.</summary>
         public string Text;
-        public bool IsSymbol { get { return Kind == TextualMarkKind.Frame || Kind == TextualMarkKind.Arrow || Kind == TextualMarkKind.Marker; } }
         public override string ToString()
         {
             switch (Kind)

@@ -1,5 +1,5 @@
 // Plain stand-in for the product's server: not the real service and no model behind it. Each
-// endpoint of server-api.md computes its answer from the request itself (the text's headings and
+// endpoint that ServerBackend calls computes its answer from the request itself (the text's headings and
 // sentences, the measures written in it, the picture's size and tone), never from canned answers.
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Plain stand-in for the product's server: not the real service. HttpListener on 127.0.0.1 with
-// the API of server-api.md: subscription (unpaid unless a test's own in-process call sets it paid),
+// the API that ServerBackend calls: subscription (unpaid unless a test's own in-process call sets it paid),
 // device slot with takeover, rate limit, quota and the idempotency journal; the AI endpoints are
 // answered by Handlers from the request itself, and /v1beta/... by GeminiPlain.
 using System;

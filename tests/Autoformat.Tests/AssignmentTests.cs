@@ -162,6 +162,18 @@ namespace WindowCapture.Tests
         }
 
         [Fact]
+        public void HintAsksForASnapshotOnlyForAStepThatNeedsOne()
+        {
+            Link();
+            var step = new AssignmentStep { Title = "Сохраните отчёт", Instruction = "Сохраните отчёт в файл report.txt.", Evidence = "Файл report.txt в папке работы", Source = "Пункт 1 задания" };
+            AssignmentManager.Start(new AssignmentPlan { Title = "Лабораторная работа № 4", Warnings = new List<string>(), Steps = new List<AssignmentStep> { step } });
+            Assert.Contains("Файл report.txt в папке работы", Texts(Hint()));
+            step.ScreenshotRequired = true;
+            AssignmentManager.Start(new AssignmentPlan { Title = "Лабораторная работа № 5", Warnings = new List<string>(), Steps = new List<AssignmentStep> { step } });
+            Assert.Contains("Нужен снимок: Файл report.txt в папке работы", Texts(Hint()));
+        }
+
+        [Fact]
         public void WithoutASubscriptionTheWindowSaysWhyAndNothingStarts()
         {
             LicenseInfo.Instance.Clear();

@@ -321,6 +321,18 @@ namespace WindowCapture.Tests
         }
 
         [Fact]
+        public void HintsKeyInASmallWindowOpensTheEditorCommandsAtOnce()
+        {
+            EditorForm editor = Open(300, 200);
+            string opened = null;
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += delegate { foreach (GuideForm g in Application.OpenForms.OfType<GuideForm>().ToArray()) { opened = g.Text; g.Close(); } };
+            try { timer.Start(); Key(editor, KeyBindings.HintsKey); }
+            finally { timer.Dispose(); editor.Close(); }
+            Assert.Equal("Autoformat — команды редактора", opened);
+        }
+
+        [Fact]
         public void CtrlSSavesThePictureWithItsMarksAndSpaceCopiesItAndCloses()
         {
             EditorForm editor = Open();
