@@ -46,10 +46,51 @@ namespace WindowCapture.Integration
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         /// <summary>
-        /// Ход работы для запроса описания: заголовки до курсора, подписи последних
-        /// <paramref name="pictures"/> рисунков с абзацем перед каждым и последние абзацы перед
-        /// курсором, в порядке документа. Курсор вне документа — берётся весь текст. null, когда
-        /// документ не выбран или текста нет.
+        /// Место рисунка, как его выбирает <see cref="InsertImageWithCaption"/>: позиция курсора
+        /// (иначе -1); без неё — свободное место перед выводом по его закладке
+        /// (<paramref name="freeParagraph"/>, начало закладки — <paramref name="headStart"/>),
+        /// а когда вывода по закладке нет — перед заголовком вывода, найденным по тексту
+        /// (<paramref name="beforeHeading"/>); ничего из этого — конец документа. Документ не меняется.
+        /// </summary>
+        private static int PicturePlace(object doc, object selection, out int freeParagraph,
+            out int headStart, out int secondStart, out bool beforeHeading)
+        {
+            freeParagraph = headStart = secondStart = -1;
+            beforeHeading = false;
+            int cursor = CursorInsertionPoint(doc, selection);
+            if (cursor >= 0) return cursor;
+            freeParagraph = PlaceBeforeConclusion(doc, out headStart, out secondStart);
+            if (freeParagraph <= 0 && headStart < 0)
+            {
+                freeParagraph = PlaceBeforeConclusionHeading(doc, selection);
+                beforeHeading = freeParagraph > 0;
+            }
+            return -1;
+        }
+
+        /// <summary>
+        /// Конец текста, о котором рисунок: то, что стоит перед его местом (<see cref="PicturePlace"/>).
+        /// Курсор внутри абзаца — рисунок встаёт за этим абзацем, и абзац читается целиком.
+        /// </summary>
+        private static int PictureContextEnd(object doc)
+        {
+            int free, head, second;
+            bool beforeHeading;
+            int at = PicturePlace(doc, null, out free, out head, out second, out beforeHeading);
+            if (at >= 0)
+            {
+                object para = Com.Get(Com.Call(Com.Get(Com.Call(doc, "Range", at, at), "Paragraphs"), "Item", 1), "Range");
+                int paraStart = Com.GetInt(para, "Start");
+                return at == paraStart ? paraStart : Com.GetInt(para, "End");
+            }
+            return free > 0 ? free : DocumentTextEnd(doc);
+        }
+
+        /// <summary>
+        /// Ход работы для запроса описания: заголовки до места, куда встанет рисунок, подписи
+        /// последних <paramref name="pictures"/> рисунков с абзацем перед каждым и последние
+        /// абзацы перед этим местом, в порядке документа. null, когда документ не выбран или
+        /// текста нет.
         /// </summary>
         public static string GetRecentContext(int pictures)
         {
@@ -59,14 +100,11 @@ namespace WindowCapture.Integration
             using (PerformanceLogger.Time("вставка", "ход работы из документа"))
             {
                 int end = DocumentTextEnd(doc);
-                try
-                {
-                    object sel = Com.Get(Com.Get(doc, "ActiveWindow"), "Selection");
-                    int at = Com.GetInt(sel, "End");
-                    // The cursor counts only inside this document's main text and past its start.
-                    if (at > 0 && at < end && InMainStory(sel, "ход работы")) end = at;
-                }
-                catch { }
+                // The same place InsertImageWithCaption will choose: the cursor, before the
+                // conclusion, or the end.
+                try { end = Math.Min(end, PictureContextEnd(doc)); }
+                catch (Exception ex) { PerformanceLogger.Event("вставка", "место рисунка для хода работы не найдено ({0}) — беру весь текст", Short(ex)); }
+                PerformanceLogger.Event("вставка", "ход работы — текст до позиции {0}", end);
                 text = Com.GetString(Com.Call(doc, "Range", 0, end), "Text");
             }
             if (string.IsNullOrWhiteSpace(text)) return null;

@@ -128,19 +128,12 @@ namespace WindowCapture.Integration
                 int insertionPoint;
                 try
                 {
-                    // Placement order: the cursor position wins; otherwise a free spot before the
-                    // conclusion; otherwise, only when no conclusion heading was found, the spot
-                    // before the conclusion heading; otherwise the document end.
-                    insertionPoint = CursorInsertionPoint(doc, selection);
-                    if (insertionPoint < 0)
-                        reportFreeParagraph = PlaceBeforeConclusion(
-                            doc, out reportHeadStart, out reportSecondStart);
-
-                    if (insertionPoint < 0 && reportFreeParagraph <= 0 && reportHeadStart < 0)
-                    {
-                        reportFreeParagraph = PlaceBeforeConclusionHeading(doc, selection);
-                        headingBeforePlace = reportFreeParagraph > 0;
-                    }
+                    // Placement order (PicturePlace, shared with the context for the description):
+                    // the cursor position wins; otherwise a free spot before the conclusion;
+                    // otherwise, only when no conclusion heading was found, the spot before the
+                    // conclusion heading; otherwise the document end.
+                    insertionPoint = PicturePlace((object)doc, (object)selection, out reportFreeParagraph,
+                        out reportHeadStart, out reportSecondStart, out headingBeforePlace);
                 }
                 finally
                 {

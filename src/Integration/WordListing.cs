@@ -23,6 +23,10 @@ namespace WindowCapture.Integration
             @"^\s*(#include|#define|#import|import\s|from\s+\S+\s+import|using\s|package\s|namespace\s|public\s|private\s|protected\s|static\s|class\s|struct\s|interface\s|enum\s|def\s|function\s|func\s|fn\s|var\s|let\s|const\s|int\s|void\s|char\s|float\s|double\s|bool\s|string\s|return\b|if\s*\(|else\b|elif\s|for\s*\(|for\s+\w+\s+in\s|while\s*\(|switch\s*\(|case\s|try\b|catch\s*\(|except\b|print\(|printf\(|console\.|System\.|std::|begin\b|end\b|procedure\s|program\s|SELECT\s|INSERT\s|UPDATE\s|CREATE\s)",
             RegexOptions.CultureInvariant);
         private static readonly Regex CodeEnding = new Regex(@"[;{}]\s*$|\)\s*:\s*$|^\s*[{}]\s*$|:\s*$", RegexOptions.CultureInvariant);
+        // Пункт обычного перечня: «— постановка задачи;», «1) сбор данных,», «а) отчёт.»;
+        // без знака пункта — слова, из которых первое со строчной русской буквы.
+        private static readonly Regex ProseListItem = new Regex(
+            @"^(?:(?:[–—\-•·*]|\d{1,2}[.)]|[а-яa-z]\))\s+\p{L}|[а-яё]{2,}[\s,]+\p{L})", RegexOptions.CultureInvariant);
 
         /// <summary>
         /// Код из буфера — листингом на место курсора: если курсор внутри абзаца с текстом,
@@ -214,6 +218,9 @@ namespace WindowCapture.Integration
             // Обычная фраза: буквы, пробелы и знаки препинания, начало с заглавной буквы.
             if (Regex.IsMatch(t, @"^[А-ЯЁ][^;{}=<>\[\]#\\|&*`$^~]*[.!?:]?$") && !Keyword.IsMatch(t)) return 0;
             bool ends = CodeEnding.IsMatch(t), keyword = Keyword.IsMatch(line);
+            // Точка с запятой в конце пункта перечня — знак прозы, а не кода: пункт без других
+            // знаков кода кодом не считается.
+            if (!keyword && ProseListItem.IsMatch(t) && !DocumentFormatter.CodeSigns.IsMatch(t.TrimEnd(';', ',', '.', ' '))) return 0;
             if (keyword || (ends && DocumentFormatter.CodeSigns.IsMatch(t))) return 2;
             if (t.StartsWith("//") || t.StartsWith("/*") || t.StartsWith("*") || (t.StartsWith("#") && !t.StartsWith("# ")) || t.StartsWith("--")) return 1;
             return DocumentFormatter.CodeSigns.Matches(t).Count >= 2 && !Regex.IsMatch(t, @"[а-яё]{4,}\s+[а-яё]{4,}\s+[а-яё]{4,}") ? 1 : 0;
@@ -267,6 +274,9 @@ namespace WindowCapture.Integration
 
         private static void StyleCaption(object range)
         {
+            // Обычный стиль абзаца: листинг, вставленный перед заголовком или в его пустую
+            // строку, иначе унаследовал бы стиль заголовка и попал бы в содержание.
+            Com.TrySet(range, "Style", -1);              // wdStyleNormal
             object format = Com.Get(range, "ParagraphFormat");
             Com.TrySet(format, "Alignment", 0);          // по левому краю
             Com.TrySet(format, "FirstLineIndent", 0f);
@@ -293,6 +303,8 @@ namespace WindowCapture.Integration
                 }
                 catch (Exception ex) { PerformanceLogger.Event("листинг", "стиль «{0}» не создан — оформляю напрямую: {1}", StyleName, ex.Message); }
             }
+            // Без своего стиля — обычный, а не унаследованный (например, заголовка).
+            if (!DocumentFormatter.IsListingStyle(range)) Com.TrySet(range, "Style", -1);
             object font = Com.Get(range, "Font");
             Com.TrySet(font, "Name", CodeFont);
             Com.TrySet(font, "Size", CodeSize);

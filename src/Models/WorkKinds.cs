@@ -85,10 +85,13 @@ namespace WindowCapture.Models
             }
         }
 
-        /// <summary>Заголовок заключительного раздела: у лабораторной «Вывод», у прочих «Заключение».</summary>
+        /// <summary>
+        /// Заголовок заключительного раздела: у лабораторной и у работы без известного вида
+        /// «Вывод» (так его пишет и ищет проверка раскладки), у прочих «Заключение».
+        /// </summary>
         public static string ConclusionTitle(WorkKind kind)
         {
-            return kind == WorkKind.Lab ? "Вывод" : "Заключение";
+            return kind == WorkKind.Lab || kind == WorkKind.Unknown ? "Вывод" : "Заключение";
         }
 
         /// <summary>Сколько источников обычно ждут от работы такого вида.</summary>

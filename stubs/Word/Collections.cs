@@ -668,6 +668,42 @@ namespace WordStandIn
         }
     }
 
+    /// <summary>
+    /// The document's paragraph styles: Item by name (local or built-in), by WdBuiltinStyle number (negative) or by
+    /// place; Add(Name, Type) makes a paragraph style with Normal's formats, and a name already taken is an error.
+    /// </summary>
+    public class Styles : Collection
+    {
+        readonly Document doc;
+        internal Styles(Document d) { doc = d; }
+        public override int Count { get { return doc.styles.Count; } }
+        internal override object Nth(int i) { return new Style(doc.styles.Values.ElementAt(i - 1)); }
+
+        internal override object At(object index)
+        {
+            if (index is string) return new Style(doc.StyleOf(index));
+            int n = Arg.Int(index);
+            return n < 0 ? new Style(doc.BuiltIn(n)) : base.At(index);
+        }
+
+        /// <summary>Add(Name, Type): Type 1 (wdStyleTypeParagraph, the default) is the only kind the stand-in keeps.</summary>
+        public Style Add(params object[] a)
+        {
+            string name = Arg.Missing(a, 0) ? "" : Convert.ToString(a[0]).Trim();
+            if (Arg.Int(a, 1, 1) != 1) throw new NotSupportedException("Заменитель Word создаёт только стили абзаца (тип 1)");
+            if (name.Length == 0) throw new COMException("Имя стиля не задано");
+            if (doc.FindStyle(name) != null || doc.styles.Values.Any(s => string.Equals(s.NameLocal, name, StringComparison.OrdinalIgnoreCase)))
+                throw new COMException("Такое имя стиля уже существует или зарезервировано для встроенного стиля: «" + name + "»");
+            var def = doc.Normal.Copy();
+            def.Id = name;
+            def.Name = def.NameLocal = name;
+            def.P.Style = name;
+            doc.styles[name] = def;
+            doc.Saved = false;
+            return new Style(def);
+        }
+    }
+
     /// <summary>Caption labels; Russian Word has Рисунок, Таблица and Формула built in.</summary>
     public class CaptionLabels : Collection
     {

@@ -51,6 +51,16 @@ namespace WordStandIn
             }
         }
 
+        /// <summary>The document whose window is active: the last one opened or activated; none open is an error, as in Word.</summary>
+        public Document ActiveDocument
+        {
+            get
+            {
+                if (active == null) throw new COMException("Эта команда недоступна, так как нет открытых документов.");
+                return active;
+            }
+        }
+
         public void Activate() { }
 
         public void Quit(params object[] a)
@@ -220,6 +230,7 @@ namespace WordStandIn
         public Revisions Revisions { get { return new Revisions(this); } }
         public StoryRanges StoryRanges { get { return new StoryRanges(this); } }
         public PageSetup PageSetup { get { return pageSetup; } }
+        public Styles Styles { get { return new Styles(this); } }
 
         public Range Range(params object[] a)
         {

@@ -335,14 +335,17 @@ namespace WordStandIn
         }
     }
 
-    /// <summary>The character format of a range; reads give 9999999 (or "") where the range is mixed.</summary>
+    /// <summary>The character format of a range (reads give 9999999 or "" where the range is mixed), or of a style.</summary>
     public class Font
     {
         readonly Range r;
+        readonly StyleDef style;
         internal Font(Range r) { this.r = r; }
+        internal Font(StyleDef s) { style = s; }
 
         object Get<T>(Func<CharFormat, T> pick, object mixed)
         {
+            if (style != null) return pick(style.F);
             var sel = r as Selection;
             if (r.start == r.end)
                 return pick(sel != null && sel.pending != null ? sel.pending : r.story.FormatAt(r.start));
@@ -354,6 +357,7 @@ namespace WordStandIn
 
         void Set(Action<CharFormat> change)
         {
+            if (style != null) { var f = style.F.Copy(); change(f); style.F = f; return; }
             r.Doc.Touch();
             if (r.start < r.end) { r.story.ChangeFont(r.start, r.end, change); return; }
             // An insertion point: what is typed next, and the mark of an empty paragraph.
@@ -445,6 +449,7 @@ namespace WordStandIn
         internal Style(StyleDef d) { def = d; }
         public string NameLocal { get { return def.NameLocal; } }
         public ParagraphFormat ParagraphFormat { get { return new ParagraphFormat(def); } }
+        public Font Font { get { return new Font(def); } }
         public override string ToString() { return def.NameLocal; }
     }
 

@@ -144,6 +144,33 @@ namespace WindowCapture.Tests
                 "Далее итог, см. рис. 3.", "Рисунок 3 – Итог", "Последний абзац." }, Saved(doc, path));
         }
 
+        /// <summary>
+        /// The description is asked about the text before the picture's place: with no cursor place the picture goes
+        /// before the conclusion, so the context ends with section 2 and never reaches the appendix; with the cursor
+        /// inside a paragraph the picture goes after that paragraph, which is read whole.
+        /// </summary>
+        [Fact]
+        public void DescriptionContextIsTheTextBeforeThePlaceWhereThePictureGoes()
+        {
+            string path = Docx("курсовая-приложение", "# 1 АНАЛИЗ ПРЕДМЕТНОЙ ОБЛАСТИ", "Заявки поступают в фирму по почте и по телефону.",
+                "\f# 2 ПРОЕКТИРОВАНИЕ БАЗЫ ДАННЫХ", "Схема состоит из трёх таблиц, связанных внешними ключами.",
+                "\f# ЗАКЛЮЧЕНИЕ", "База данных спроектирована и проверена.", "\f# СПИСОК ИСПОЛЬЗОВАННЫХ ИСТОЧНИКОВ",
+                "1. Дейт К. Дж. Введение в системы баз данных. – М. : Вильямс, 2006. – 1328 с.", "\f# ПРИЛОЖЕНИЕ А", "Копии экранных форм приложения.");
+            object doc = Select(path);
+            Assert.Equal("1 АНАЛИЗ ПРЕДМЕТНОЙ ОБЛАСТИ\nЗаявки поступают в фирму по почте и по телефону.\n2 ПРОЕКТИРОВАНИЕ БАЗЫ ДАННЫХ\n"
+                + "Схема состоит из трёх таблиц, связанных внешними ключами.", WordIntegration.GetRecentContext(3));
+            using (var image = new Bitmap(400, 300))
+                Assert.True(WordIntegration.InsertImageWithCaption(image, "Схема данных показана на рисунке %PICNUM%.", "Схема данных"), WordIntegration.LastConnectError);
+            string[] lines = Text(doc).Split('\r');
+            Assert.Equal(new[] { "Схема состоит из трёх таблиц, связанных внешними ключами.", "Схема данных показана на рисунке 1.", "/", "Рисунок 1 – Схема данных", "", "ЗАКЛЮЧЕНИЕ" },
+                lines.Skip(Array.IndexOf(lines, "Схема состоит из трёх таблиц, связанных внешними ключами.")).Take(6));
+
+            int inside = Text(doc).IndexOf("по почте");
+            Com.Call(Com.Call(doc, "Range", inside, inside), "Select");
+            Assert.Equal("1 АНАЛИЗ ПРЕДМЕТНОЙ ОБЛАСТИ\nЗаявки поступают в фирму по почте и по телефону.", WordIntegration.GetRecentContext(3));
+            Com.Call(doc, "Close", 0);
+        }
+
         [Fact]
         public void PictureIsRefusedWithoutADocumentOrAnImage()
         {
@@ -161,6 +188,7 @@ namespace WindowCapture.Tests
 
         // ===== Введение и заключение =====
 
+        /// <summary>A work of unknown kind closes with «ВЫВОД», the heading the layout self-check (--diag layout) writes and looks for.</summary>
         [Fact]
         public void IntroductionAndConclusionGoUnderTheirBookmarksAndAreReplacedThere()
         {
@@ -170,9 +198,9 @@ namespace WindowCapture.Tests
             object doc = Select(path);
             Assert.True(WordIntegration.InsertOrReplaceGeneratedSectionWithTemplate(doc, "conclusion", "Первый вывод.\nВторой абзац вывода.", null, WorkKind.Unknown), WordIntegration.LastConnectError);
             Assert.True(WordIntegration.InsertOrReplaceGeneratedSectionWithTemplate(doc, "intro", "Цель работы — сравнить сортировки.", null, WorkKind.Unknown), WordIntegration.LastConnectError);
-            Assert.Equal("ЗАКЛЮЧЕНИЕ\rПервый вывод.\rВторой абзац вывода.", Mark(doc, "AF_Conclusion"));
+            Assert.Equal("ВЫВОД\rПервый вывод.\rВторой абзац вывода.", Mark(doc, "AF_Conclusion"));
             Assert.Equal("ВВЕДЕНИЕ\rЦель работы — сравнить сортировки.", Mark(doc, "AF_Intro"));
-            object heading = Com.Get(Paragraph(doc, "ЗАКЛЮЧЕНИЕ"), "Format");
+            object heading = Com.Get(Paragraph(doc, "ВЫВОД"), "Format");
             Assert.Equal(new[] { 1, -1 }, new[] { Com.GetInt(heading, "OutlineLevel"), Com.GetInt(heading, "PageBreakBefore") });
             Assert.Equal(1, Com.GetInt(Com.Get(doc, "TablesOfContents"), "Count"));
             Saved(doc, path);
@@ -182,11 +210,11 @@ namespace WindowCapture.Tests
             Assert.True(WordIntegration.InsertOrReplaceGeneratedSectionWithTemplate(doc, "conclusion", "Новый вывод.", null, WorkKind.Unknown), WordIntegration.LastConnectError);
             Assert.True(WordIntegration.InsertOrReplaceGeneratedSectionWithTemplate(doc, "intro", "Другая цель.", null, WorkKind.Unknown), WordIntegration.LastConnectError);
             Assert.Null(WordIntegration.LastGuardReason);
-            Assert.Equal("ЗАКЛЮЧЕНИЕ\rНовый вывод.", Mark(doc, "AF_Conclusion"));
+            Assert.Equal("ВЫВОД\rНовый вывод.", Mark(doc, "AF_Conclusion"));
             string[] lines = Saved(doc, path);
             Assert.Equal(new[] { "ВВЕДЕНИЕ", "Другая цель.", "1 ОСНОВНАЯ ЧАСТЬ",
                 "В работе рассмотрена сортировка массивов и измерено время работы трёх алгоритмов на разных данных.",
-                "ЗАКЛЮЧЕНИЕ", "Новый вывод.", "СПИСОК ИСПОЛЬЗОВАННЫХ ИСТОЧНИКОВ", "1. Кнут Д. Искусство программирования. – М., 2019." },
+                "ВЫВОД", "Новый вывод.", "СПИСОК ИСПОЛЬЗОВАННЫХ ИСТОЧНИКОВ", "1. Кнут Д. Искусство программирования. – М., 2019." },
                 lines.SkipWhile(l => l != "ВВЕДЕНИЕ").ToArray());
             Assert.Equal("СОДЕРЖАНИЕ", lines[0]);
         }
