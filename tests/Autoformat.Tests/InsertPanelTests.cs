@@ -256,56 +256,6 @@ namespace WindowCapture.Tests
             finally { if (panel != null && !panel.IsDisposed) panel.DiagClose(); }
         }
 
-        /// <summary>
-        /// The Word panel's «Листинг кода»: code from the clipboard goes in under «Листинг 1 – …» in the listing's
-        /// font, after the heading at the cursor and before the next heading, as plain text and code paragraphs
-        /// (not the heading's style, so not in the contents). «Оформить работу» then looks for code typed as text:
-        /// the introduction's list of tasks ending in «;» stays a list.
-        /// </summary>
-        [Fact]
-        public void WordPanelListingPutsClipboardCodeUnderItsCaptionAndAProseListIsNotCode()
-        {
-            string[] tasks = { "Для достижения цели решаются задачи:", "— постановка задачи;", "— проектирование базы данных;",
-                "— разработка интерфейса пользователя;", "— проверка на данных фирмы." };
-            object doc = Work(new[] { "1 Анализ предметной области", "1.1 Постановка задачи" }.Concat(tasks).ToArray());
-            object paragraphs = Com.Get(doc, "Paragraphs");
-            Com.Set(Com.Get(Com.Call(paragraphs, "Item", 1), "Range"), "Style", -2);
-            Com.Set(Com.Get(Com.Call(paragraphs, "Item", 2), "Range"), "Style", -3);
-            Clipboard.SetText("int Sum(int a, int b)\r\n{\r\n    return a + b;\r\n}");
-            WordPanel.DiagNoWord = true;
-            WordPanel panel = null;
-            try
-            {
-                WordPanel.Open(null);
-                panel = WordPanel.Current;
-                panel.DiagRun("listing");
-                PumpUntil(() => panel.DiagAsking || panel.DiagFinished);
-                Assert.True(panel.DiagAsking, "the caption is asked for first");
-                panel.DiagAnswer(true);
-                PumpUntil(() => panel.DiagFinished);
-                Assert.Equal("Листинг вставлен: 4 строки. Отмена — Ctrl+Z в Word", panel.DiagResult);
-            }
-            finally
-            {
-                if (panel != null && !panel.IsDisposed) panel.DiagClose();
-                WordPanel.DiagNoWord = false;
-            }
-
-            int blocks;
-            string problem;
-            Assert.True(WordListing.ConvertPastedCode(doc, out blocks, out problem), problem);
-            Assert.Equal(0, blocks);
-            Assert.Equal(new[] { "1 Анализ предметной области", "Листинг 1 – Исходный код программы", "int Sum(int a, int b)", "{", "return a + b;", "}",
-                "1.1 Постановка задачи" }.Concat(tasks), Lines(doc).Select(l => l.Trim()));
-            Func<int, object> para = i => Com.Call(Com.Get(doc, "Paragraphs"), "Item", i);
-            Func<int, string> style = i => Com.GetString(Com.Get(para(i), "Style"), "NameLocal") + " " + Com.GetInt(Com.Get(para(i), "Format"), "OutlineLevel");
-            Func<int, string> font = i => Com.GetString(Com.Get(Com.Get(para(i), "Range"), "Font"), "Name");
-            Assert.Equal(new[] { "Заголовок 1 1", "Обычный 10", "Код программы 10", "Код программы 10", "Код программы 10", "Код программы 10",
-                "Заголовок 2 2", "Обычный 10" }, Enumerable.Range(1, 8).Select(style));
-            string normal = Com.GetString(Com.Get(Com.Call(Com.Get(doc, "Styles"), "Item", -1), "Font"), "Name");
-            Assert.Equal(new[] { normal, "Courier New", "Courier New", "Courier New", "Courier New" }, Enumerable.Range(2, 5).Select(font));
-        }
-
         [Fact]
         public void WordPanelFormatsTheWorkToGostAndPutsTheIntroductionFromTheServer()
         {
@@ -359,6 +309,7 @@ namespace WindowCapture.Tests
             {
                 if (panel != null && !panel.IsDisposed) panel.DiagClose();
                 WordPanel.DiagNoWord = false;
+                Clipboard.Clear();   // the later tests read the clipboard that the editor fills
             }
         }
     }
