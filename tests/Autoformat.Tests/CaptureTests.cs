@@ -291,25 +291,31 @@ namespace WindowCapture.Tests
         {
             CloseAll<ToastNotification>();
             int shown = -1, left = -1;
-            using (var tray = new TrayApp())
+            // The tray's own UI thread, as Program's main thread runs it.
+            var main = new Thread(delegate()
             {
-                tray.HandleCreated += delegate
+                using (var tray = new TrayApp())
                 {
-                    tray.BeginInvoke(new Action(delegate
+                    tray.HandleCreated += delegate
                     {
-                        tray.ShowNotification("Рисунок вставлен", "Рисунок 1", ToolTipIcon.Info, 800);
-                        shown = ToastNotification.DiagOpen.Length;
-                    }));
-                };
-                using (new System.Threading.Timer(delegate
-                {
-                    tray.BeginInvoke(new Action(delegate { left = ToastNotification.DiagOpen.Length; tray.Close(); }));
-                }, null, 3000, Timeout.Infinite))
-                {
-                    Application.Run(tray);   // as Program runs the tray instance
+                        tray.BeginInvoke(new Action(delegate
+                        {
+                            tray.ShowNotification("Рисунок вставлен", "Рисунок 1", ToolTipIcon.Info, 800);
+                            shown = ToastNotification.DiagOpen.Length;
+                        }));
+                    };
+                    using (new System.Threading.Timer(delegate
+                    {
+                        tray.BeginInvoke(new Action(delegate { left = ToastNotification.DiagOpen.Length; tray.Close(); }));
+                    }, null, 3000, Timeout.Infinite))
+                    {
+                        Application.Run(tray);
+                    }
                 }
-            }
-            CloseAll<ToastNotification>();
+            });
+            main.SetApartmentState(ApartmentState.STA);
+            main.Start();
+            Assert.True(main.Join(15000));
             Assert.Equal(1, shown);
             Assert.Equal(0, left);
         }
