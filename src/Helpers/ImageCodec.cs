@@ -195,7 +195,7 @@ namespace WindowCapture.Helpers
         public static Bitmap Resize(Bitmap source, int width, int height)
         {
             Bitmap bmp = new Bitmap(width, height, PixelFormat.Format32bppArgb);
-            bmp.SetResolution(source.HorizontalResolution, source.VerticalResolution);
+            if (source.HorizontalResolution > 0 && source.VerticalResolution > 0) bmp.SetResolution(source.HorizontalResolution, source.VerticalResolution);
             using (Graphics g = Graphics.FromImage(bmp))
             {
                 // SourceCopy keeps alpha as is instead of blending it onto the empty canvas.
@@ -219,7 +219,7 @@ namespace WindowCapture.Helpers
             // 24bpp has no alpha, so drawing onto the white background flattens transparency to
             // white.
             Bitmap bmp = new Bitmap(source.Width, source.Height, PixelFormat.Format24bppRgb);
-            bmp.SetResolution(source.HorizontalResolution, source.VerticalResolution);
+            if (source.HorizontalResolution > 0 && source.VerticalResolution > 0) bmp.SetResolution(source.HorizontalResolution, source.VerticalResolution);
             using (Graphics g = Graphics.FromImage(bmp))
             {
                 g.Clear(Color.White);

@@ -146,6 +146,22 @@ namespace WindowCapture.Tests
         }
 
         [Fact]
+        public void PictureOverTheSizeLimitIsSentScaledDownToTheLimit()
+        {
+            // Bitmaps made in memory have no resolution under Mono; the scaled copy must still be made.
+            Link();
+            int limit = TitlePageData.Instance.Gemini.ImageMaxSide;
+            AiService.AiResult r;
+            using (var big = new Bitmap(limit * 5 / 4, limit * 5 / 8))
+            {
+                using (Graphics g = Graphics.FromImage(big)) { g.Clear(Color.White); g.FillRectangle(Brushes.Navy, 40, 40, 600, 300); }
+                r = Ask(done => AiService.DescribeAsync(big, Work, done));
+            }
+            Assert.True(r.Ok, r.Message);
+            Assert.Contains(limit + "×" + limit / 2, r.Description);
+        }
+
+        [Fact]
         public void BusyDeviceIsTakenOver()
         {
             Link();
