@@ -239,6 +239,9 @@ namespace WindowCapture.UI
             {
                 // The home and work screens are kept for the next return; every other screen was
                 // built for one question and goes away.
+                // The keyboard focus moves to the panel's body first: under Mono it would go away
+                // with the disposed control, and Esc would reach nothing.
+                if (old.ContainsFocus) body.Focus();
                 if (old == home || old == work) old.Visible = false;
                 else { body.Controls.Remove(old); old.Dispose(); }
             }

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Packaging;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -86,6 +87,16 @@ namespace WindowCapture.Tests
         /// <summary>The texts the panel shows now.</summary>
         string[] Shown() => Controls(panel).Where(c => c.Visible && c is SmoothLabel).Select(c => c.Text).ToArray();
 
+        /// <summary>Esc as the keyboard gives it: into the panel's loop, to the window Mono keeps the keyboard focus on.</summary>
+        void Escape()
+        {
+            Assembly forms = typeof(Control).Assembly;
+            var focus = (IntPtr)forms.GetType("System.Windows.Forms.XplatUIX11").GetField("FocusWindow", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            forms.GetType("System.Windows.Forms.XplatUI").GetMethods(BindingFlags.Static | BindingFlags.NonPublic).First(m => m.Name == "PostMessage" && m.GetParameters()[0].ParameterType == typeof(IntPtr))
+                .Invoke(null, new object[] { focus, Enum.ToObject(forms.GetType("System.Windows.Forms.Msg"), 0x100 /* WM_KEYDOWN */), (IntPtr)Keys.Escape, IntPtr.Zero });
+            for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(10); }
+        }
+
         static string[] Lines(object doc) => Com.GetString(Com.Get(doc, "Content"), "Text").TrimEnd('\r').Split('\r');
 
         [Fact]
@@ -159,11 +170,12 @@ namespace WindowCapture.Tests
         /// <summary>
         /// The Word panel's «Листинг кода»: code from the clipboard goes in under «Листинг 1 – …» in the listing's
         /// font, after the heading at the cursor and before the next heading, as plain text and code paragraphs
-        /// (not the heading's style, so not in the contents). «Оформить работу» then looks for code typed as text:
+        /// (not the heading's style, so not in the contents), and Esc on the result goes back to the actions although
+        /// the caption's box, now gone, had the keyboard. «Оформить работу» then looks for code typed as text:
         /// the introduction's list of tasks ending in «;» stays a list.
         /// </summary>
         [Fact]
-        public void ListingPutsClipboardCodeUnderItsCaptionAndAProseListIsNotCode()
+        public void ListingPutsClipboardCodeUnderItsCaptionAndAProseListIsNotCodeThenEscGoesBack()
         {
             string[] tasks = { "Для достижения цели решаются задачи:", "— постановка задачи;", "— проектирование базы данных;",
                 "— разработка интерфейса пользователя;", "— проверка на данных фирмы." };
@@ -178,6 +190,8 @@ namespace WindowCapture.Tests
                 Assert.True(panel.DiagAsking, "the caption is asked for first");
                 Step(() => panel.DiagAnswer(true));
                 Assert.Equal("Листинг вставлен: 4 строки. Отмена — Ctrl+Z в Word", panel.DiagResult);
+                Escape();   // the caption's box had the keyboard; Esc still goes back to the actions
+                Assert.Contains("Документ: «Отчёт.docx»", Shown());
             }
             finally { Clipboard.Clear(); }
 
