@@ -369,7 +369,12 @@ namespace WindowCapture.Tests
                 Key(editor, Keys.Space);
                 Assert.True(editor.IsDisposed, "the editor closes after the copy");
                 // Mono's X11 clipboard carries no Bitmap format; the PNG that ClipboardImageWriter adds is there.
-                using (var copied = new Bitmap((MemoryStream)Clipboard.GetDataObject().GetData("PNG")))
+                // Mono reads the clipboard through the X server; with the program's other UI threads pumping X events
+                // the first read can come back empty, so it is asked again.
+                MemoryStream png = null;
+                for (int i = 0; i < 50 && png == null; i++)
+                    if ((png = Clipboard.GetDataObject().GetData("PNG") as MemoryStream) == null) { Application.DoEvents(); Thread.Sleep(40); }
+                using (var copied = new Bitmap(png))
                 {
                     Assert.Equal(new Size(440, 290), copied.Size);
                     Assert.True(Count(copied, new Rectangle(345, 205, 30, 30), Settings.MarkerColor) > 200, "marker in the copy");

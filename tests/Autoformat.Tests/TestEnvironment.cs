@@ -38,6 +38,9 @@ namespace WindowCapture.Tests
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+            // The program's own UI threads (flight, window reveal, insert indicator) each pump X events;
+            // Mono's X input method is not safe across threads and crashed the test host in XFilterEvent.
+            Environment.SetEnvironmentVariable("MONO_WINFORMS_XIM_STYLE", "disabled");
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             ServerPort = ((IPEndPoint)probe.LocalEndpoint).Port;
