@@ -237,11 +237,11 @@ namespace WindowCapture.UI
             body.ResumeLayout(true);
             if (old != null)
             {
-                // The home and work screens are kept for the next return; every other screen was
-                // built for one question and goes away.
                 // The keyboard focus moves to the panel's body first: under Mono it would go away
                 // with the disposed control, and Esc would reach nothing.
                 if (old.ContainsFocus) body.Focus();
+                // The home and work screens are kept for the next return; every other screen was
+                // built for one question and goes away.
                 if (old == home || old == work) old.Visible = false;
                 else { body.Controls.Remove(old); old.Dispose(); }
             }

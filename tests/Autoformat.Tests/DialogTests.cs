@@ -166,12 +166,7 @@ namespace WindowCapture.Tests
                     var list = (Control)typeof(DarkComboBox).GetField("openList", Hidden).GetValue(box);
                     int row = (int)list.GetType().GetProperty("Row", Hidden).GetValue(list);
                     Call(list, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 5, row + row / 2, 0));   // the second item
-                    // The next key goes through the dialog's own loop, posted to Mono's queue (XplatUI is
-                    // internal) since Xvfb has no window manager to make the dialog the active window.
-                    Type xplat = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI");
-                    Type msg = typeof(Control).Assembly.GetType("System.Windows.Forms.Msg");
-                    xplat.GetMethods(BindingFlags.Static | BindingFlags.NonPublic).First(m => m.Name == "PostMessage" && m.GetParameters()[0].ParameterType == typeof(IntPtr))
-                        .Invoke(null, new object[] { box.Handle, Enum.ToObject(msg, 0x100 /* WM_KEYDOWN */), (IntPtr)Keys.Down, IntPtr.Zero });
+                    PostedKey.Down(box.Handle, Keys.Down);   // the next key, through the dialog's own loop
                     var close = new Timer { Interval = 300, Enabled = true };
                     close.Tick += delegate { close.Dispose(); form.Close(); };
                 };

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Packaging;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -90,10 +89,7 @@ namespace WindowCapture.Tests
         /// <summary>Esc as the keyboard gives it: into the panel's loop, to the window Mono keeps the keyboard focus on.</summary>
         void Escape()
         {
-            Assembly forms = typeof(Control).Assembly;
-            var focus = (IntPtr)forms.GetType("System.Windows.Forms.XplatUIX11").GetField("FocusWindow", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-            forms.GetType("System.Windows.Forms.XplatUI").GetMethods(BindingFlags.Static | BindingFlags.NonPublic).First(m => m.Name == "PostMessage" && m.GetParameters()[0].ParameterType == typeof(IntPtr))
-                .Invoke(null, new object[] { focus, Enum.ToObject(forms.GetType("System.Windows.Forms.Msg"), 0x100 /* WM_KEYDOWN */), (IntPtr)Keys.Escape, IntPtr.Zero });
+            PostedKey.Down(PostedKey.Focus, Keys.Escape);
             for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(10); }
         }
 

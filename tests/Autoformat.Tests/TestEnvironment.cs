@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Linq;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Windows.Forms;
 using WindowCapture.Integration;
 
 // The tests share the program's static state (settings, the running Word, the server stand-in): one at a time.
@@ -53,5 +56,21 @@ namespace WindowCapture.Tests
         }
 
         public static string AppData => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WindowCapture");
+    }
+
+    /// <summary>
+    /// A key into a window's own message loop, as Mono's keyboard gives it: WM_KEYDOWN posted to Mono's queue
+    /// (XplatUI is internal), since Xvfb has no window manager to make a test's window the active one.
+    /// </summary>
+    static class PostedKey
+    {
+        static readonly Assembly Forms = typeof(Control).Assembly;
+
+        /// <summary>The window Mono keeps the keyboard focus on.</summary>
+        public static IntPtr Focus => (IntPtr)Forms.GetType("System.Windows.Forms.XplatUIX11").GetField("FocusWindow", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+
+        public static void Down(IntPtr window, Keys key) =>
+            Forms.GetType("System.Windows.Forms.XplatUI").GetMethods(BindingFlags.Static | BindingFlags.NonPublic).First(m => m.Name == "PostMessage" && m.GetParameters()[0].ParameterType == typeof(IntPtr))
+                .Invoke(null, new object[] { window, Enum.ToObject(Forms.GetType("System.Windows.Forms.Msg"), 0x100 /* WM_KEYDOWN */), (IntPtr)key, IntPtr.Zero });
     }
 }
