@@ -255,7 +255,11 @@ namespace WindowCapture
                     return;
                 }
                 Application.Run(view);
+                // Ctrl+Space leaves the insertion to the Word thread, a background thread that the
+                // process would end with: the viewer waits for it, then the exit is explicit for Mono.
+                while (BackgroundInsert.Pending > 0) Thread.Sleep(100);
                 PerformanceLogger.Stop();
+                Environment.Exit(Environment.ExitCode);
                 return;
             }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -15,8 +16,8 @@ namespace WindowCapture.Tests
 {
     /// <summary>
     /// The editor through its own window and canvas under Xvfb: a file opened as `Autoformat file`
-    /// opens it, the canvas's gestures and the marks they leave in the picture, zoom and maximise,
-    /// save with Ctrl+S and copy with Space. In the settings collection: the marks take their looks from Settings.
+    /// opens it and goes into Word with Ctrl+Space, the canvas's gestures and the marks they leave in the
+    /// picture, zoom and maximise, save with Ctrl+S and copy with Space. In the settings collection: the marks take their looks from Settings.
     /// </summary>
     [Collection("settings")]
     public class EditorTests
@@ -123,17 +124,39 @@ namespace WindowCapture.Tests
             }
         }
 
+        /// <summary>
+        /// `Autoformat picture.png` as its own process, since Main ends it: the editor opens on the file, Ctrl+Space
+        /// (xdotool, at the window named after the file) sends the picture into the document open in Word, and the
+        /// program ends by itself once the Word thread has inserted it. The AI is the developer-key mode's, on the stand-in.
+        /// </summary>
         [Fact]
-        public void ImageFileOpensInTheEditorFromTheCommandLine()
+        public void ImageFileFromTheCommandLineGoesIntoTheDocumentWithCtrlSpaceBeforeTheProgramEnds()
         {
-            string file = Stripes(300, 200);
-            var shown = new List<string>();
-            RunProgram(file, (f, text) =>
+            string file = Stripes(300, 200), home = Path.Combine(TestEnvironment.Root, "viewer"), server = "http://127.0.0.1:" + TestEnvironment.ServerPort;
+            StandIn.Reset();
+            Directory.CreateDirectory(Path.Combine(home, "config", "WindowCapture"));
+            File.WriteAllText(Path.Combine(home, "config", "WindowCapture", "titlepage.json"), "{\"Gemini\":{\"ApiKey\":\"dev-key\",\"Endpoint\":\"" + server + "\"}}");
+            var start = new ProcessStartInfo("mono", "\"" + typeof(EditorForm).Assembly.Location + "\" \"" + file + "\"") { UseShellExecute = false };
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, "config");
+            start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, "data");
+            start.EnvironmentVariables["AUTOFORMAT_SERVER"] = server;
+            start.EnvironmentVariables["WINDOWCAPTURE_DEV_KEY_MODE"] = "1";
+            start.EnvironmentVariables["WORD_STANDIN_OPEN"] = TestDocs.MakeDocx(Path.Combine(home, "Курсовая.docx"),
+                "Введение", "1 Анализ предметной области", "Заявки поступают по почте и по телефону. Ниже показано окно программы.", "Заключение");
+            using (Process program = Process.Start(start))
             {
-                Bitmap picture = ((EditorForm)f).CapturedImage;
-                shown.Add(f.Text + " " + picture.Size + " " + picture.GetPixel(4, 10).Name + " " + picture.GetPixel(12, 10).Name + " " + ((EditorForm)f).CropRect);
-            });
-            Assert.Equal(new[] { Path.GetFileName(file) + " — Autoformat {Width=300, Height=200} ff000000 ffffffff {X=0,Y=0,Width=300,Height=200}" }, shown);
+                try
+                {
+                    using (Process keys = Process.Start(new ProcessStartInfo("xdotool", "search --sync --name " + Path.GetFileName(file) + " windowfocus --sync key ctrl+space") { UseShellExecute = false }))
+                        Assert.True(keys.WaitForExit(60000), "the editor's window did not come");
+                    Assert.True(program.WaitForExit(60000), "the program did not end");
+                }
+                finally { if (!program.HasExited) program.Kill(); }
+            }
+            string log = File.ReadAllText(Path.Combine(home, "data", "WindowCapture", "performance.log"));
+            Assert.Contains("режим просмотра: " + file, log);
+            int inserted = log.IndexOf("фон №1: ГОТОВО"), closed = log.IndexOf("журнал закрыт");
+            Assert.True(inserted > 0 && inserted < closed, log);
         }
 
         [Fact]
