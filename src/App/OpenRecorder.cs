@@ -586,7 +586,7 @@ namespace WindowCapture.App
                     // menu (under 0.5%) nor nearly completely different (above 99.5%). It must
                     // also have changed from the frame before it, to skip frames that hold steady.
                     // The thresholds compare against fractions, not percentages.
-                    bool mid = diffs[i] > 0.5 && diffs[i] < 99.5 && Math.Abs(diffs[i] - diffs[i - 1]) > 0.1;
+                    bool mid = diffs[i] > 0.005 && diffs[i] < 0.995 && Math.Abs(diffs[i] - diffs[i - 1]) > 0.001;
                     if (!mid) continue;
                     if (times[i] < closeAt) opening++; else closing++;
                 }
