@@ -371,9 +371,11 @@ internal sealed class RegionMap {
                 // Two large regions whose interiors differ in texture by 4 or more stay apart even
                 // when the step is small.
                 if (sa >= 256 && sb >= 256 && Math.Abs(inner[ra] - inner[rb]) >= 4) continue;
-                // Edges come in increasing weight, so the merge weight is at least either side's
-                // inner distance.
-                inner[Link(uf, ra, rb)] = (byte)wt;
+                // The merged root keeps the larger internal distance, raised to the merge weight
+                // if that is bigger.
+                var cl = inner[ra] > inner[rb] ? inner[ra] : inner[rb];
+                if (wt > cl) cl = (byte)wt;
+                inner[Link(uf, ra, rb)] = cl;
             }
         }
         edges = null;
