@@ -218,8 +218,8 @@ namespace WindowCapture.Effects
                                    s01 = new PointF(gx * cellW, (gy + 1) * cellH),
                                    s11 = new PointF((gx + 1) * cellW, (gy + 1) * cellH);
                             // Each cell is split along the diagonal p00–p11. The two triangles
-                            // share that edge, and the small tolerance in Triangle's inside test
-                            // avoids seams along it.
+                            // share that edge. In replace mode the small tolerance in Triangle's
+                            // inside test avoids seams along it.
                             Triangle(basePtr, stride, whole, lane, src, pitch, pw, ph, sourceScale, p00, p10, p11,
                                      s00, s10, s11, tintR, tintG, tintB, mix, visible, over);
                             Triangle(basePtr, stride, whole, lane, src, pitch, pw, ph, sourceScale, p00, p11, p01,
@@ -295,6 +295,8 @@ namespace WindowCapture.Effects
             float vsx = s2.X - s0.X, vsy = s2.Y - s0.Y;
             // Шаг по источнику на пиксель по X, в фиксированной точке 16.16.
             int ufx = (int)((usx * ix + vsx * iy) * sourceScale * 65536f), ufy = (int)((usy * ix + vsy * iy) * sourceScale * 65536f);
+            // Edge overlap is harmless when pixels are replaced, but would blend twice with over.
+            float tol = over ? 0f : 0.0015f;
             for (int py = minY; py <= maxY; py++) {
                 // Sampling happens at pixel centres, offset 0.5.
                 float ocX = minX + 0.5f - p0.X, ocY = py + 0.5f - p0.Y;
@@ -307,7 +309,7 @@ namespace WindowCapture.Effects
                 for (int px = minX; px <= maxX; px++) {
                     // Pixels outside the triangle still advance every accumulator, so the running
                     // u, v, sxf and syf stay in step with px.
-                    if (u < -0.0015f || v < -0.0015f || u + v > 1.0015f) { u += ix; v += iy; sxf += ufx; syf += ufy; continue; }
+                    if (u < -tol || v < -tol || u + v > 1f + tol) { u += ix; v += iy; sxf += ufx; syf += ufy; continue; }
                     int sx = sxf >> 16, sy = syf >> 16;
                     // Clamping keeps fixed-point rounding and the edge tolerance from reading
                     // outside the level.
