@@ -32,7 +32,7 @@ namespace WindowCapture.Helpers
         {
             Bitmap bmp = new Bitmap(source.Width, source.Height, source.PixelFormat);
             using (Graphics g = Graphics.FromImage(bmp))
-                g.DrawImage(source, 0, 0);
+                g.DrawImage(source, 0, 0, source.Width, source.Height);
             return bmp;
         }
 
