@@ -596,9 +596,15 @@ namespace WindowCapture.Integration
         /// а оформить как обычный абзац.</summary>
         internal static int PageOf(dynamic range)
         {
-            // Information(3) gives the page number of the range end. On failure it returns 2 so
+            // Information(3) gives the page number of the range end, so it is read on an empty
+            // range at the paragraph's first character. On failure it returns 2 so
             // the paragraph is formatted normally rather than skipped as title page.
-            try { return Convert.ToInt32(Com.Get(range, "Information", 3)); }
+            try
+            {
+                int s = Convert.ToInt32(Com.Get(range, "Start"));
+                dynamic first = Com.Call(Com.Get(range, "Document"), "Range", s, s);
+                return Convert.ToInt32(Com.Get(first, "Information", 3));
+            }
             catch { return 2; }
         }
 

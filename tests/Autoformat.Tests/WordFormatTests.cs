@@ -143,6 +143,14 @@ namespace WindowCapture.Tests
             Assert.Equal(1, Com.GetInt(Com.Get(footer, "ParagraphFormat"), "Alignment"));
             Assert.Equal("", Com.GetString(Com.Get(HeaderFooter(doc, "Footers", 2), "Range"), "Text").Trim('\r'));
             Com.Call(doc, "Close", 0);
+
+            // A title page whose last line ends with the break: that line starts on page one and stays as it was.
+            doc = TestDocs.Open(NewDoc("реферат.docx", "Московский университет", "Реферат по дисциплине «Программирование» на тему «Циклы в языке C#».", "ВВЕДЕНИЕ", "Изучить работу циклов в языке C# на примерах."));
+            int end = Com.GetInt(Com.Get(Para(doc, 2), "Range"), "End") - 1;
+            Com.Call(Com.Call(doc, "Range", end, end), "InsertBreak", 7);
+            FormatBy(doc, null);
+            Assert.Equal(10f, Com.GetFloat(Font(doc, 2), "Size"));
+            Com.Call(doc, "Close", 0);
         }
 
         [Fact]
