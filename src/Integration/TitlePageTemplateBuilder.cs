@@ -287,6 +287,7 @@ namespace WindowCapture.Integration
             for (int i = all.Count - 1; i >= 0; i--)
             {
                 string v = all[i].Value.Trim();
+                v = Regex.Replace(v, "^(?:Выполнила?|Студентка|Студент|Проверила?|Приняла?|Руководитель|Преподаватель|Обучающийся|Обучающаяся)\\s+", "", RegexOptions.IgnoreCase);
                 if (Regex.IsMatch(v, "^(Выполнила?|Студентка|Студент|Проверила?|Приняла?|Руководитель|Преподаватель|Обучающийся|Обучающаяся)$", RegexOptions.IgnoreCase)) continue;
                 return new Models.TitlePageSlot { Line = line, Value = v };
             }

@@ -88,6 +88,8 @@ namespace WindowCapture.Tests
             Assert.Equal(new[] { "3", "Основы программирования", "Циклы", "Иванов Иван Иванович", "ИС-21", "Петрова Анна Андреевна", "2025" },
                 analysis.Fields().Select(f => f.Slot.Value).ToArray());
             Assert.Equal("Иванов Иван Иванович", analysis.Student.Line);
+            // A label followed by the name without a colon gives the name alone.
+            Assert.Equal("Петрова А.А.", TitlePageTemplateBuilder.AnalyzeLocally("Проверил Петрова А.А.\rМосква 2025").Teacher.Value);
 
             TitlePageTemplateBuilder.StorageDirectory = NewFolder("title-templates");
             string dir = NewFolder("title-sample");
