@@ -219,7 +219,7 @@ namespace WindowCapture.Integration {
       if (!IsInlineSection(line, false)) return false;
       // Takes the part before the first colon or dash, or before a period followed by a space.
       // Example: "Выводы по работе: …" gives "Выводы по работе".
-      var m = Regex.Match(line, @"^(.*?)\s*(?:[:—–-]|\.(?=\s))");
+      var m = Regex.Match(line, @"^(?:\d+(?:\.\d+)*[.)]?\s*)?(.*?)\s*(?:[:—–-]|\.(?=\s))");
       return m.Success && IsWorkConclusionHeading(m.Groups[1].Value);
     }
 

@@ -242,6 +242,9 @@ namespace WindowCapture.Tests
                 "ЗАКЛЮЧЕНИЕ", "Вывод программы.", "СПИСОК ИСПОЛЬЗОВАННЫХ ИСТОЧНИКОВ", "1. Кнут Д. Искусство программирования. – М., 2019." }, Saved(doc, path));
 
             Assert.False(WordIntegration.InsertOrReplaceGeneratedSectionWithTemplate(doc, "summary", "Текст.", null, WorkKind.Course));
+
+            // A numbered conclusion written on its heading's line is the student's own too.
+            Assert.Equal(WordIntegration.SectionFill.Written, WordIntegration.SectionFillIn("1 ОСНОВНАЯ ЧАСТЬ\rТекст работы.\r2. Вывод: сортировка слиянием быстрее пузырька.", false));
         }
 
         // ===== Лабораторная =====
