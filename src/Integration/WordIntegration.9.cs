@@ -446,14 +446,14 @@ namespace WindowCapture.Integration
 
                         // Find the separator (em dash, en dash or spaced hyphen) that closes the "Рисунок N"
                         string rephraseSep = null;
-                        // The first separator found wins, in this order, so a caption holding both
-                        // an em dash and a hyphen is split at the em dash.
+                        // The separator that occurs earliest in the text wins, so a dash inside
+                        // the description never splits the caption.
                         string[] captionSeps = { " — ", GostFigureSeparator, " - " };
                         int prefixLen = -1;
                         foreach (string candidate in captionSeps)
                         {
-                            prefixLen = currentParaText.IndexOf(candidate);
-                            if (prefixLen >= 0) { rephraseSep = candidate; break; }
+                            int at = currentParaText.IndexOf(candidate);
+                            if (at >= 0 && (prefixLen < 0 || at < prefixLen)) { prefixLen = at; rephraseSep = candidate; }
                         }
                         if (prefixLen >= 0 && rephraseSep != null)
                         {
