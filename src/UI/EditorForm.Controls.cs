@@ -657,8 +657,9 @@ namespace WindowCapture.UI {
             transform.Shear(shearX, shearY);
             transform.Translate(-centerX, -centerY);
 
-            // This assignment replaces the crop offset set by RenderFinalImage, so the tilted text
-            // is placed without that offset until the transform is restored.
+            // The tilt is combined with the crop offset set by RenderFinalImage, so the tilted
+            // text keeps that offset until the transform is restored.
+            transform.Multiply(originalTransform, MatrixOrder.Append);
             g.Transform = transform;
 
             if (tb.ShadowOffset > 0) {
