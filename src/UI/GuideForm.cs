@@ -316,9 +316,11 @@ namespace WindowCapture.UI
             // sheetTo and sheetClock are set, Sheet_Paint draws only the old snapshot, so the user
             // never sees the new content pop in ahead of the slide.
             sheet.Update();
-            // Shot draws the whole body through DrawToBitmap. The second snapshot is taken after
-            // the sheet is added, while the labels already hold the new topic.
+            // Shot draws the whole body through DrawToBitmap. The second snapshot is taken with
+            // the sheet briefly hidden, while the labels already hold the new topic.
+            sheet.Visible = false;
             sheetTo = Shot();
+            sheet.Visible = true;
             SlideFrameTimes.Clear();
             sheetClock = System.Diagnostics.Stopwatch.StartNew();
             sheet.Invalidate();
