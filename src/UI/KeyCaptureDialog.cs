@@ -121,8 +121,8 @@ namespace WindowCapture.UI {
 
             KeyDown += OnCaptureKeyDown;
             // On key release the held-modifier text shrinks. Once nothing is held, the instruction
-            // text returns.
-            KeyUp   += (s, e) => { if (combination) ShowHeld(e.Modifiers); };
+            // text returns. A refusal reason stays until the next key press.
+            KeyUp   += (s, e) => { if (combination && status.ForeColor != Theme.Danger) ShowHeld(e.Modifiers); };
         }
 
         static int Measure(Label label, int width) {

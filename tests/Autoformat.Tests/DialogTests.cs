@@ -72,17 +72,22 @@ namespace WindowCapture.Tests
         public void KeyCaptureTakesAComboAndRefusesShiftWithALetter()
         {
             bool openAfterShift = false;
+            string refusal = null;
             using (var dialog = new KeyCaptureDialog("Снимок экрана", "Alt", true))
             using (Watchdog(f => f == dialog))
             {
                 dialog.Shown += delegate
                 {
                     Call(dialog, "OnKeyDown", new KeyEventArgs(Keys.K | Keys.Shift));
+                    // The refusal's reason stays on the dialog when the key is let go.
+                    Call(dialog, "OnKeyUp", new KeyEventArgs(Keys.K | Keys.Shift));
+                    refusal = ((Control)typeof(KeyCaptureDialog).GetField("status", Hidden).GetValue(dialog)).Text;
                     openAfterShift = dialog.Visible && dialog.CapturedKey == Keys.None;
                     Call(dialog, "OnKeyDown", new KeyEventArgs(Keys.K | Keys.Control | Keys.Alt));
                 };
                 Assert.Equal(DialogResult.OK, dialog.ShowDialog());
                 Assert.True(openAfterShift, "Shift+K closed the dialog or was captured");
+                Assert.StartsWith("Shift+клавиша набирает заглавные буквы.", refusal);
                 Assert.Equal(Keys.K, dialog.CapturedKey);
                 Assert.Equal(Keys.Control | Keys.Alt, dialog.CapturedModifiers);
                 Assert.False(dialog.UseDefault);
