@@ -845,7 +845,7 @@ namespace WindowCapture.UI
                         outline.NotDone.Add(SummaryScreen.NotDoneLine(report, need, why));
                     }
                     foreach (ReadyCheck.Item item in report.Items)
-                        if (item.Remedy == ReadyCheck.Remedy.Auto && !outline.Human.Contains(item)) outline.Human.Add(item);
+                        if (item.Remedy == ReadyCheck.Remedy.Human && !outline.Human.Contains(item)) outline.Human.Add(item);
                 }
                 // Complete only when nothing is left undone and nothing is left for the person.
                 // The title picks the worse of the two.

@@ -60,6 +60,8 @@ namespace WindowCapture.Tests
             Assert.Equal("В документе нет содержания", toc.Message);
             Assert.Equal(ReadyCheck.ActionInsertToc, toc.Action);
             Assert.Contains(toc, report.Auto);
+            // The summary leaves what the program mends itself out of the work left to the person.
+            Assert.DoesNotContain(toc, new WindowCapture.UI.SubmitView.Summary { Report = report }.Resolve().Human);
             Assert.NotEqual("Готово к сдаче", report.Summary());
 
             Assert.Null(ReadyCheck.InsertContents(doc, null));
