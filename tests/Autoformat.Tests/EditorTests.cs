@@ -126,7 +126,7 @@ namespace WindowCapture.Tests
 
         /// <summary>
         /// `Autoformat picture.png` as its own process, since Main ends it: the editor opens on the file, Ctrl+Space
-        /// (xdotool, at the window named after the file) sends the picture into the document open in Word, and the
+        /// (xdotool, at the window named after the file, a second after it shows, when the editor takes keys) sends the picture into the document open in Word, and the
         /// program ends by itself once the Word thread has inserted it. The AI is the developer-key mode's, on the stand-in.
         /// </summary>
         [Fact]
@@ -147,7 +147,7 @@ namespace WindowCapture.Tests
             {
                 try
                 {
-                    using (Process keys = Process.Start(new ProcessStartInfo("xdotool", "search --sync --name " + Path.GetFileName(file) + " windowfocus --sync key ctrl+space") { UseShellExecute = false }))
+                    using (Process keys = Process.Start(new ProcessStartInfo("xdotool", "search --sync --name " + Path.GetFileName(file) + " sleep 1 windowfocus --sync key ctrl+space") { UseShellExecute = false }))
                         Assert.True(keys.WaitForExit(60000), "the editor's window did not come");
                     Assert.True(program.WaitForExit(60000), "the program did not end");
                 }
