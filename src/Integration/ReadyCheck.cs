@@ -469,8 +469,8 @@ namespace WindowCapture.Integration
             {
                 // Without a known shortfall, 20 sources are assumed. Slots stay between 45 and 70,
                 // so 10 missing gives 45 slots and 60 missing gives 70.
-                int poor = count > 0 ? count : 20;
-                int slots = Math.Min(70, Math.Max(45, poor + 20));
+                int missingSources = count > 0 ? count : 20;
+                int slots = Math.Min(70, Math.Max(45, missingSources + 20));
                 // Вход — не больше 20000 знаков текста работы.
                 double inputTokens = characters > 0
                     ? Math.Min(text, 20000d) / CharsPerToken : 20000d / CharsPerToken;
@@ -1022,10 +1022,10 @@ namespace WindowCapture.Integration
             foreach (var anchor in p.Anchors) if (anchor.Str <= str && anchor.Str >= best.Str) best = anchor;
             // Document position = anchor + distance − the '\a' characters in between. For example,
             // anchor {Str 100, Doc 90} and str 130 with 2 bells between give 118.
-            int doc = best.Doc + (str - best.Str) - (p.Bells[str] - p.Bells[Math.Min(best.Str, p.Text.Length)]);
+            int docPos = best.Doc + (str - best.Str) - (p.Bells[str] - p.Bells[Math.Min(best.Str, p.Text.Length)]);
             // The hint is moved back 16 characters, so Locate starts a little before the estimate
             // and still finds a needle that begins slightly earlier.
-            return Math.Max(0, doc - 16);
+            return Math.Max(0, docPos - 16);
         }
 
         private static Place PlaceAt(Pass p, int str, int length, string label)
@@ -2466,11 +2466,11 @@ namespace WindowCapture.Integration
                 // in document order.
                 if (protect(start) || captions.Count > 0 && captions[captions.Count - 1].Start == start) continue;
                 var whole = Com.GetString(para, "Text");
-                string at2 = whole.TrimStart(' ', '\t', '\f', '\u00A0');
-                int shift = whole.Length - at2.Length;
+                string trimmed = whole.TrimStart(' ', '\t', '\f', '\u00A0');
+                int shift = whole.Length - trimmed.Length;
                 // The word must begin the paragraph after leading spaces.
                 if (start + shift != hit[0]) continue;         // слово не в начале абзаца — не подпись
-                string visible = at2.TrimEnd('\r', '\a');
+                string visible = trimmed.TrimEnd('\r', '\a');
                 if (visible.Length > 300) continue;
                 if (tables && ContinuationRe.IsMatch(visible)) continue;
                 var m = caption.Match(visible);
@@ -2505,8 +2505,8 @@ namespace WindowCapture.Integration
                     "отказ перенумерации: {0}", new object[] { result.Problem });
                 return result;
             }
-            int fields2 = captions.FindAll(c => c.Field).Count;
-            if (fields2 > 0 && fields2 < captions.Count)
+            int fieldCaptions = captions.FindAll(c => c.Field).Count;
+            if (fieldCaptions > 0 && fieldCaptions < captions.Count)
             {
                 result.Problem = "Часть подписей — поля Word, часть — текст: перенумеруйте вручную";
                 PerformanceLogger.Event("сдача",
@@ -2595,7 +2595,7 @@ namespace WindowCapture.Integration
             {
                 foreach (var e in edits)
                     Com.Set(Com.Call(doc, "Range", e.Start, e.End), "Text", e.Text);
-                if (fields2 > 0)
+                if (fieldCaptions > 0)
                 {
                     // Caption fields are updated only when all captions are fields, because mixed
                     // cases were refused above.

@@ -293,11 +293,11 @@ namespace WindowCapture.Integration
                 Com.TrySet(font, "Italic", 0);
                 Com.TrySet(font, "Underline", 0);
                 Com.TrySet(font, "Color", 0);
-                object paragraph = Com.Get(added, "ParagraphFormat");
+                object format = Com.Get(added, "ParagraphFormat");
                 // Outline level 10 is Word's body text, so the entries do not show up in the table
                 // of contents.
-                Com.TrySet(paragraph, "OutlineLevel", 10);
-                Com.TrySet(paragraph, "PageBreakBefore", 0);
+                Com.TrySet(format, "OutlineLevel", 10);
+                Com.TrySet(format, "PageBreakBefore", 0);
             }
         }
 
@@ -326,15 +326,15 @@ namespace WindowCapture.Integration
 
                 // последние символы абзаца
                 string tail = null;
-                int len = end;
+                int tailStart = end;
                 foreach (int back in new[] { 60, 24, 8 })
                 {
-                    len = Math.Max(start, end - back);
-                    string t = Com.GetString(Com.Call(doc, "Range", len, end), "Text") ?? "";
+                    tailStart = Math.Max(start, end - back);
+                    string t = Com.GetString(Com.Call(doc, "Range", tailStart, end), "Text") ?? "";
                     // Over a field, the Text of a range can differ in length from its span. Only a
                     // window whose text length equals its span is trusted, and windows of 60, 24
                     // and then 8 characters are tried.
-                    if (t.Length == end - len) { tail = t; break; }
+                    if (t.Length == end - tailStart) { tail = t; break; }
                 }
                 string n = number.ToString();
                 if (tail == null)
@@ -367,10 +367,10 @@ namespace WindowCapture.Integration
                                 // citation is not written twice.
                                 if (m.Success && m.Groups[1].Value == n) return true;          // уже есть (повтор)
                             }
-                            // len is the document position of the tail's first character, so
-                            // len+mark-1 is the closing bracket. "; N" goes in just before it,
+                            // tailStart is the document position of the tail's first character, so
+                            // tailStart+mark-1 is the closing bracket. "; N" goes in just before it,
                             // giving "[3; 5]".
-                            Com.Set(Com.Call(doc, "Range", len + mark - 1, len + mark - 1), "Text", "; " + n);
+                            Com.Set(Com.Call(doc, "Range", tailStart + mark - 1, tailStart + mark - 1), "Text", "; " + n);
                             return true;
                         }
                     }
@@ -383,11 +383,11 @@ namespace WindowCapture.Integration
                 if (abbreviated)
                 {
                     // точка сокращения остаётся при нём, ссылка встаёт за ним с завершающей точкой
-                    Com.Set(Com.Call(doc, "Range", len + i, len + i), "Text", " [" + n + "].");
+                    Com.Set(Com.Call(doc, "Range", tailStart + i, tailStart + i), "Text", " [" + n + "].");
                     return true;
                 }
                 // The mark goes before the closing punctuation, so "текст." becomes "текст [4].".
-                Com.Set(Com.Call(doc, "Range", len + mark, len + mark), "Text", " [" + n + "]");
+                Com.Set(Com.Call(doc, "Range", tailStart + mark, tailStart + mark), "Text", " [" + n + "]");
                 return true;
             }
             catch (Exception ex)
@@ -403,8 +403,8 @@ namespace WindowCapture.Integration
         /// Пусто, если правка прошла или отказа не было.</summary>
         public static string LastGuardReason
         {
-            get => ym;
-            private set => ym = value;
+            get => lastGuardReason;
+            private set => lastGuardReason = value;
         }
 
         private static void RecordGeneratedText(object doc, string variable, IEnumerable<string> paragraphs)
@@ -545,10 +545,10 @@ namespace WindowCapture.Integration
                 }
 
                 // «Ход работы» вставляется, только если его заголовка нет и основная часть не озаглавлена иначе
-                bool bodyReads = goalHead == null && taskHead == null && !NeedsWorkHeadingByStructure(doc);
-                if (workHead == null && bodyReads)
+                bool bodyTitled = goalHead == null && taskHead == null && !NeedsWorkHeadingByStructure(doc);
+                if (workHead == null && bodyTitled)
                     PerformanceLogger.Event("документ", "разделы лабораторной: основная часть озаглавлена студентом — «Ход работы» не вставляю");
-                if (workHead == null && !bodyReads)
+                if (workHead == null && !bodyTitled)
                 {
                     int at = WorkHeadPlace(doc, cutoff, goalHead != null || taskHead != null);
                     if (at >= 0)

@@ -26,12 +26,12 @@ namespace WindowCapture.Integration
                     var title = new StringBuilder(512);
                     WinApi.GetWindowText(window, title, title.Capacity);
                     string windowTitle = title.ToString();
-                    object docs = Com.Get(app, "Windows");
-                    int count = Com.GetInt(docs, "Count");
+                    object windows = Com.Get(app, "Windows");
+                    int count = Com.GetInt(windows, "Count");
                     object titleMatch = null;
                     for (int i = 1; i <= count; i++)
                     {
-                        var w = Com.Call(docs, "Item", i);
+                        var w = Com.Call(windows, "Item", i);
                         IntPtr hwnd = new IntPtr(Com.GetInt(w, "Hwnd"));
                         // GetAncestor with 2 (GA_ROOT) lets the captured top-level window match
                         // Word's child document window.
@@ -320,7 +320,7 @@ namespace WindowCapture.Integration
             BibliographyWork work = new BibliographyWork();
             string content = Com.GetString(Com.Get(doc, "Content"), "Text") ?? "";
             string[] lines = content.Split('\r');
-            int contentEnd = BibliographyProtectedEnd(doc);
+            int protectedEnd = BibliographyProtectedEnd(doc);
             BibliographySection found = FindBibliographySection(doc, lines);
             work.Section = found;
             int n = entries.Count;
@@ -359,17 +359,17 @@ namespace WindowCapture.Integration
             var spots = new Dictionary<int, CitationSpot>();
             var paragraphCache = new Dictionary<string, object>();
             string[] normalizedLines = null;
-            var firstAt = new Dictionary<int, long>(); long quote = 0; // record -> where it first appeared
+            var firstAt = new Dictionary<int, long>(); long citationOrder = 0; // record -> where it first appeared
             foreach (BibliographyCitation c in citations)
             {
                 // Citations that point outside the records list are ignored and not counted as
                 // missed.
                 if (c == null || c.Entry < 0 || c.Entry >= n) continue;
-                string located = NormalizeForMatch(c.Paragraph);
+                string wanted = NormalizeForMatch(c.Paragraph);
                 object where;
                 // Many citations share a paragraph, so each distinct paragraph text is looked up
                 // in Word only once; a failed lookup is cached too.
-                if (!paragraphCache.TryGetValue(located, out where))
+                if (!paragraphCache.TryGetValue(wanted, out where))
                 {
                     if (normalizedLines == null)
                     {
@@ -378,11 +378,11 @@ namespace WindowCapture.Integration
                         normalizedLines = new string[lines.Length];
                         for (int k = 0; k < lines.Length; k++) normalizedLines[k] = NormalizeForMatch(lines[k]);
                     }
-                    where = LocateCitationParagraph(doc, lines, normalizedLines, located, contentEnd, found);
-                    paragraphCache[located] = where;
+                    where = LocateCitationParagraph(doc, lines, normalizedLines, wanted, protectedEnd, found);
+                    paragraphCache[wanted] = where;
                     if (where == null) App.PerformanceLogger.Event("документ",
                         "список литературы: абзац для ссылки не найден — «{0}»",
-                        located.Length > 60 ? located.Substring(0, 60) : located);
+                        wanted.Length > 60 ? wanted.Substring(0, 60) : wanted);
                 }
                 if (where == null) { work.Missed++; continue; }
                 int start = Com.GetInt(where, "Start");
@@ -395,7 +395,7 @@ namespace WindowCapture.Integration
                 // paragraphs sort first and, within a paragraph, the earlier citation wins; e.g.
                 // start 1200, counter 7 gives 120000007. The order holds only while the counter
                 // stays below 100000.
-                long at = (long)start * 100000 + quote++;
+                long at = (long)start * 100000 + citationOrder++;
                 if (kept >= 0 && (!firstAt.ContainsKey(kept) || at < firstAt[kept])) firstAt[kept] = at;
             }
             // New numbers continue after the highest number found in the existing list; e.g. a
@@ -420,14 +420,14 @@ namespace WindowCapture.Integration
             pl.SectionExists = found != null;
             pl.SectionHeading = found != null ? found.HeadingText : BibliographyTitle;
             pl.ExistingEntries = found != null ? found.Count : 0;
-            if (found == null) { work.Appendix = FindAppendixHeading(doc, lines, contentEnd); pl.BeforeAppendix = work.Appendix != null; }
-            var percent = new Dictionary<int, int>();
+            if (found == null) { work.Appendix = FindAppendixHeading(doc, lines, protectedEnd); pl.BeforeAppendix = work.Appendix != null; }
+            var perNumber = new Dictionary<int, int>();
             foreach (CitationSpot spot in work.Spots)
                 foreach (int num in SpotNumbers(work, spot)) {
-                    pl.CitationsPlaced++; int have; percent.TryGetValue(num, out have); percent[num] = have + 1; }
+                    pl.CitationsPlaced++; int have; perNumber.TryGetValue(num, out have); perNumber[num] = have + 1; }
             pl.CitationsMissed = work.Missed;
-            foreach (int i in work.NewOrder) pl.Items.Add(PlanItem(entries[i], work.Number[i], false, percent));
-            for (int i = 0; i < n; i++) if (work.Duplicate[i]) pl.Items.Add(PlanItem(entries[i], work.Number[i], true, percent));
+            foreach (int i in work.NewOrder) pl.Items.Add(PlanItem(entries[i], work.Number[i], false, perNumber));
+            for (int i = 0; i < n; i++) if (work.Duplicate[i]) pl.Items.Add(PlanItem(entries[i], work.Number[i], true, perNumber));
             return work;
         }
         private static BibliographyPlan.Item PlanItem(BibliographyEntry e, int number, bool duplicate, Dictionary<int, int> perNumber)

@@ -122,12 +122,12 @@ namespace WindowCapture.Integration
                             // The paragraph that now sits at the old start shows whether the old
                             // conclusion had a following section behind it.
                             string follows = NextTextFrom(doc, known_start, out object follower);
-                            bool vjumps = follows != null && follower != null && !HasPicture(follower)
+                            bool next_section = follows != null && follower != null && !HasPicture(follower)
                                 && !IsReferencesOrAppendixHeading(follows) && !IsCaptionLine(follows)
                                 && !IsInsertedDescription(follower) && StartsNextSection(follower, follows);
                             // When a real section heading follows, the new conclusion goes back
                             // where the old one was, not before the references.
-                            if (vjumps)
+                            if (next_section)
                             {
                                 known_page_start = known_start;
                                 PerformanceLogger.Event("документ", "за прежним выводом (по закладке) раздел «{0}» — новый вывод на его место ({1})",
@@ -188,9 +188,9 @@ namespace WindowCapture.Integration
                         string beginning_text = CleanLine(candidate_text);
                         // A line of the contents list can look structural, so it is excluded from
                         // ending the section.
-                        bool beard = beginning_text.Length > 0 && !IsContentsTextLine(candidate_text)
+                        bool structural = beginning_text.Length > 0 && !IsContentsTextLine(candidate_text)
                                       && IsStructuralLine(beginning_text);
-                        if ((beard || IsTopLevelHeading(candidate, candidate_range))
+                        if ((structural || IsTopLevelHeading(candidate, candidate_range))
                              && !InsideTableOfContents(doc, candidate_range))
                         {
                             section_end = Com.GetInt(candidate_range, "Start");
@@ -382,10 +382,10 @@ namespace WindowCapture.Integration
                     Com.TrySet(Com.Get(Com.Call(doc, "Range", page_start + block.Length, page_start + block.Length), "ParagraphFormat"), "PageBreakBefore", -1);
                 // Refreshed after the insertion so the new heading shows in the contents.
                 UpdateFirstTableOfContents(doc);
-                string seal;
+                string reason;
                 // A failed check throws here after all the edits, so the catch reports the reason
                 // and finally undoes the whole record.
-                if (!text_guard.Holds(heading, body.Split('\r')[0], out seal)) throw new TextGuardException(seal);
+                if (!text_guard.Holds(heading, body.Split('\r')[0], out reason)) throw new TextGuardException(reason);
                 var written = new List<string> { heading };
                 written.AddRange(body.Split('\r'));
                 // Recording the written lines lets a later run recognise this text as the
@@ -522,19 +522,19 @@ namespace WindowCapture.Integration
             {
                 if (text == null) text = Com.GetString(Com.Get(doc, "Content"), "Text") ?? "";
                 bool from_heading;
-                string heading_text;
-                string first_text;
-                SectionFill fill = SectionFillIn(text, intro, out from_heading, out heading_text, out first_text);
+                string first_line;
+                string subheading;
+                SectionFill fill = SectionFillIn(text, intro, out from_heading, out first_line, out subheading);
                 // Text directly under the intro heading can look like a subheading. When Word
                 // confirms it as one, the intro counts as written.
-                if (intro && fill == SectionFill.Empty && first_text != null && IntroSubheadingConfirmed(doc, first_text)) return SectionFill.Written;
+                if (intro && fill == SectionFill.Empty && subheading != null && IntroSubheadingConfirmed(doc, subheading)) return SectionFill.Written;
                 if (fill == SectionFill.Figures)
                     fill = FiguresConfirmed(doc, intro, false);
-                else if (fill == SectionFill.Written && from_heading && MayBeHeadingLine(heading_text)
+                else if (fill == SectionFill.Written && from_heading && MayBeHeadingLine(first_line)
                     && FiguresConfirmed(doc, intro, true) == SectionFill.Empty)
                 {
                     PerformanceLogger.Event("документ", "{0}: под заголовком сразу раздел уровня 1 («{1}») — раздел пуст",
-                        intro ? "введение" : "вывод", heading_text.Length > 60 ? heading_text.Substring(0, 60) + "…" : heading_text);
+                        intro ? "введение" : "вывод", first_line.Length > 60 ? first_line.Substring(0, 60) + "…" : first_line);
                     fill = SectionFill.Empty;
                 }
                 return fill;
@@ -550,7 +550,7 @@ namespace WindowCapture.Integration
         }
 
         // Заполненность раздела по уже прочитанному тексту документа.
-        internal static SectionFill SectionFillIn(string text, bool intro) { bool heading; string heading_text; return SectionFillIn(text, intro, out heading, out heading_text); }
-        internal static SectionFill SectionFillIn(string text, bool intro, out bool fromHeading, out string first) { string formula; return SectionFillIn(text, intro, out fromHeading, out first, out formula); }
+        internal static SectionFill SectionFillIn(string text, bool intro) { bool heading; string first_line; return SectionFillIn(text, intro, out heading, out first_line); }
+        internal static SectionFill SectionFillIn(string text, bool intro, out bool fromHeading, out string first) { string subheading; return SectionFillIn(text, intro, out fromHeading, out first, out subheading); }
     }
 }

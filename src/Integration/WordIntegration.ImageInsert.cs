@@ -53,7 +53,7 @@ namespace WindowCapture.Integration
 
             // Holds the document Content end taken before the conclusion bookmark is deleted, so
             // RestoreConclusionMark can account for how much text the insertion added.
-            int conclusionWasMark = 0;
+            int contentEndBefore = 0;
 
             object screenUpdateApp = null;
             bool screenUpdatingWasOn = false;
@@ -121,7 +121,7 @@ namespace WindowCapture.Integration
                 int reportHeadStart = -1;
                 int reportSecondStart = -1;
                 int reportFreeParagraph = -1;
-                bool dummyHeading = false;
+                bool addWorkHeading = false;
                 bool headingBeforePlace = false;
 
                 IDisposable placeTimer = PerformanceLogger.Time("вставка", "этап: место вставки");
@@ -159,7 +159,7 @@ namespace WindowCapture.Integration
                     // new figure does not end up inside the bookmarked range. escapedConclusion
                     // marks that it must be restored in the finally, with the saved head and
                     // second positions.
-                    conclusionWasMark = Com.GetInt(Com.Get(doc, "Content"), "End");
+                    contentEndBefore = Com.GetInt(Com.Get(doc, "Content"), "End");
                     Com.Call(Com.Call(Com.Get(doc, "Bookmarks"), "Item", ConclusionBookmark), "Delete");
                     escapedConclusion = doc;
                     conclusionStart = reportHeadStart;
@@ -177,14 +177,14 @@ namespace WindowCapture.Integration
                     // placed ahead of it. When that heading is going in, the range is left
                     // collapsed at the end instead of being given its own paragraph, because the
                     // heading code builds the paragraph itself.
-                    dummyHeading = figureNumber == 1 && NeedsWorkHeading(doc, DocumentTextEnd(doc));
-                    if (dummyHeading && IsLabDocument(doc))
+                    addWorkHeading = figureNumber == 1 && NeedsWorkHeading(doc, DocumentTextEnd(doc));
+                    if (addWorkHeading && IsLabDocument(doc))
                     {
-                        dummyHeading = false;
+                        addWorkHeading = false;
                         PerformanceLogger.Event("word",
                             "лабораторная без вывода — «{0}» не ставлю, его добавит «Оформить работу»", WorkHeading);
                     }
-                    if (!dummyHeading) range = OwnParagraphAtEnd(doc);
+                    if (!addWorkHeading) range = OwnParagraphAtEnd(doc);
                 }
 
                 int requestedNumber = figureNumber;
@@ -241,7 +241,7 @@ namespace WindowCapture.Integration
                 {
                     try
                     {
-                        if (dummyHeading)
+                        if (addWorkHeading)
                         {
                             int textEnd = DocumentTextEnd(doc);
                             dynamic lastPara = Com.Get(Com.Get(doc, "Paragraphs"), "Last");
@@ -353,15 +353,15 @@ namespace WindowCapture.Integration
 
                 // The arguments are LinkToFile false and SaveWithDocument true, so the picture is
                 // embedded and does not depend on the temp file that is deleted afterwards.
-                dynamic pic1 = shapes.GetType().InvokeMember(
+                dynamic picture = shapes.GetType().InvokeMember(
                     "AddPicture",
                     BindingFlags.InvokeMethod, null, shapes, new object[] { tempPath, false, true });
 
                 if (!string.IsNullOrEmpty(pictureTag)
-                    && !Com.TrySet(pic1, "Title", pictureTag))
+                    && !Com.TrySet(picture, "Title", pictureTag))
                     Log("метка рисунка не записана: " + pictureTag);
 
-                dynamic shapePara = Com.Get(Com.Get(pic1, "Range"), "ParagraphFormat");
+                dynamic shapePara = Com.Get(Com.Get(picture, "Range"), "ParagraphFormat");
                 Com.TrySet(shapePara, "KeepWithNext", -1);   
                 Com.TrySet(shapePara, "SpaceBefore", 0f);
                 Com.TrySet(shapePara, "SpaceAfter", 0f);
@@ -369,10 +369,10 @@ namespace WindowCapture.Integration
                 Com.TrySet(shapePara, "LeftIndent", 0f);
                 Com.TrySet(shapePara, "RightIndent", 0f);
 
-                float width = (float)pic1.GetType().InvokeMember("Width",
-                    BindingFlags.GetProperty, null, pic1, null);
-                float height = (float)pic1.GetType().InvokeMember("Height",
-                    BindingFlags.GetProperty, null, pic1, null);
+                float width = (float)picture.GetType().InvokeMember("Width",
+                    BindingFlags.GetProperty, null, picture, null);
+                float height = (float)picture.GetType().InvokeMember("Height",
+                    BindingFlags.GetProperty, null, picture, null);
 
                 // The default limits are 425 pt wide and 240 pt high. The width is also capped at
                 // the printable page width and never goes below 20 pt. Tall pictures may use the
@@ -381,16 +381,16 @@ namespace WindowCapture.Integration
                 // gives 728.6 − 120 = 608.6 pt.
                 float imageMaxWidth = 425f;
                 float imageMaxHeight = 240f;
-                dynamic picRange = Com.Get(Com.Get(pic1, "Range"), "PageSetup");
+                dynamic pageSetup = Com.Get(Com.Get(picture, "Range"), "PageSetup");
                 imageMaxWidth = Math.Max(20f, Math.Min(imageMaxWidth,
-                    Convert.ToSingle(Com.Get(picRange, "PageWidth"))
-                    - Convert.ToSingle(Com.Get(picRange, "LeftMargin"))
-                    - Convert.ToSingle(Com.Get(picRange, "RightMargin"))));
+                    Convert.ToSingle(Com.Get(pageSetup, "PageWidth"))
+                    - Convert.ToSingle(Com.Get(pageSetup, "LeftMargin"))
+                    - Convert.ToSingle(Com.Get(pageSetup, "RightMargin"))));
                 if (tall)
                 {
-                    float freePage = Convert.ToSingle(Com.Get(picRange, "PageHeight"))
-                        - Convert.ToSingle(Com.Get(picRange, "TopMargin"))
-                        - Convert.ToSingle(Com.Get(picRange, "BottomMargin"));
+                    float freePage = Convert.ToSingle(Com.Get(pageSetup, "PageHeight"))
+                        - Convert.ToSingle(Com.Get(pageSetup, "TopMargin"))
+                        - Convert.ToSingle(Com.Get(pageSetup, "BottomMargin"));
                     imageMaxHeight = Math.Max(imageMaxHeight, freePage - 120f);
                 }
                 // A single factor scales both sides so the aspect ratio is kept, and pictures are
@@ -403,13 +403,13 @@ namespace WindowCapture.Integration
                 {
                     float newWidth = width * scale;
                     float newHeight = height * scale;
-                    pic1.GetType().InvokeMember("Width",
-                        BindingFlags.SetProperty, null, pic1, new object[] { newWidth });
-                    pic1.GetType().InvokeMember("Height",
-                        BindingFlags.SetProperty, null, pic1, new object[] { newHeight });
+                    picture.GetType().InvokeMember("Width",
+                        BindingFlags.SetProperty, null, picture, new object[] { newWidth });
+                    picture.GetType().InvokeMember("Height",
+                        BindingFlags.SetProperty, null, picture, new object[] { newHeight });
                 }
 
-                dynamic rangeAfter = Com.Get(pic1, "Range");
+                dynamic rangeAfter = Com.Get(picture, "Range");
                 Com.Call(rangeAfter, "Collapse", 0); 
                 Com.Call(rangeAfter, "Select");
 
@@ -515,7 +515,7 @@ namespace WindowCapture.Integration
                 IDisposable fitTimer = PerformanceLogger.Time("вставка", "этап: подгонка вёрстки");
                 try
                 {
-                    FitReportPicture(doc, pic1, selBefore, rangeCaption, tall,
+                    FitReportPicture(doc, picture, selBefore, rangeCaption, tall,
                         ownPageStart);
                 }
                 finally
@@ -555,7 +555,7 @@ namespace WindowCapture.Integration
             {
                 if (escapedConclusion != null)
                     RestoreConclusionMark(escapedConclusion, conclusionStart, conclusionEnd,
-                        conclusionWasMark);
+                        contentEndBefore);
                 if (screenUpdateApp != null && screenUpdatingWasOn)
                 {
                     try { Com.Set(screenUpdateApp, "ScreenUpdating", true); }

@@ -112,29 +112,29 @@ namespace WindowCapture.Integration
             int paraStart = Com.GetInt(pr, "Start");
             if (IsEmptyParagraph(para))
             {
-                object per = Com.Call(doc, "Range", paraStart, paraStart);
+                object emptyStart = Com.Call(doc, "Range", paraStart, paraStart);
                 int emptyLevel = Com.GetInt(Com.Get(para, "Format"), "OutlineLevel");
                 // Only levels 1..9 are headings; 10 is body text.
                 if (emptyLevel >= 1 && emptyLevel <= 9)
                 {
-                    MakeBodyParagraph(per);
-                    Com.TrySet(Com.Get(per, "ParagraphFormat"), "PageBreakBefore", 0);
+                    MakeBodyParagraph(emptyStart);
+                    Com.TrySet(Com.Get(emptyStart, "ParagraphFormat"), "PageBreakBefore", 0);
                     WindowCapture.App.PerformanceLogger.Event("word", "место курсора — пустая строка в виде заголовка (уровень {0}) — приведена к основному тексту", emptyLevel);
                 }
                 else if (ListTypeOf(para) != 0)
                 {
                     // Numbering is removed only from the empty item at the cursor; other items of
                     // the list keep theirs.
-                    try { Com.Call(Com.Get(per, "ListFormat"), "RemoveNumbers", 1); }
+                    try { Com.Call(Com.Get(emptyStart, "ListFormat"), "RemoveNumbers", 1); }
                     catch (Exception ex) { Log("OwnParagraphAt, номер пустого пункта: " + ex.Message); }
-                    MakeBodyParagraph(per);                                        // был пунктом, а стал основным текстом
-                    object prf = Com.Get(per, "ParagraphFormat");
+                    MakeBodyParagraph(emptyStart);                                        // был пунктом, а стал основным текстом
+                    object prf = Com.Get(emptyStart, "ParagraphFormat");
                     Com.TrySet(prf, "LeftIndent", 0f);
                     Com.TrySet(prf, "PageBreakBefore", 0);
                     WindowCapture.App.PerformanceLogger.Event("word", "место курсора — пустой пункт списка — номер снят, абзац приведён к основному тексту (пункты студента не тронуты)");
                 }
                 // The empty paragraph is reused in place, so no new paragraph is added.
-                return per;
+                return emptyStart;
             }
             // A paragraph that already holds a picture is never split before; the new picture goes
             // after it.
@@ -191,12 +191,12 @@ namespace WindowCapture.Integration
             }
             if (!nextInTable)
             {
-                object curPrefix = Com.Get(cur, "Range");
-                string curPrefixText = Com.GetString(curPrefix, "Text") ?? "";
+                object curRange = Com.Get(cur, "Range");
+                string curText = Com.GetString(curRange, "Text") ?? "";
                 // Абзац кончается разрывом страницы или раздела — рисунок встаёт до разрыва.
-                if (curPrefixText.TrimEnd('\r').EndsWith("\f") && !HasPicture(cur))
+                if (curText.TrimEnd('\r').EndsWith("\f") && !HasPicture(cur))
                 {
-                    int split = SplitTrailingBreak(doc, curPrefix, curPrefixText);
+                    int split = SplitTrailingBreak(doc, curRange, curText);
                     if (split >= 0)
                     {
                         WindowCapture.App.PerformanceLogger.Event("word", "место курсора — абзац перед разрывом раздела или страницы: рисунок встаёт до разрыва ({0})", split);
@@ -409,11 +409,11 @@ namespace WindowCapture.Integration
                     }
                     WindowCapture.App.PerformanceLogger.Event("word", "рисунки за «{0}» — только в списке источников или приложениях, их не считаю", headingShort);
                 }
-                string surely = HeadingAfter(best, bestInline);
-                if (surely != null)
+                string nextHeading = HeadingAfter(best, bestInline);
+                if (nextHeading != null)
                 {
                     WindowCapture.App.PerformanceLogger.Event("word", "за «{0}» идёт {1} «{2}» — это не конец работы, рисунок в конец документа, как прежде",
-                        headingShort, bestInline ? "текст" : "раздел", surely.Length > 60 ? surely.Substring(0, 60) + "…" : surely);
+                        headingShort, bestInline ? "текст" : "раздел", nextHeading.Length > 60 ? nextHeading.Substring(0, 60) + "…" : nextHeading);
                     return -1;
                 }
 

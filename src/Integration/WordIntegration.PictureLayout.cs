@@ -113,11 +113,11 @@ namespace WindowCapture.Integration
             }
             // int.MinValue means "not read". The heading's PageBreakBefore is then left as the
             // insertion left it.
-            int savedDirection = int.MinValue;
+            int savedPageBreak = int.MinValue;
             if (!headingBreak) {
                 // разрыв заголовка запоминаем, чтобы вернуть его заголовку после вставки
                 try {
-                    savedDirection = Com.GetInt(Com.Get(Com.Call(doc, "Range", anchor, anchor), "ParagraphFormat"), "PageBreakBefore");
+                    savedPageBreak = Com.GetInt(Com.Get(Com.Call(doc, "Range", anchor, anchor), "ParagraphFormat"), "PageBreakBefore");
                 } catch (Exception ex) {
                     Log("OpenParagraphBefore, разрыв заголовка: " + ex.Message);
                 }
@@ -132,8 +132,8 @@ namespace WindowCapture.Integration
             if (headingBreak) {
                 // PageBreakBefore -1 — задан явно, не через стиль
                 Com.TrySet(format, "PageBreakBefore", WdBool.True);
-            } else if (savedDirection != int.MinValue) {
-                Com.TrySet(format, "PageBreakBefore", savedDirection);
+            } else if (savedPageBreak != int.MinValue) {
+                Com.TrySet(format, "PageBreakBefore", savedPageBreak);
             }
             return Com.Call(doc, "Range", anchor, anchor);
         }

@@ -124,18 +124,18 @@ namespace WindowCapture.Integration
                     anchor = item;
                 }
                 if (anchor == null) return;
-                int shiftFirst = Com.GetInt(Com.Get(anchor, "Range"), "Start");
+                int yearStart = Com.GetInt(Com.Get(anchor, "Range"), "Start");
 
                 float footer = Convert.ToSingle(Com.Get(Com.Get(doc, "PageSetup"), "PageHeight"))
                              - Convert.ToSingle(Com.Get(Com.Get(doc, "PageSetup"), "BottomMargin"));
                 object format = Com.Get(anchor, "Format");
                 float baseSpace = Convert.ToSingle(Com.Get(format, "SpaceBefore"));
 
-                int pageTop, lastPage;
-                float barY, yearY;
+                int titlePage, lastPage;
+                float titleTopY, yearY;
                 // Both the top of the title and the year line must be found and lie on the same
                 // page; otherwise moving the year could push it across a page.
-                if (!Locate(doc, start, out pageTop, out barY) || !Locate(doc, shiftFirst, out lastPage, out yearY) || lastPage != pageTop) return;
+                if (!Locate(doc, start, out titlePage, out titleTopY) || !Locate(doc, yearStart, out lastPage, out yearY) || lastPage != titlePage) return;
 
                 // The target spacing puts the year about 48 pt above the bottom margin. For
                 // example, page height 842 and bottom margin 56 give footer 786; with the year at
@@ -154,7 +154,7 @@ namespace WindowCapture.Integration
                     // A try is kept only if the year and the last title character both stay on the
                     // title's page; the first such value wins because the largest request is tried
                     // first.
-                    if (Locate(doc, shiftFirst, out shiftedPage, out shiftedY) && shiftedPage == pageTop && Locate(doc, end - 1, out afterPage, out afterBaseline) && afterPage == pageTop) return;
+                    if (Locate(doc, yearStart, out shiftedPage, out shiftedY) && shiftedPage == titlePage && Locate(doc, end - 1, out afterPage, out afterBaseline) && afterPage == titlePage) return;
                 }
                 // No request fitted, so the paragraph gets back the spacing it had before.
                 Com.TrySet(format, "SpaceBefore", baseSpace);

@@ -434,11 +434,11 @@ namespace WindowCapture.Integration {
             int total = Com.GetInt(Com.Get(doc, "Content"), "End");
             // GoTo(page, first, 2) gives the start of page 2. A result of 0, or one at or past the
             // end, means the document has one page, so there is no title zone.
-            int f = Com.GetInt(Com.Call(doc, "GoTo", 1, 1, 2), "Start"); // страница, первая, номер 2
-            if (f <= 0 || f >= total) return 0;
+            int page2Start = Com.GetInt(Com.Call(doc, "GoTo", 1, 1, 2), "Start"); // страница, первая, номер 2
+            if (page2Start <= 0 || page2Start >= total) return 0;
             // At most 4000 characters of page 1 are read to judge whether it is a title page.
-            string page = Com.GetString(Com.Call(doc, "Range", 0, Math.Min(f, 4000)), "Text") ?? "";
-            return TitlePageTemplateBuilder.LooksLikeTitlePage(page) ? f : 0;
+            string page = Com.GetString(Com.Call(doc, "Range", 0, Math.Min(page2Start, 4000)), "Text") ?? "";
+            return TitlePageTemplateBuilder.LooksLikeTitlePage(page) ? page2Start : 0;
         }
 
         static bool NeedsWorkHeadingByStructure(object doc) {
@@ -525,7 +525,7 @@ namespace WindowCapture.Integration {
         static int FindReferencesStart(object doc) {
             object paras = Com.Get(doc, "Paragraphs");
             int count = Com.GetInt(paras, "Count");
-            int appendix = -1;
+            int referencesStart = -1;
             for (int i = 1; i <= count; i++) {
                 object para = Com.Call(paras, "Item", i);
                 object range = Com.Get(para, "Range");
@@ -536,11 +536,11 @@ namespace WindowCapture.Integration {
                 string line = CleanLine(raw);
                 if (line.Length > 0 && line.Length <= 90 && !Regex.IsMatch(line, @"[.,;!?]$") && IsBibliographyHeadingText(line) &&
                     !InsideTableOfContents(doc, range) && !Convert.ToBoolean(Com.Get(range, "Information", 12)))
-                    appendix = Com.GetInt(range, "Start");
+                    referencesStart = Com.GetInt(range, "Start");
             }
-            if (appendix >= 0)
-                PerformanceLogger.Event("документ", "список источников под другим названием — начало {0}", appendix);
-            return appendix;
+            if (referencesStart >= 0)
+                PerformanceLogger.Event("документ", "список источников под другим названием — начало {0}", referencesStart);
+            return referencesStart;
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace WindowCapture.Integration {
       var work = SectionFill.Missing;
       bool ordinaryWork = false;
       bool appendixSection = false;
-      string ordinaryFirst = null;
+      string appendixFirst = null;
 
       // Нумерованные заголовки "2.1 Анализ …" несут структуру документа. Проверяются содержательные
       // строки от заголовка до следующего структурного — иначе начинающих "2 × 2." и "1." примет за текст.
@@ -75,8 +75,8 @@ namespace WindowCapture.Integration {
             // A "1 …" chapter line counts as part of the section only when it comes before any
             // non-empty body line. After that, only the next number in sequence counts, so "1",
             // "2", "3" stay in the body and an unrelated "5 …" ends it.
-            bool substantial = nextChapter == 0 && body.TrueForAll(x => x.Length == 0);
-            if (nextNumber.Success && ((substantial && nextNumber.Groups[1].Value == "1") ||
+            bool bodyEmpty = nextChapter == 0 && body.TrueForAll(x => x.Length == 0);
+            if (nextNumber.Success && ((bodyEmpty && nextNumber.Groups[1].Value == "1") ||
                 (nextChapter > 0 && nextNumber.Groups[1].Value == nextChapter.ToString())) &&
                 !IsSectionHeading(next, true) && !IsSectionHeading(next, false)) {
               // Example: after "2 Расчёт" is absorbed, nextChapter becomes 3, so only a line
@@ -99,7 +99,7 @@ namespace WindowCapture.Integration {
           if (appendix) {
             appendixSection = true;
             appendixState = fill;
-            ordinaryFirst = paragraph;
+            appendixFirst = paragraph;
           } else {
             ordinaryWork = true;
             work = fill;
@@ -142,7 +142,7 @@ namespace WindowCapture.Integration {
         if (ordinaryWork) return work;
         if (appendixSection) {
           fromHeading = true;
-          first = ordinaryFirst;
+          first = appendixFirst;
           return appendixState;
         }
         return SectionFill.Missing;

@@ -9,7 +9,7 @@ namespace WindowCapture.Integration
     public static partial class WordIntegration
     {
         /// <summary>Хранилище LastGuardReason.</summary>
-        private static string ym;
+        private static string lastGuardReason;
 
         // ===== СТРАХОВКА ТЕКСТА: СНИМОК И УДАЛЕНИЯ =====
 
@@ -39,7 +39,7 @@ namespace WindowCapture.Integration
             /// <summary>Время всей правки.</summary>
             private readonly Stopwatch clock = Stopwatch.StartNew();
             /// <summary>Время сверки.</summary>
-            private readonly Stopwatch own = new Stopwatch();
+            private readonly Stopwatch checkClock = new Stopwatch();
 
             private TextGuard(object doc, string what, bool intro, string seal_variable)
             {

@@ -141,14 +141,14 @@ namespace WindowCapture.Integration
             {
                 // The stopwatch is stopped in finally, so guard time is measured even if the COM
                 // calls throw.
-                own.Start();
+                checkClock.Start();
                 try
                 {
                     return HoldsCore(heading, firstBody, out reason);
                 }
                 finally
                 {
-                    own.Stop();
+                    checkClock.Stop();
                 }
             }
 
@@ -250,9 +250,9 @@ namespace WindowCapture.Integration
                     }
                 }
 
-                // The clock covers the whole operation, while own covers only the time spent
+                // The clock covers the whole operation, while checkClock covers only the time spent
                 // inside Holds.
-                string timing = clock.ElapsedMilliseconds + " мс, из них страховка " + own.ElapsedMilliseconds + " мс";
+                string timing = clock.ElapsedMilliseconds + " мс, из них страховка " + checkClock.ElapsedMilliseconds + " мс";
 
                 if (missing.Count == 0 && movedAfter == null)
                 {

@@ -63,22 +63,22 @@ namespace WindowCapture.Integration {
                 // Hyphens in the group number, both ASCII and U+2011, become U+001E, which Word
                 // treats as a non-breaking hyphen. This keeps a group number like "АБ-21" on one
                 // line.
-                string gItem = group.Replace('-', '\u001E').Replace('\u2011', '\u001E');
+                string groupNoBreak = group.Replace('-', '\u001E').Replace('\u2011', '\u001E');
                 var aut = new List<string>();
                 if (student.Length > 0) {
                     if(group.Length > 0) {
                         aut.Add("Выполнил:");
                         // The no-break space keeps "группы" on the same line as the group number.
-                        aut.Add("студент группы\u00A0" + gItem);
+                        aut.Add("студент группы\u00A0" + groupNoBreak);
                         aut.Add(student);
                     } else aut.Add("Выполнил: " + student);
-                } else if (group.Length > 0) aut.Add("Группа: " + gItem);
+                } else if (group.Length > 0) aut.Add("Группа: " + groupNoBreak);
                 string supervisorLabel = kind == WorkKind.Thesis ? "Руководитель: " : kind == WorkKind.Practice ? "Руководитель практики: " : "Проверил: ";
                 if (teacher.Length > 0) aut.Add(supervisorLabel + teacher);
-                string signature = Value(values, "%CITY%");
+                string city = Value(values, "%CITY%");
                 // With no year entered, the current year is used. The city is omitted together
                 // with its separating space.
-                string foot = (signature.Length > 0 ? signature + " " : "") + (year.Length > 0 ? year : DateTime.Now.Year.ToString());
+                string foot = (city.Length > 0 ? city + " " : "") + (year.Length > 0 ? year : DateTime.Now.Year.ToString());
 
                 object range = Com.Call(doc, "Range", 0, 0);
                 var sb = new StringBuilder();
