@@ -26,10 +26,10 @@ namespace WindowCapture.App
                 Rectangle start = new Rectangle(200, 200, 320, 220);
                 bool done = false;
                 EditorFlight.Play(probe, start, delegate { done = true; });
-                var wi = Stopwatch.StartNew();
+                var wait = Stopwatch.StartNew();
                 // Waits up to 3 s for the completion callback, pumping messages so the flight's
                 // frames can run.
-                while (!done && wi.ElapsedMilliseconds < 3000) { Application.DoEvents(); Thread.Sleep(5); }
+                while (!done && wait.ElapsedMilliseconds < 3000) { Application.DoEvents(); Thread.Sleep(5); }
                 Rectangle target = InsertIndicator.DotTarget();
                 var since = Stopwatch.StartNew();
                 // Pumping continues for 400 ms after completion so the handover finishes before
@@ -38,7 +38,7 @@ namespace WindowCapture.App
                 // The flight must both finish and draw at least 20 frames.
                 UxCheck("полёт окна в угол доигрывает", done && EditorFlight.LastFrameCount >= 20,
                     string.Format("{0:F0} мс до эстафеты, кадров {1}, цель {2}",
-                    wi.Elapsed.TotalMilliseconds, EditorFlight.LastFrameCount, target));
+                    wait.Elapsed.TotalMilliseconds, EditorFlight.LastFrameCount, target));
 
                 Rectangle q = new Rectangle(200, 200, 320, 220);
                 // Ближний угол — тот, к которому летит окно; дальний — напротив.
@@ -51,21 +51,21 @@ namespace WindowCapture.App
                 var f = new PointF(target.X + target.Width / 2.0f, target.Y + target.Height / 2.0f);
                 double nearGap = Gap(EditorFlight.CornerAt(0.5, 1.0, 1.0, q, target), f);
                 double farGap = Gap(EditorFlight.CornerAt(0.5, 0.0, 0.0, q, target), f);
-                double middleGap = Gap(EditorFlight.CornerAt(0.0, 1.0, 1.0, q, target), f);
+                double startGap = Gap(EditorFlight.CornerAt(0.0, 1.0, 1.0, q, target), f);
                 // The near corner must be 0.25 ahead at 45 %. At mid-flight it must be 2.5 times
                 // closer to the target centre than the far corner and within 30 % of its starting
                 // distance. Bend must be 0 at the start and above 0.2 at mid-flight, and all
                 // matter must be gathered by 0.93.
-                UxCheck("окно затягивает в угол жидкостью", near > far + 0.25 && farGap > nearGap * 2.5 && nearGap < middleGap * 0.3
+                UxCheck("окно затягивает в угол жидкостью", near > far + 0.25 && farGap > nearGap * 2.5 && nearGap < startGap * 0.3
                         && EditorFlight.Bend(0.5) > 0.2 && EditorFlight.Bend(0.0) < 0.01 && ck >= 0.999,
                     string.Format("на 45 % пути ближний угол {0:P0} против дальнего {1:P0}; до воронки ближнему {2:F0} px из {3:F0}, дальнему {4:F0} px; прогиб {5:F2}; к эстафете вещество {6:P0}",
-                        near, far, nearGap, middleGap, farGap, EditorFlight.Bend(0.5), ck));
+                        near, far, nearGap, startGap, farGap, EditorFlight.Bend(0.5), ck));
                 var ga = EditorFlight.BuildGrid(0.05, q, target, Point.Empty, 16, 16);
                 var gb = EditorFlight.BuildGrid(0.45, q, target, Point.Empty, 16, 16);
                 // Содержимое гнётся вместе с краем.
                 double bowStart = RowBow(ga, 16);
                 double bowMid = RowBow(gb, 16);
-                UxCheck("содержимое гнётся вместе с краем", bowStart < 0.02 && bowMid > bowEarly(bowStart) && EditorFlight.Roundness(0.45) > 0.9 && EditorFlight.Roundness(0.0) < 0.05,
+                UxCheck("содержимое гнётся вместе с краем", bowStart < 0.02 && bowMid > MidBowThreshold(bowStart) && EditorFlight.Roundness(0.45) > 0.9 && EditorFlight.Roundness(0.0) < 0.05,
                     string.Format("прогиб верхнего ряда сетки: в начале {0:P1}, на середине {1:P1}; скругление к середине {2:P0}",
                         bowStart, bowMid, EditorFlight.Roundness(0.45)));
                 double na = EditorFlight.CornerProgress(0.10, 1.0, 1.0);
@@ -195,10 +195,10 @@ namespace WindowCapture.App
                 bool scaling = scales.Count > 4 && s0 - s1 > 0.05;
                 // The sample at index Count / 2 stands for the middle of the slide. It must lie
                 // strictly between the start and end scales, at least 0.01 from each.
-                double min = scales.Count > 4 ? scales[scales.Count / 2] : 0; // около середины пути
-                UxCheck("масштаб снимка идёт вместе с панелью", scaling && min < s0 - 0.01 && min > s1 + 0.01,
+                double mid = scales.Count > 4 ? scales[scales.Count / 2] : 0; // около середины пути
+                UxCheck("масштаб снимка идёт вместе с панелью", scaling && mid < s0 - 0.01 && mid > s1 + 0.01,
                     string.Format("масштаб по ходу выезда: начало {0:F3}, середина {1:F3}, конец {2:F3}",
-                        s0, min, s1));
+                        s0, mid, s1));
                 foreach (string line in slideTrace.Split('\n')) if (line.Length > 0) PerformanceLogger.Event("ux", "кадр панели: " + line);
             }
             catch (Exception ex) { UxCheck("панель Word", false, ex.ToString()); }
@@ -236,10 +236,10 @@ namespace WindowCapture.App
                 {
                     sg.Clear(Theme.Panel);
                     // A fixed seed keeps the bars the same on every run.
-                    var pen = new Random(11);
+                    var rnd = new Random(11);
                     for (int i = 0; i < 60; i++)
-                        using (var b = new SolidBrush(Color.FromArgb(80 + pen.Next(120), Theme.Text)))
-                            sg.FillRectangle(b, 40, 40 + i * 17, 200 + pen.Next(start.Width - 300), 9);
+                        using (var b = new SolidBrush(Color.FromArgb(80 + rnd.Next(120), Theme.Text)))
+                            sg.FillRectangle(b, 40, 40 + i * 17, 200 + rnd.Next(start.Width - 300), 9);
                 }
                 bool done = false;
                 // Перед замером — как на машине, где ключ уже запускали хоть раз.
@@ -469,7 +469,7 @@ namespace WindowCapture.App
                 g.FillRectangle(brush, 0, 0, size.Width, 40 * scale);
                 // A fixed seed gives the same numbers, noise and codes on every run, so
                 // measurements can be compared between runs.
-                var pen = new Random(7);
+                var rnd = new Random(7);
                 float rowH = 22f * scale;
                 float colW = 140f * scale;
                 // Rows run until they cover 65 % of the height. At 1080p rowH is 22 and the limit
@@ -479,7 +479,7 @@ namespace WindowCapture.App
                     float y = 60f * scale + r * rowH;
                     g.DrawLine(line, 0, y, size.Width * 0.6f, y);
                     for (int col = 0; col * colW < size.Width * 0.6f; col++)
-                        g.DrawString(pen.Next(1000, 99999).ToString("N0"), font, text, col * colW + 4 * scale, y + 3 * scale);
+                        g.DrawString(rnd.Next(1000, 99999).ToString("N0"), font, text, col * colW + 4 * scale, y + 3 * scale);
                 }
                 for (int col = 0; col * colW < size.Width * 0.6f; col++)
                     g.DrawLine(line, col * colW, 60 * scale, col * colW, size.Height * 0.65f + 60 * scale);
@@ -496,7 +496,7 @@ namespace WindowCapture.App
                         int o = row * bd.Stride + x * 4;
                         // The same noise value goes into all three colour channels, so the noise
                         // shifts brightness without changing the hue.
-                        int n = pen.Next(40);
+                        int n = rnd.Next(40);
                         // Bytes of a 32bppArgb pixel sit in memory as blue, green, red, alpha.
                         // Each channel stays within a byte: blue peaks at 90 + 119 + 39 = 248,
                         // green at 60 + 149 + 39 = 248, red at 140 + 39 = 179.
@@ -509,7 +509,7 @@ namespace WindowCapture.App
                 // Save.
                 bmp.UnlockBits(bd);
                 for (int row = 0; row < 30; row++)
-                    g.DrawString("Строка журнала событий номер " + row + ": операция выполнена, код 0x" + pen.Next().ToString("X8"),
+                    g.DrawString("Строка журнала событий номер " + row + ": операция выполнена, код 0x" + rnd.Next().ToString("X8"),
                         font, text, 10 * scale, size.Height * 0.72f + row * 14 * scale);
                 bmp.Save(path, ImageFormat.Png);
             }

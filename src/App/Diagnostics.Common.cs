@@ -23,14 +23,14 @@ namespace WindowCapture.App
         static int geometryFails;
 
         /// <summary>Один случай проверки разделов: имя, текст документа и ожидаемые введение и вывод.</summary>
-        sealed class kp<T1, T2, T3, T4>
+        sealed class SectionCase<T1, T2, T3, T4>
         {
             public readonly T1 Name;
             public readonly T2 Text;
             public readonly T3 Intro;
             public readonly T4 Concl;
 
-            public kp(T1 name, T2 text, T3 intro, T4 concl)
+            public SectionCase(T1 name, T2 text, T3 intro, T4 concl)
             {
                 Name = name; Text = text; Intro = intro; Concl = concl;
             }

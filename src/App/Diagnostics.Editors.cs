@@ -52,7 +52,7 @@ namespace WindowCapture.App
             // blue one (30,60,220).
             Func<Color, bool> isRed = c => c.R > 150 && c.G < 90 && c.B < 90;
             Func<Color, bool> isBlue = c => c.B > 150 && c.R < 90 && c.G < 120;
-            Action<string, bool, Color> cd = (name, ok, col) =>
+            Action<string, bool, Color> report = (name, ok, col) =>
             {
                 if (ok) PerformanceLogger.Event("два редактора", "PASS: {0}", name);
                 else { PerformanceLogger.Event("два редактора", "FAIL: {0}: {1},{2},{3}", name, col.R, col.G, col.B); fails++; }
@@ -79,24 +79,24 @@ namespace WindowCapture.App
                     f1.Bounds = new Rectangle(work.Left + 20, work.Top + 20, work.Width / 2 - 40, work.Height - 60);
                     f1.Show();
                     Pump(900);
-                    cd("первый снимок виден", isRed(average(f1)), average(f1));
+                    report("первый снимок виден", isRed(average(f1)), average(f1));
 
                     f2 = new EditorForm(b2, p2);
                     f2.StartPosition = FormStartPosition.Manual;
                     f2.Bounds = new Rectangle(work.Left + work.Width / 2 + 20, work.Top + 20, work.Width / 2 - 40, work.Height - 60);
                     f2.Show();
                     Pump(900);
-                    cd("второй снимок виден", isBlue(average(f2)), average(f2));
+                    report("второй снимок виден", isBlue(average(f2)), average(f2));
 
                     // The first editor is checked again after the second opens, since a new editor
                     // taking the shared surface would show up here as black or wrong colour in the
                     // first.
-                    cd("первый снимок остался при втором", isRed(average(f1)), average(f1));
+                    report("первый снимок остался при втором", isRed(average(f1)), average(f1));
 
                     // возврат к первому окну
                     f1.Activate(); Pump(600);
-                    cd("первый снимок после возврата к нему", isRed(average(f1)), average(f1));
-                    cd("второй снимок, когда активен первый", isBlue(average(f2)), average(f2));
+                    report("первый снимок после возврата к нему", isRed(average(f1)), average(f1));
+                    report("второй снимок, когда активен первый", isBlue(average(f2)), average(f2));
 
                     // закрытие второго окна не должно утащить поверхность первого
                     f2.Close(); f2.Dispose(); f2 = null;
@@ -106,7 +106,7 @@ namespace WindowCapture.App
                     // released.
                     f1.Invalidate(true);
                     Pump(400);
-                    cd("первый снимок после закрытия второго", isRed(average(f1)), average(f1));
+                    report("первый снимок после закрытия второго", isRed(average(f1)), average(f1));
                 }
             }
             catch (Exception ex)

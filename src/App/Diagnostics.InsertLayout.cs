@@ -80,8 +80,8 @@ namespace WindowCapture.App {
           e = WordIntegration.InsertImageWithCaption(tall2, caption, "второй вертикальный снимок");
         LayoutCheck("вставлен вертикальный рисунок после занятой страницы", e, e ? "" : WordIntegration.LastConnectError ?? "");
         bool f;
-        using (Bitmap lagging = TestPicture(375, 592, Color.FromArgb(90, 90, 110)))
-          f = WordIntegration.InsertImageWithCaption(lagging, caption, "узкий снимок из отчёта");
+        using (Bitmap narrow = TestPicture(375, 592, Color.FromArgb(90, 90, 110)))
+          f = WordIntegration.InsertImageWithCaption(narrow, caption, "узкий снимок из отчёта");
         LayoutCheck("вставлен узкий снимок 375x592", f, f ? "" : WordIntegration.LastConnectError ?? "");
         // Everything below indexes pictures 1 to 6 by insertion order, so one failed insert stops
         // the check.
@@ -181,14 +181,14 @@ namespace WindowCapture.App {
         // Вставка рисунка при сломанной закладке вывода: закладка
         // растянута от второго рисунка до конца документа.
         try {
-          int lastShape = ProbeShapeCount(doc);
-          int allBeforeChk = CountOccurrences(ProbeText(doc), "Проверочное описание");
+          int shapesExpected = ProbeShapeCount(doc);
+          int descriptionsExpected = CountOccurrences(ProbeText(doc), "Проверочное описание");
           // The bookmark starts two characters before picture 2 so that the picture and everything
           // after it fall inside the broken conclusion bookmark; Math.Max keeps the start at or
           // above 0.
-          int tail = Com.GetInt(Com.Get(Com.Call(shapes, "Item", 2), "Range"), "Start") - 2;
+          int bookmarkStart = Com.GetInt(Com.Get(Com.Call(shapes, "Item", 2), "Range"), "Start") - 2;
           int to = Com.GetInt(Com.Get(doc, "Content"), "End") - 1;
-          Com.Call(Com.Get(doc, "Bookmarks"), "Add", "AF_Conclusion", Com.Call(doc, "Range", Math.Max(0, tail), to));
+          Com.Call(Com.Get(doc, "Bookmarks"), "Add", "AF_Conclusion", Com.Call(doc, "Range", Math.Max(0, bookmarkStart), to));
           bool broken = InsertProbePictures(caption, "при сломанной закладке", 1);
           LayoutCheck("рисунок вставлен при сломанной закладке", broken,
             broken ? "" : WordIntegration.LastConnectError ?? "");
@@ -196,7 +196,7 @@ namespace WindowCapture.App {
             CheckProbeOrder(doc, "при сломанной закладке", 1);
             // The expected counts go up only when the insert succeeded, so the checks after the
             // rebuild compare against what is really in the document.
-            lastShape++; allBeforeChk++;
+            shapesExpected++; descriptionsExpected++;
           }
           // Сборка вывода при сломанной закладке обязана переписать вывод
           // и не тронуть ни рисунки, ни их описания.
@@ -205,11 +205,11 @@ namespace WindowCapture.App {
           int shapesAfter = ProbeShapeCount(doc);
           LayoutCheck("вывод собирается при сломанной закладке", regenerated,
             regenerated ? "" : WordIntegration.LastConnectError ?? "");
-          LayoutCheck("сборка вывода не удаляет рисунки", shapesAfter == lastShape,
-            string.Format("рисунков было {0}, стало {1}", lastShape, shapesAfter));
+          LayoutCheck("сборка вывода не удаляет рисунки", shapesAfter == shapesExpected,
+            string.Format("рисунков было {0}, стало {1}", shapesExpected, shapesAfter));
           LayoutCheck("сборка вывода не удаляет описания",
-            CountOccurrences(ProbeText(doc), "Проверочное описание") == allBeforeChk,
-            string.Format("описаний было {0}, стало {1}", allBeforeChk,
+            CountOccurrences(ProbeText(doc), "Проверочное описание") == descriptionsExpected,
+            string.Format("описаний было {0}, стало {1}", descriptionsExpected,
               CountOccurrences(ProbeText(doc), "Проверочное описание")));
           CheckConclusionLast(doc, "после сборки при сломанной закладке");
           CheckConclusionMark(doc, "после сборки при сломанной закладке");

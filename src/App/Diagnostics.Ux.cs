@@ -125,7 +125,7 @@ namespace WindowCapture.App
         /// <summary>
         /// The threshold never falls below 0.03; a start of 0.01 gives 0.04.
         /// </summary>
-        private static double bowEarly(double start) { return Math.Max(0.03, start * 4.0); }
+        private static double MidBowThreshold(double start) { return Math.Max(0.03, start * 4.0); }
 
         private static double Waist(PointF[] grid, int cols, int rows)
         {
@@ -233,11 +233,11 @@ namespace WindowCapture.App
                 // result is reported but may be cancelled.
                 FormClosingEventArgs programExit = new FormClosingEventArgs(CloseReason.ApplicationExitCall, false);
                 onClosing.Invoke(f, new object[] { programExit });
-                FormClosingEventArgs programClose = new FormClosingEventArgs(CloseReason.UserClosing, false);
-                onClosing.Invoke(f, new object[] { programClose });
+                FormClosingEventArgs userClose = new FormClosingEventArgs(CloseReason.UserClosing, false);
+                onClosing.Invoke(f, new object[] { userClose });
                 // Enabled is not restored when an exception occurs before this line.
                 WindowReveal.Enabled = wasEnabled;
-                UxCheck("выход из программы не отменяется волной", !programExit.Cancel, string.Format("закрытие по выходу: отмена {0}; закрытие человеком: отмена {1} (там волна уместна)", programExit.Cancel ? "ДА" : "нет", programClose.Cancel ? "да" : "нет"));
+                UxCheck("выход из программы не отменяется волной", !programExit.Cancel, string.Format("закрытие по выходу: отмена {0}; закрытие человеком: отмена {1} (там волна уместна)", programExit.Cancel ? "ДА" : "нет", userClose.Cancel ? "да" : "нет"));
             }
             catch (Exception ex) { UxCheck("выход из программы не отменяется волной", false, ex.Message); }
             finally { try { if (f != null) { f.Hide(); f.Dispose(); } } catch { } }
@@ -260,13 +260,13 @@ namespace WindowCapture.App
                 // When the busy signal does not arrive within 2 s, the measurement still runs.
                 busy.WaitOne(2000);
 
-                Stopwatch gap = Stopwatch.StartNew();
+                Stopwatch clock = Stopwatch.StartNew();
                 double worst = 0.0, prev = 0.0;
-                while (gap.ElapsedMilliseconds < 700)
+                while (clock.ElapsedMilliseconds < 700)
                 {
                     Application.DoEvents();
                     System.Threading.Thread.Sleep(1);
-                    double now = gap.Elapsed.TotalMilliseconds;
+                    double now = clock.Elapsed.TotalMilliseconds;
                     // The largest gap between consecutive DoEvents passes in 700 ms; the check
                     // passes when it stays under 120 ms.
                     worst = Math.Max(worst, now - prev);
@@ -351,12 +351,12 @@ namespace WindowCapture.App
                 UxCheck("снимок садится ровно на своё место в окне", Math.Abs(s1.X - picture.X) < 1.5 && Math.Abs(s1.Y - picture.Y) < 1.5 && Math.Abs(s1.Width - picture.Width) < 1.5 && Math.Abs(s1.Height - picture.Height) < 1.5, string.Format("{0} вместо {1}", Rectangle.Round(s1), picture));
                 RectangleF mid = CaptureArrival.Frame(0.4, from, picture);
                 double sx = mid.X + mid.Width / 2.0, sy = mid.Y + mid.Height / 2.0;
-                double ghx = from.X + from.Width / 2.0, ghy = from.Y + from.Height / 2.0;
+                double fromX = from.X + from.Width / 2.0, fromY = from.Y + from.Height / 2.0;
                 double hx = picture.X + picture.Width / 2.0, hy = picture.Y + picture.Height / 2.0;
-                double pathLength = Math.Sqrt((hx - ghx) * (hx - ghx) + (hy - ghy) * (hy - ghy));
+                double pathLength = Math.Sqrt((hx - fromX) * (hx - fromX) + (hy - fromY) * (hy - fromY));
                 // Perpendicular distance of the midpoint at t=0.4 from the straight line between
                 // the centres; over 6 px counts as an arc.
-                double away = pathLength < 1 ? 0 : Math.Abs((hx - ghx) * (ghy - sy) - (ghx - sx) * (hy - ghy)) / pathLength;
+                double away = pathLength < 1 ? 0 : Math.Abs((hx - fromX) * (fromY - sy) - (fromX - sx) * (hy - fromY)) / pathLength;
                 UxCheck("снимок идёт по дуге, а не по прямой", away > 6, string.Format("отклонение {0:F0} px на пути {1:F0} px", away, pathLength));
                 RectangleF appearAt = CaptureArrival.Frame(0.484, from, picture);
                 double distance = Math.Sqrt(Math.Pow(appearAt.X + appearAt.Width / 2.0 - hx, 2) + Math.Pow(appearAt.Y + appearAt.Height / 2.0 - hy, 2));

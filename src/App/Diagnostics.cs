@@ -162,15 +162,15 @@ namespace WindowCapture.App
                 // conclusion are expected. Paragraphs are separated by \r.
                 var cases = new[]
                 {
-                    new kp<string, string, bool, bool>("пустой", "Текст работы без разделов.", false, false),
-                    new kp<string, string, bool, bool>("введение",
+                    new SectionCase<string, string, bool, bool>("пустой", "Текст работы без разделов.", false, false),
+                    new SectionCase<string, string, bool, bool>("введение",
                         "ВВЕДЕНИЕ\rАктуальность темы.\rГЛАВА 1\rТекст.", true, false),
-                    new kp<string, string, bool, bool>("введение строчными", "Введение\rТекст.", true, false),
-                    new kp<string, string, bool, bool>("заключение", "Глава 1\rТекст.\rЗАКЛЮЧЕНИЕ\rИтоги.", false, true),
-                    new kp<string, string, bool, bool>("вывод", "Текст.\rВывод\rИтоги.", false, true),
+                    new SectionCase<string, string, bool, bool>("введение строчными", "Введение\rТекст.", true, false),
+                    new SectionCase<string, string, bool, bool>("заключение", "Глава 1\rТекст.\rЗАКЛЮЧЕНИЕ\rИтоги.", false, true),
+                    new SectionCase<string, string, bool, bool>("вывод", "Текст.\rВывод\rИтоги.", false, true),
                     // Заголовок — целый абзац без точки: «Вывод по главе показывает
                     // рост.» внутри фразы не считается заголовком.
-                    new kp<string, string, bool, bool>("вывод внутри фразы", "Вывод по главе показывает рост.\rВо введении сказано.", false, false),
+                    new SectionCase<string, string, bool, bool>("вывод внутри фразы", "Вывод по главе показывает рост.\rВо введении сказано.", false, false),
                 };
                 foreach (var c in cases)
                 {

@@ -53,13 +53,13 @@ namespace WindowCapture.UI
             int buttons = Dpi.Px(44);
             /* Окно всегда помещается на экран. Мало места — у текста полоса
              * прокрутки. */
-            int screen = Math.Max(Dpi.Px(240),
+            int maxHeight = Math.Max(Dpi.Px(240),
                 Screen.FromPoint(Cursor.Position).WorkingArea.Height - Dpi.Px(48));
             // Height is capped to the working area of the screen under the cursor minus 48 px, and
             // never below 240 px. With less room, the text panel shrinks and scrolls instead of
             // pushing the buttons off screen.
             ClientSize = new Size(width,
-                Math.Min(screen, DarkTitleBar.Height + Dpi.Px(20) + height
+                Math.Min(maxHeight, DarkTitleBar.Height + Dpi.Px(20) + height
                     + Dpi.Px(22) + buttons + Dpi.Px(20)));
 
             DarkTitleBar.Apply(this, caption ?? "Autoformat", false);

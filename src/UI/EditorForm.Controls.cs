@@ -190,7 +190,7 @@ namespace WindowCapture.UI {
                         // Checked before SelectInsertDocumentAndBookmark runs, because the
                         // missing-bookmark branch below needs it once the selection has returned
                         // null.
-                        bool renderBookmark = App.AssignmentManager.LooksLikeRenderStyleTask(aiText);
+                        bool renderStyleTask = App.AssignmentManager.LooksLikeRenderStyleTask(aiText);
                         resolvedAiText = SelectInsertDocumentAndBookmark(aiText, request.Document,
                             true, out match, out picturesLocked,
                             request.Marked, request.Marks, request.Focus, ref bookmarkValidation);
@@ -198,16 +198,16 @@ namespace WindowCapture.UI {
                         // queue exists and the caption looks like a render-style task, the insert
                         // is still queued. Otherwise the run ends with the document unchanged.
                         if (resolvedAiText == null) {
-                            if (App.BackgroundInsert.Available && renderBookmark) {
+                            if (App.BackgroundInsert.Available && renderStyleTask) {
                                 App.PerformanceLogger.Event("вставка", "нет НИР-закладки — вставляю в фоне после дорисовки разметки");
-                                Bitmap internalReview = null;
+                                Bitmap painted = null;
                                 if (request.MarkedPainterBase != null &&
-                                    TextualMarkPainter.TryPaint(request.MarkedPainterBase, ref internalReview) &&
-                                    internalReview != null) {
+                                    TextualMarkPainter.TryPaint(request.MarkedPainterBase, ref painted) &&
+                                    painted != null) {
                                     // The painted copy replaces the original image, which is
                                     // disposed first so only one bitmap is owned by the request.
                                     request.Image.Dispose(); request.Image = null;
-                                    request.Image = internalReview;
+                                    request.Image = painted;
                                     App.PerformanceLogger.Event("вставка", "первичная разметка текста применена до фоновой вставки");
                                 }
                                 // The model copy is dropped unless it is the same object as the

@@ -126,23 +126,23 @@ namespace WindowCapture.UI
                 // zeroed so the final shadow mask matches the target bounds exactly.
                 int frames = FrameLoop.Run(MaximizeMs, k =>
                 {
-                    double crt = MaximizeCurve(k);
+                    double eased = MaximizeCurve(k);
                     if (k >= 1) artPad = 0;
                     WindowCapture.Native.WinApi.RenderFrame(surface.Handle, gg => CompositeFrame(gg,
                         initial, toCenter.X - fromCenter.X, toCenter.Y - fromCenter.Y,
-                        1 + (target.Width - start.Width) * crt / stage.Width,
-                        1 + (target.Height - start.Height) * crt / stage.Height,
-                        k < 1 ? art : null, k < 1 ? buttons : null, 1 - crt, artPad));
+                        1 + (target.Width - start.Width) * eased / stage.Width,
+                        1 + (target.Height - start.Height) * eased / stage.Height,
+                        k < 1 ? art : null, k < 1 ? buttons : null, 1 - eased, artPad));
                     EditorMotion.Report("корзина",
-                        1 - Distance(CombinedRadii(start, dwmRadius), CombinedRadii(target, dwmRadius)) * crt);
+                        1 - Distance(CombinedRadii(start, dwmRadius), CombinedRadii(target, dwmRadius)) * eased);
                     // The shadow bounds interpolate between start and target and are inflated by
                     // artPad scaled by 1 - k, so the padding shrinks to zero by the last frame.
-                    Rectangle fb = Rectangle.Round(RectangleF.Inflate(Lerp(start, target, crt),
+                    Rectangle frameBounds = Rectangle.Round(RectangleF.Inflate(Lerp(start, target, eased),
                         (float)(artPad * (1 - k)), (float)(artPad * (1 - k))));
-                    int fdwm = (int)Math.Round(dwmRadius * AnimationSurface.FrameDwmFraction(k));
-                    surface.StampShadowMask(fb, PaletteLerp(start, target, crt), fdwm); EditorMotion.Report("стекло рамка", surface.MaskFraction());
-                    Rectangle fhb = Rectangle.Round(Lerp(hintsBeforeBounds, hintsAfterBounds, crt));
-                    surface.StampShadowMask(fhb, (int)Distance(CombinedRadii(hintsBeforeBounds, 0), CombinedRadii(hintsAfterBounds, 0)) * crt, 0); EditorMotion.Report("подсказки стекло", surface.MaskFraction());
+                    int frameRadius = (int)Math.Round(dwmRadius * AnimationSurface.FrameDwmFraction(k));
+                    surface.StampShadowMask(frameBounds, ShadowStrength(start, target, eased), frameRadius); EditorMotion.Report("стекло рамка", surface.MaskFraction());
+                    Rectangle hintsBounds = Rectangle.Round(Lerp(hintsBeforeBounds, hintsAfterBounds, eased));
+                    surface.StampShadowMask(hintsBounds, (int)Distance(CombinedRadii(hintsBeforeBounds, 0), CombinedRadii(hintsAfterBounds, 0)) * eased, 0); EditorMotion.Report("подсказки стекло", surface.MaskFraction());
                 });
                 PerformanceLogger.Event("разворот", "композиция: {0} кадров, max {1:F1} мс",
                     frames, FrameLoop.WorstGap());
@@ -216,8 +216,8 @@ namespace WindowCapture.UI
         private void GlassLeaveTimer_Tick(object sender, EventArgs e)
         {
             if (scrollContainer == null) return;
-            Point scrollPos = Cursor.Position;
-            Point clientPt = scrollContainer.PointToClient(scrollPos);
+            Point cursorScreen = Cursor.Position;
+            Point clientPt = scrollContainer.PointToClient(cursorScreen);
             UpdateGlassButtons(clientPt, updateCursor: true);
         }
 
@@ -550,11 +550,11 @@ namespace WindowCapture.UI
                     blend * 0.9f, Dpi.Px(18), 0f));
                 return;
             }
-            bool preview2 = layout == 1;
-            Hint[] all = preview2 ? Hints.ForEditorEssentials() : Hints.ForEditor();
+            bool essentialsOnly = layout == 1;
+            Hint[] all = essentialsOnly ? Hints.ForEditorEssentials() : Hints.ForEditor();
             // Горячие клавиши шаблона
             string keys = KeyBindings.CopyAndClose + "|" + KeyBindings.Undo + "|" + KeyBindings.Cancel + "|"
-                        + KeyBindings.ToggleAltMode + "|" + (preview2 ? "essential" : "full") + "|"
+                        + KeyBindings.ToggleAltMode + "|" + (essentialsOnly ? "essential" : "full") + "|"
                         + Dpi.UiScale.ToString(System.Globalization.CultureInfo.InvariantCulture);
             // The cached bitmap is rebuilt when the viewport size, key bindings, layout level or
             // UI scale change, or when the cache was compact. The key string keeps all of these in

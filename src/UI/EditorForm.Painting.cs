@@ -282,8 +282,8 @@ namespace WindowCapture.UI {
                 if (initial != null) g.DrawImageUnscaled(initial, compositeStart.X - compositeStage.X, compositeStart.Y - compositeStage.Y);
                 return;
             }
-            double crt = Math.Max(0, Math.Min(1, 1 - fade));
-            RectangleF now = Lerp(compositeStart, compositeTarget, crt);
+            double eased = Math.Max(0, Math.Min(1, 1 - fade));
+            RectangleF now = Lerp(compositeStart, compositeTarget, eased);
             Rectangle r = Rectangle.Round(new RectangleF(now.X - compositeStage.X, now.Y - compositeStage.Y, now.Width, now.Height));
             if (DiagBoundsFrame != null) DiagBoundsFrame(Rectangle.Round(now));
             if (r.Width < 2 || r.Height < 2) return;
@@ -300,7 +300,7 @@ namespace WindowCapture.UI {
                 }
                 if (art != null) {
                     PointF from = animImageCenter ?? new PointF(compositeStart.X + compositeStart.Width / 2f, compositeStart.Y + compositeStart.Height / 2f);
-                    float cx = (float)(from.X + dx * crt) - compositeStage.X, cy = (float)(from.Y + dy * crt) - compositeStage.Y;
+                    float cx = (float)(from.X + dx * eased) - compositeStage.X, cy = (float)(from.Y + dy * eased) - compositeStage.Y;
                     float artScale = Math.Min(1f, zoomLevel);
                     float local = zoomLevel / artScale;
                     RectangleF place = new RectangleF(cx - bounds.Width * zoomLevel / 2f - artPad * local, cy - bounds.Height * zoomLevel / 2f - artPad * local,
@@ -370,7 +370,7 @@ namespace WindowCapture.UI {
         /// Strength of the window's shadow between the two bounds, 0…1: a window that fills its
         /// working area has none.
         /// </summary>
-        private static float PaletteLerp(Rectangle start, Rectangle target, double t) {
+        private static float ShadowStrength(Rectangle start, Rectangle target, double t) {
             Func<Rectangle, float> shade = r => {
                 foreach (Screen s in Screen.AllScreens) if (s.WorkingArea == r) return 0f;
                 return 1f;

@@ -36,32 +36,32 @@ namespace WindowCapture.UI
                     { run.Skip("bibliography", "заголовок списка источников не распознан — новые не добавлены, чтобы не появился второй список"); return; }
                     // Дубли уже имеющихся в документе источников откладываются, из остальных берётся
                     // не больше недостающего числа.
-                    var fresh = new List<BibliographyEntry>(); int news = 0;
+                    var setAside = new List<BibliographyEntry>(); int news = 0;
                     foreach (var e in found.Entries)
                     {
                         // Plan items are matched to found entries by object identity, not by text.
                         var item = plan.Items.Find(i => ReferenceEquals(i.Entry, e));
-                        if (item != null && item.Duplicate) { fresh.Add(e); continue; }
+                        if (item != null && item.Duplicate) { setAside.Add(e); continue; }
                         // Non-duplicates are kept up to need and the rest are set aside. For
                         // example, with need = 3 and 5 new entries, 3 are kept and 2 join the
-                        // duplicates in fresh.
-                        if (news < need) news++; else fresh.Add(e);
+                        // duplicates in setAside.
+                        if (news < need) news++; else setAside.Add(e);
                     }
                     // Either everything was a duplicate or need was zero. The finally block still
                     // writes the mark, so a repeat run will not search again.
                     if (news == 0)
                     { run.Skip("bibliography", "подбор по теме нового не нашёл (всё найденное уже есть в списке) — добавьте сами; повторное «Оформить работу» подбирать заново не будет"); return; }
                     // Only the entries not set aside, with their citations, go on to insertion.
-                    var add = found.Without(fresh);
+                    var add = found.Without(setAside);
                     panel.Pumped("Вставляю источники и ссылки…");
                     var ins = WordIntegration.InsertBibliography(run.D, add.Entries, add.Citations, run.Template, options.Alphabetical);
                     if (ins == null)
                     {
                         // Insertion failed, so the found source texts are kept and their location
                         // is reported, so the AI result is not lost.
-                        string order = KeepPaid(run.D, "bibliography", "Список литературы", string.Join("\n", add.Entries.ConvertAll(e => e.Text).ToArray()));
+                        string savedFile = KeepPaid(run.D, "bibliography", "Список литературы", string.Join("\n", add.Entries.ConvertAll(e => e.Text).ToArray()));
                         run.Failed(head + ": " + (WordIntegration.LastConnectError ?? "вставка не удалась")
-                            + (order != null ? ". Найденные источники сохранены: " + order : ""));
+                            + (savedFile != null ? ". Найденные источники сохранены: " + savedFile : ""));
                         return;
                     }
                     placed = ins.Added;
@@ -118,12 +118,12 @@ namespace WindowCapture.UI
             public Action then;
             public bool replaceWritten;
             public SectionBuild() { }
-            public void Finish(string text2, Color tone)
+            public void Finish(string text, Color tone)
             {
                 // When a follow-up step is chained and this one succeeded, only the status is set
                 // and the chain continues. Any other outcome ends the action.
-                if (then != null && tone == Good) { owner.SetStatus(text2, tone); then(); }
-                else owner.Done(text2, tone);
+                if (then != null && tone == Good) { owner.SetStatus(text, tone); then(); }
+                else owner.Done(text, tone);
             }
             public void OnSection(AiService.AiResult r)
             {

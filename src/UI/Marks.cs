@@ -168,20 +168,20 @@ namespace WindowCapture.UI
     {
         /// <summary>
         /// Первичный проход: снимок ложится на непрозрачный белый лист (прозрачные углы и края
-        /// Word показывает по-разному), в <paramref name="internalReview"/> — если там уже
+        /// Word показывает по-разному), в <paramref name="painted"/> — если там уже
         /// картинка того же размера, иначе в новую. Исходник не меняется.
         /// </summary>
-        public static bool TryPaint(Bitmap markedPainterBase, ref Bitmap internalReview)
+        public static bool TryPaint(Bitmap markedPainterBase, ref Bitmap painted)
         {
             if (markedPainterBase == null) return false;
             Size size = markedPainterBase.Size;
             if (size.Width <= 0 || size.Height <= 0) return false;
-            if (internalReview == null || internalReview.Size != size)
+            if (painted == null || painted.Size != size)
             {
-                if (internalReview != null) internalReview.Dispose();
-                internalReview = new Bitmap(size.Width, size.Height, PixelFormat.Format32bppArgb);
+                if (painted != null) painted.Dispose();
+                painted = new Bitmap(size.Width, size.Height, PixelFormat.Format32bppArgb);
             }
-            using (Graphics g = Graphics.FromImage(internalReview))
+            using (Graphics g = Graphics.FromImage(painted))
             {
                 g.Clear(Color.White);
                 g.DrawImageUnscaled(markedPainterBase, 0, 0);

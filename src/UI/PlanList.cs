@@ -36,10 +36,10 @@ namespace WindowCapture.UI
         {
             // This is true only when the new titles match the old ones item for item; only then
             // may the highlight glide from row to row.
-            bool orderChanged = stepTitles != null && titles.Count == stepTitles.Count;
-            if (orderChanged)
-                for (int i = 0; i < titles.Count; i++) if (titles[i] != stepTitles[i]) { orderChanged = false; break; }
-            bool changed = current != currentStep || !orderChanged;
+            bool sameTitles = stepTitles != null && titles.Count == stepTitles.Count;
+            if (sameTitles)
+                for (int i = 0; i < titles.Count; i++) if (titles[i] != stepTitles[i]) { sameTitles = false; break; }
+            bool changed = current != currentStep || !sameTitles;
             titles = stepTitles == null ? new List<string>() : new List<string>(stepTitles);
             marks = stepMarks == null ? new List<string>() : new List<string>(stepMarks);
             current = currentStep;
@@ -52,7 +52,7 @@ namespace WindowCapture.UI
             float targetOpacity = current >= 0 && current < titles.Count ? 1f : 0f;
             // The highlight animates only when the list is on screen and already had a highlighted
             // row; otherwise it jumps straight to the target.
-            if (animate && WindowReveal.Enabled && Visible && IsHandleCreated && orderChanged && selectionRow >= 0)
+            if (animate && WindowReveal.Enabled && Visible && IsHandleCreated && sameTitles && selectionRow >= 0)
             {
                 // The start values are captured before the animation begins, so the glide runs
                 // from where the highlight actually is, even in mid-motion.

@@ -1025,11 +1025,11 @@ namespace WindowCapture.UI
                 }
                 // Packs the modifiers into the bit mask stored in Settings.ActivationModifiers:
                 // Alt = 1, Ctrl = 2, Shift = 4. For example Ctrl+Shift gives 6.
-                int wires = (modifiers & Keys.Alt) != 0 ? 1 : 0;
-                if ((modifiers & Keys.Control) != 0) wires += 2;
-                if ((modifiers & Keys.Shift) != 0) wires += 4;
+                int modifierMask = (modifiers & Keys.Alt) != 0 ? 1 : 0;
+                if ((modifiers & Keys.Control) != 0) modifierMask += 2;
+                if ((modifiers & Keys.Shift) != 0) modifierMask += 4;
                 int oldCustom = customActivation != null ? cmbActivationKey.FindItem(customActivation.Name) : -1;
-                customActivation = new ActivationChoice(wires, (int)dlg.CapturedKey, name);
+                customActivation = new ActivationChoice(modifierMask, (int)dlg.CapturedKey, name);
                 // There is at most one custom item: an existing one is renamed in place, otherwise
                 // a new one is inserted just above the placeholder.
                 if (oldCustom >= 0) cmbActivationKey.Items[oldCustom] = name;

@@ -259,8 +259,8 @@ namespace WindowCapture.UI
             }
             try
             {
-                string ab = WordSubmit.ReadProperty(doc, "AutoformatCourseName");
-                Course course = CourseStore.Load().Find(ab);
+                string courseName = WordSubmit.ReadProperty(doc, "AutoformatCourseName");
+                Course course = CourseStore.Load().Find(courseName);
                 // A course without TemplateId, or with a TemplateId that matches no stored
                 // template, also yields null.
                 if (course != null && !string.IsNullOrEmpty(course.TemplateId))
@@ -1278,16 +1278,16 @@ namespace WindowCapture.UI
             // Заголовок и текст пункта, под ними кнопки с переносом по строкам.
             internal void Fit(int width)
             {
-                float textLeft = TextLeft, textRight = Math.Max(Dpi.Px(40), width - textLeft - Dpi.Px(12));
+                float textLeft = TextLeft, textWidth = Math.Max(Dpi.Px(40), width - textLeft - Dpi.Px(12));
                 using (Graphics g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero))
                 {
                     g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-                    SizeF titleSize = g.MeasureString(Item.Title, titleFont, (int)textRight);
+                    SizeF titleSize = g.MeasureString(Item.Title, titleFont, (int)textWidth);
                     // An empty message is measured as one space, so the row keeps a line of
                     // height.
-                    SizeF textSize = g.MeasureString(string.IsNullOrEmpty(Item.Message) ? " " : Item.Message, textFont, (int)textRight);
-                    titleBox = new RectangleF(textLeft, Pad, textRight, (float)Math.Ceiling(titleSize.Height) + Dpi.Px(2));
-                    textBox = new RectangleF(textLeft, titleBox.Bottom + Dpi.Px(2), textRight, (float)Math.Ceiling(textSize.Height) + Dpi.Px(2));
+                    SizeF textSize = g.MeasureString(string.IsNullOrEmpty(Item.Message) ? " " : Item.Message, textFont, (int)textWidth);
+                    titleBox = new RectangleF(textLeft, Pad, textWidth, (float)Math.Ceiling(titleSize.Height) + Dpi.Px(2));
+                    textBox = new RectangleF(textLeft, titleBox.Bottom + Dpi.Px(2), textWidth, (float)Math.Ceiling(textSize.Height) + Dpi.Px(2));
                 }
                 int buttonTop = (int)Math.Ceiling(textBox.Bottom) + Dpi.Px(6);
 
@@ -2010,14 +2010,14 @@ namespace WindowCapture.UI
 
             internal void Fit(int width)
             {
-                int textLeft = Dpi.Px(30), textRight = Math.Max(Dpi.Px(40), width - textLeft - Dpi.Px(10));
+                int textLeft = Dpi.Px(30), textWidth = Math.Max(Dpi.Px(40), width - textLeft - Dpi.Px(10));
                 using (Graphics g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero))
                 {
                     g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-                    SizeF titleSize = g.MeasureString(Title ?? " ", Font, (int)textRight);
-                    SizeF exampleSize = g.MeasureString(string.IsNullOrEmpty(example) ? " " : example, exampleFont, (int)textRight);
-                    titleBox = new RectangleF(textLeft, Dpi.Px(8), textRight, (float)Math.Ceiling(titleSize.Height) + Dpi.Px(2));
-                    exampleBox = new RectangleF(textLeft, titleBox.Bottom + Dpi.Px(1), textRight, (float)Math.Ceiling(exampleSize.Height) + Dpi.Px(2));
+                    SizeF titleSize = g.MeasureString(Title ?? " ", Font, (int)textWidth);
+                    SizeF exampleSize = g.MeasureString(string.IsNullOrEmpty(example) ? " " : example, exampleFont, (int)textWidth);
+                    titleBox = new RectangleF(textLeft, Dpi.Px(8), textWidth, (float)Math.Ceiling(titleSize.Height) + Dpi.Px(2));
+                    exampleBox = new RectangleF(textLeft, titleBox.Bottom + Dpi.Px(1), textWidth, (float)Math.Ceiling(exampleSize.Height) + Dpi.Px(2));
                 }
                 Size = new Size(width, (int)Math.Ceiling(exampleBox.Bottom) + Dpi.Px(8));
                 Invalidate();
@@ -2452,20 +2452,20 @@ namespace WindowCapture.UI
             internal void Fit(int width)
             {
                 int textLeft = Dpi.Px(26);
-                float textRight = Math.Max((float)Dpi.Px(40), width - textLeft - Dpi.Px(12));
+                float textWidth = Math.Max((float)Dpi.Px(40), width - textLeft - Dpi.Px(12));
                 using (Graphics g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero))
                 {
                     g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-                    SizeF titleSize = g.MeasureString(Item.Title, titleFont, (int)textRight);
-                    SizeF textSize = g.MeasureString(string.IsNullOrEmpty(Item.Message) ? " " : Item.Message, textFont, (int)textRight);
-                    titleBox = new RectangleF(textLeft, Dpi.Px(9), textRight, (float)Math.Ceiling(titleSize.Height) + Dpi.Px(2));
-                    textBox = new RectangleF(textLeft, titleBox.Bottom + Dpi.Px(2), textRight, (float)Math.Ceiling(textSize.Height) + Dpi.Px(2));
+                    SizeF titleSize = g.MeasureString(Item.Title, titleFont, (int)textWidth);
+                    SizeF textSize = g.MeasureString(string.IsNullOrEmpty(Item.Message) ? " " : Item.Message, textFont, (int)textWidth);
+                    titleBox = new RectangleF(textLeft, Dpi.Px(9), textWidth, (float)Math.Ceiling(titleSize.Height) + Dpi.Px(2));
+                    textBox = new RectangleF(textLeft, titleBox.Bottom + Dpi.Px(2), textWidth, (float)Math.Ceiling(textSize.Height) + Dpi.Px(2));
                 }
                 int linkTop = (int)Math.Ceiling(textBox.Bottom);
                 // Any string Tag means the link is hidden.
                 if (!(ShowLink.Tag is string))
                 {
-                    int linkW = Math.Min((int)textRight, Page.TextWidth(ShowLink.Text, ShowLink.Font) + Dpi.Px(6));
+                    int linkW = Math.Min((int)textWidth, Page.TextWidth(ShowLink.Text, ShowLink.Font) + Dpi.Px(6));
                     int linkH = NormControlView.TextHeight(ShowLink.Text, ShowLink.Font, linkW);
                     ShowLink.SetBounds((int)textLeft, linkTop + Dpi.Px(4), linkW, linkH);
                     linkTop = ShowLink.Bottom;
