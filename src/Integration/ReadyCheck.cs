@@ -2263,9 +2263,8 @@ namespace WindowCapture.Integration
             string[] actions = { ActionRenumberFigures, ActionRenumberTables, ActionUpdateToc, ActionInsertToc };
             foreach (string action in actions)
             {
-                string action0 = action;
                 // Only items Classify marked as Auto are fixed, and each action at most once.
-                var item = report.Items.Find(i => i.Action == action0 && i.Remedy == Remedy.Auto);
+                var item = report.Items.Find(i => i.Action == action && i.Remedy == Remedy.Auto);
                 if (item == null) continue;
                 string what = action == ActionRenumberFigures ? "нумерация рисунков"
                     : action == ActionRenumberTables ? "нумерация таблиц"

@@ -17,17 +17,15 @@ namespace WindowCapture.Integration
         private static object FindAppendixHeading(object doc, string[] lines, int protectedEnd)
         {
             var keys = new List<string>();
-            foreach (string l in lines)
+            foreach (string key in lines)
             {
-                string key = l;
                 if (AppendixHeadingKind(key) != 0 && !keys.Contains(key)) keys.Add(key);
             }
             object best = null;
             int bestStart = int.MaxValue;
             foreach (string key in keys)
             {
-                string item = key;
-                foreach (object p in FindParagraphsByStart(doc, item, 20))
+                foreach (object p in FindParagraphsByStart(doc, key, 20))
                 {
                     int st = Com.GetInt(p, "Start");
                     if (st >= bestStart || st < protectedEnd || InsideTableOfContents(doc, p) || InTable(p)) continue;
@@ -116,7 +114,7 @@ namespace WindowCapture.Integration
                     if (work.Section != null) AppendBibliographyEntries(doc, work, texts, template, out sFrom, out sTo);
                     else CreateBibliographySection(doc, work, texts, template, out sFrom, out sTo);
                     MarkGeneratedSection(doc, BibliographyBookmark,
-                        Com.Call(doc, "Range", (object)sFrom, (object)sTo));
+                        Com.Call(doc, "Range", sFrom, sTo));
                     result.Added = work.NewOrder.Count;
                     // Numbers come from work.Number in insertion order. For entries numbered 12 to
                     // 15, FirstNumber is 12 and LastNumber is 15.
@@ -231,7 +229,7 @@ namespace WindowCapture.Integration
             object headingFormat = Com.Get(heading, "ParagraphFormat");
             // если перед заголовком уже стоит разрыв страницы, свой разрыв не ставится
             Com.TrySet(headingFormat, "PageBreakBefore",
-                (object)((headingStart <= 0 ? "" : Com.GetString(Com.Call(doc, "Range", Math.Max(0, headingStart - 2), headingStart), "Text") ?? "").TrimEnd('\r').EndsWith("\f") ? 0 : -1));
+                (headingStart <= 0 ? "" : Com.GetString(Com.Call(doc, "Range", Math.Max(0, headingStart - 2), headingStart), "Text") ?? "").TrimEnd('\r').EndsWith("\f") ? 0 : -1);
             Com.TrySet(headingFormat, "SpaceBefore", 0f);
             StyleGeneratedBody(entries);
             ApplyTemplateTypography(entries, template, sectionHeading: false);

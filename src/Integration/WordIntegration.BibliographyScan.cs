@@ -548,9 +548,8 @@ namespace WindowCapture.Integration
         private static BibliographySection FindBibliographySection(object doc, string[] lines)
         {
             var headings = new List<string>();
-            foreach (string pr in lines)
+            foreach (string l in lines)
             {
-                string l = pr;
                 if (IsBibliographyHeadingText(l) && !headings.Contains(l)) headings.Add(l);
             }
             // If no line of the text looks like a heading, Word is never searched.
@@ -578,12 +577,10 @@ namespace WindowCapture.Integration
                 // contents and table cells don't count.
                 int lastStart = -1;
                 bool matched = false;
-                foreach (string pr in headings)
+                foreach (string heading in headings)
                 {
-                    string heading = pr;
-                    foreach (object raw in FindParagraphsByStart(doc, heading, 40))
+                    foreach (object r in FindParagraphsByStart(doc, heading, 40))
                     {
-                        object r = raw;
                         matched = true;
                         if (!IsBibliographyHeadingText(Com.GetString(r, "Text")) || InsideTableOfContents(doc, r) || InTable(r)) continue;
                         int st = Com.GetInt(r, "Start");

@@ -359,9 +359,8 @@ namespace WindowCapture.Integration
                 }
                 object best = null;
                 bool bestInline = false;
-                foreach (var item in items)
+                foreach (object para in items)
                 {
-                    object para = item;
                     string name = ParagraphText(para);
                     // The loop leaves best at the last matching heading, so a later conclusion
                     // wins over an earlier one.
@@ -369,9 +368,8 @@ namespace WindowCapture.Integration
                 }
                 if (best == null)
                 {
-                    foreach (var item in items)
+                    foreach (object para in items)
                     {
-                        object para = item;
                         string text = ParagraphText(para);
                         if (IsWorkInlineSection(text))
                         {

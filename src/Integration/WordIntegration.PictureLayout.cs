@@ -518,7 +518,7 @@ namespace WindowCapture.Integration
             float nativeWidth, nativeHeight;
             // If the native size is unknown, only the text width limits the stretch.
             if (!NativeSize(shape, out nativeWidth, out nativeHeight)) return textWidth;
-            float limit = nativeWidth * 1f;
+            float limit = nativeWidth * MaxUpscale;
             if (limit < textWidth)
                 WindowCapture.App.PerformanceLogger.Event("word", "увеличение ограничено разрешением снимка: {0:0} pt вместо {1:0}", limit, textWidth);
             return Math.Min(textWidth, limit);

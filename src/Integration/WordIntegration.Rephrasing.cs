@@ -303,8 +303,7 @@ namespace WindowCapture.Integration
                             // Only captions with a description after the separator are rephrased.
                             if (rest.Length > 2)
                             {
-                                var item_c = new DocumentTextItem { ParagraphIndex = i, OriginalText = text, TextToRephrase = rest, IsCaption = true, CaptionPrefix = prefix };
-                                items.Add(item_c);
+                                items.Add(new DocumentTextItem { ParagraphIndex = i, OriginalText = text, TextToRephrase = rest, IsCaption = true, CaptionPrefix = prefix });
                                 Log("Found caption [" + i + "]: " + text.Substring(0, Math.Min(80, text.Length)));
                             }
                             continue;
@@ -379,8 +378,7 @@ namespace WindowCapture.Integration
                         {
                             // The 1-based paragraph index is what ApplyReplacements uses to find
                             // the paragraph again.
-                            var item_d = new DocumentTextItem { ParagraphIndex = i, OriginalText = text, TextToRephrase = text, IsCaption = false, CaptionPrefix = null };
-                            items.Add(item_d);
+                            items.Add(new DocumentTextItem { ParagraphIndex = i, OriginalText = text, TextToRephrase = text, IsCaption = false, CaptionPrefix = null });
                             Log("Found description [" + i + "]: " + text.Substring(0, Math.Min(60, text.Length)));
                         }
                     }

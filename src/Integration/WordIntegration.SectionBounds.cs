@@ -20,7 +20,7 @@ namespace WindowCapture.Integration {
                 if (Com.GetInt(Com.Get(doc, "TablesOfContents"), "Count") > 0) return false; // оглавление полем обновляет Word
                 object paras = Com.Get(doc, "Paragraphs");
                 // The contents heading is looked for only among the first 400 paragraphs, and the
-                // list is capped at 80 lines (line 33).
+                // list is capped at 80 lines.
                 int count = Math.Min(Com.GetInt(paras, "Count"), 400);
                 object head = null;
                 for (int i = 1; i <= count && head == null; i++) {
@@ -73,7 +73,7 @@ namespace WindowCapture.Integration {
                     if (actual <= 0 || actual.ToString() == shown) continue;
                     // The number's offset inside the line text is added to the paragraph start.
                     // This only holds if every character of the text maps to one document
-                    // position, which line 61 checks before writing.
+                    // position, which is checked before writing.
                     int numStart = Com.GetInt(rr, "Start") + m.Groups[2].Index;
                     object numRange = Com.Call(doc, "Range", numStart, numStart + shown.Length);
                     // Fields, hidden text or other objects in the line can shift positions against
@@ -105,7 +105,7 @@ namespace WindowCapture.Integration {
         static string ManualContentsKey(string text) {
             string k = CleanHeading(text);
             // Only upper-case "ГЛАВА"/"РАЗДЕЛ" are stripped here, so CleanHeading is expected to
-            // return upper case. Line 90 strips both cases because it works on the raw title.
+            // return upper case. FindHeadingParagraphAfter strips both cases because it works on the raw title.
             k = Regex.Replace(k, @"^(?:ГЛАВА|РАЗДЕЛ)\s+(?:\d+|[IVX]+)\.?\s*", "");
             // Replacing Ё with Е and dropping straight and typographic quotes lets «Анализ» in the
             // list match "Анализ" in the text.
@@ -115,7 +115,7 @@ namespace WindowCapture.Integration {
         // абзац в [from;to) вне таблицы, чей ключ равен ключу записи; если таких несколько — не трогаем
         static object FindHeadingParagraphAfter(object doc, string title, string key, int from, int to) {
             // The Find text is the title without a chapter or section word and numeral, or without
-            // a leading outline number like "1.2." or "3)". The key comparison at 101 still
+            // a leading outline number like "1.2." or "3)". The key comparison below still
             // requires the whole paragraph to match, so a heading typed without its number is
             // found too.
             string name = Regex.Replace(title, @"^\s*(?:(?:ГЛАВА|Глава|РАЗДЕЛ|Раздел)\s+(?:\d+|[IVX]+)\.?\s*|\d+(?:\.\d+)*[.)]?\s*)", "").Trim();

@@ -53,7 +53,7 @@ namespace WindowCapture.Integration {
           continue;
         }
         // Два заголовка в одной строке через вертикальную табуляцию — так Word записывает
-        // табличную ячейку: "ХОД РАБОТЫ\vВыводы" и "25\vВыводы" (voutput_1/5). Младший
+        // табличную ячейку: "ХОД РАБОТЫ\vВыводы" и "25\vВыводы". Младший
         // отделяется в отдельную строку, иначе идущий на нём вывод теряется.
         string inlineHeading = null;
         if (!IsWorkSection(line, intro)) {
@@ -128,7 +128,7 @@ namespace WindowCapture.Integration {
             }
             string sectionParagraph;
             // Подпись подтверждается так же, как под заголовком: отдельный абзац с письменным
-            // текстом, а не рисунок или его описание (voutput_30: «Цель» и «Задача»).
+            // текстом, а не рисунок или его описание («Цель» и «Задача»).
             if (SectionBody(next, out sectionParagraph) == SectionFill.Written) {
               subheading = concluding;
               first = sectionParagraph;

@@ -123,13 +123,11 @@ namespace WindowCapture.Integration {
                     object aBlock = Com.Call(doc, "Range", firstAuthorParaStart, firstAuthorParaStart + autLen - 1);
                     object aPf = Com.Get(aBlock, "ParagraphFormat");
                     Com.TrySet(aPf, "Alignment", 0);          // wdAlignParagraphLeft
-                    object aPf2 = Com.Get(aBlock, "ParagraphFormat");
                     // A 9 cm left indent places the author block in the right half of the page
                     // while its lines stay left-aligned.
-                    Com.TrySet(aPf2, "LeftIndent", Com.Cm(9f));
+                    Com.TrySet(aPf, "LeftIndent", Com.Cm(9f));
                 }
 
-                object r1 = Com.Call(doc, "Range", 0, end);
                 object r2 = Com.Call(doc, "Range", end, end);
                 Com.Call(r2, "InsertBreak", 7);          // wdPageBreak
                 try {

@@ -631,11 +631,10 @@ namespace WindowCapture.Integration
 
             if (wantDocx)
             {
-                string dExt = ext;
-                if (dExt != ".docx" && dExt != ".docm")
-                    outcome.Notes.Add("Документ в формате " + dExt + " — копия сохранена как есть. Многие вузы просят DOCX: сохраните работу как .docx");
-                string target = Path.Combine(folder, baseName + dExt);
-                var o = new Output { Path = target, Format = dExt.TrimStart('.').ToUpperInvariant(), Replaced = File.Exists(target) };
+                if (ext != ".docx" && ext != ".docm")
+                    outcome.Notes.Add("Документ в формате " + ext + " — копия сохранена как есть. Многие вузы просят DOCX: сохраните работу как .docx");
+                string target = Path.Combine(folder, baseName + ext);
+                var o = new Output { Path = target, Format = ext.TrimStart('.').ToUpperInvariant(), Replaced = File.Exists(target) };
 
                 Say(progress, "Копирую документ…");
                 CopyShared(facts.FullName, target);
@@ -1379,10 +1378,9 @@ namespace WindowCapture.Integration
                 if (part.Uri == newUri || PackUriHelper.IsRelationshipPartUri(part.Uri)) continue;
                 foreach (PackageRelationship rel in part.GetRelationships().ToList())
                 {
-                    var rel2 = rel;
-                    if (rel2.TargetMode != TargetMode.Internal) continue;
-                    if (PackUriHelper.ResolvePartUri(part.Uri, rel2.TargetUri) != old.Uri) continue;
-                    string id = rel2.Id, rtype = rel2.RelationshipType;
+                    if (rel.TargetMode != TargetMode.Internal) continue;
+                    if (PackUriHelper.ResolvePartUri(part.Uri, rel.TargetUri) != old.Uri) continue;
+                    string id = rel.Id, rtype = rel.RelationshipType;
                     part.DeleteRelationship(id);
                     part.CreateRelationship(PackUriHelper.GetRelativeUri(part.Uri, newUri), TargetMode.Internal, rtype, id);
                 }
@@ -1391,10 +1389,9 @@ namespace WindowCapture.Integration
             // same way, otherwise they would point to a removed part.
             foreach (PackageRelationship rel in package.GetRelationships().ToList())
             {
-                var rel2 = rel;
-                if (rel2.TargetMode != TargetMode.Internal) continue;
-                if (PackUriHelper.ResolvePartUri(new Uri("/", UriKind.Relative), rel2.TargetUri) != old.Uri) continue;
-                string id = rel2.Id, rtype = rel2.RelationshipType;
+                if (rel.TargetMode != TargetMode.Internal) continue;
+                if (PackUriHelper.ResolvePartUri(new Uri("/", UriKind.Relative), rel.TargetUri) != old.Uri) continue;
+                string id = rel.Id, rtype = rel.RelationshipType;
                 package.DeleteRelationship(id);
                 package.CreateRelationship(newUri, TargetMode.Internal, rtype, id);
             }
