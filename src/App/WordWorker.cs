@@ -82,7 +82,7 @@ namespace WindowCapture.App
                         pump = new Pump();
                         // Reading Handle forces the window to be created now, tying it to this
                         // thread.
-                        var _wh = pump.Handle; // окно должно быть создано здесь, в своём потоке
+                        _ = pump.Handle; // окно должно быть создано здесь, в своём потоке
                         ready.Set();
                         Application.Run(); // без формы: только цикл сообщений
                     }

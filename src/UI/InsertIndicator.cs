@@ -319,7 +319,7 @@ namespace WindowCapture.UI
                 // The bitmap is disposed as soon as this block ends. A receiver must copy whatever
                 // it needs during the call.
                 if (FrameSink != null) FrameSink(frame, Clamp01(alpha));
-                Present(frame, (byte)255);
+                Present(frame, 255);
             }
 
             // The last frame of the phase is drawn first, and only then is the window hidden and

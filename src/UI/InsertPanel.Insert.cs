@@ -357,7 +357,7 @@ namespace WindowCapture.UI
                 if (!string.IsNullOrWhiteSpace(f.Value)) planCarry[f.Key] = f.Value.Trim();
             PerformanceLogger.Event("документ", "оформить работу: «Добавить задание» — окно задания");
             AssignmentPlan plan = null;
-            try { plan = AssignmentManager.AddForWork((IWin32Window)FindForm()); }
+            try { plan = AssignmentManager.AddForWork(FindForm()); }
             catch (Exception ex) { PerformanceLogger.Error("задание", "добавить задание к работе", ex); }
             if (plan != null)
             {

@@ -249,7 +249,7 @@ namespace WindowCapture.UI {
             // Цифры верхнего ряда — просто цифрой, а не D0…D9
             if (key >= Keys.D0 && key <= Keys.D9) return ((char)('0' + (key - Keys.D0))).ToString();
             // Клавиши цифрового блока Num N
-            if (key >= Keys.NumPad0 && key <= Keys.NumPad9) return "Num " + (int)(key - Keys.NumPad0);
+            if (key >= Keys.NumPad0 && key <= Keys.NumPad9) return "Num " + (key - Keys.NumPad0);
             // Буквы и функциональные клавиши — их имена в перечислении уже годятся
             if (key >= Keys.A && key <= Keys.Z) return key.ToString();
             if (key >= Keys.F1 && key <= Keys.F24) return key.ToString();

@@ -705,8 +705,7 @@ namespace WindowCapture.UI
             // count is the steps already done.
             bool again = plan.Todo.Count == 0;
             int count = again ? plan.Done.Count : plan.Todo.Count;  // кого вставляем
-            int needed = count;
-            string costText = "Стоимость: около " + needed + " AI-ед. (по одной на снимок; очень большой снимок — две).\n"
+            string costText = "Стоимость: около " + count + " AI-ед. (по одной на снимок; очень большой снимок — две).\n"
                 + (left >= 0 ? "Осталось: " + left + " AI-ед." : "Остаток уточнится после первого описания.");
             string text;
             if (again)
@@ -727,7 +726,7 @@ namespace WindowCapture.UI
                 if (plan.Done.Count > 0)
                     text += "\n\nУже вставлены раньше: " + plan.Done.Count + " — они не повторятся.";
                 text += "\n\n" + costText;
-                if (left >= 0 && needed > left)
+                if (left >= 0 && count > left)
                     text += "\n\nЕдиниц может не хватить: вставятся первые " + left + ", остальные останутся в серии — после пополнения вставятся только они.";
                 if (!Ask(this, "Описать и вставить всё", text))
                 {

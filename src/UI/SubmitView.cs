@@ -812,20 +812,18 @@ namespace WindowCapture.UI
                 var outline = new Outline();
                 foreach (string line in NotDone)
                 {
-                    string l = line;
                     // NotDone lines are trimmed and de-duplicated, and blank ones are dropped;
                     // they are listed first.
-                    if (!string.IsNullOrWhiteSpace(l) && !outline.NotDone.Contains(l.Trim())) outline.NotDone.Add(l.Trim());
+                    if (!string.IsNullOrWhiteSpace(line) && !outline.NotDone.Contains(line.Trim())) outline.NotDone.Add(line.Trim());
                 }
                 foreach (string line in Done)
                 {
-                    string l = line;
-                    if (string.IsNullOrWhiteSpace(l)) continue;
+                    if (string.IsNullOrWhiteSpace(line)) continue;
                     // A "done" line that reads as a failure moves to NotDone. Example: "Содержание
                     // не обновлено" matches FailureRe and moves; "Рисунки перенумерованы" stays in
                     // Done, untrimmed.
-                    if (SummaryScreen.IsFailure(l)) { if (!outline.NotDone.Contains(l.Trim())) outline.NotDone.Add(l.Trim()); }
-                    else outline.Done.Add(l);
+                    if (SummaryScreen.IsFailure(line)) { if (!outline.NotDone.Contains(line.Trim())) outline.NotDone.Add(line.Trim()); }
+                    else outline.Done.Add(line);
                 }
                 outline.Human.AddRange(Human);
 
@@ -2014,8 +2012,8 @@ namespace WindowCapture.UI
                 using (Graphics g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero))
                 {
                     g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-                    SizeF titleSize = g.MeasureString(Title ?? " ", Font, (int)textWidth);
-                    SizeF exampleSize = g.MeasureString(string.IsNullOrEmpty(example) ? " " : example, exampleFont, (int)textWidth);
+                    SizeF titleSize = g.MeasureString(Title ?? " ", Font, textWidth);
+                    SizeF exampleSize = g.MeasureString(string.IsNullOrEmpty(example) ? " " : example, exampleFont, textWidth);
                     titleBox = new RectangleF(textLeft, Dpi.Px(8), textWidth, (float)Math.Ceiling(titleSize.Height) + Dpi.Px(2));
                     exampleBox = new RectangleF(textLeft, titleBox.Bottom + Dpi.Px(1), textWidth, (float)Math.Ceiling(exampleSize.Height) + Dpi.Px(2));
                 }
@@ -2467,7 +2465,7 @@ namespace WindowCapture.UI
                 {
                     int linkW = Math.Min((int)textWidth, Page.TextWidth(ShowLink.Text, ShowLink.Font) + Dpi.Px(6));
                     int linkH = NormControlView.TextHeight(ShowLink.Text, ShowLink.Font, linkW);
-                    ShowLink.SetBounds((int)textLeft, linkTop + Dpi.Px(4), linkW, linkH);
+                    ShowLink.SetBounds(textLeft, linkTop + Dpi.Px(4), linkW, linkH);
                     linkTop = ShowLink.Bottom;
                 }
                 Size = new Size(width, linkTop + Dpi.Px(9));
