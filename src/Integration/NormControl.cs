@@ -1041,9 +1041,9 @@ namespace WindowCapture.Integration
                 // Word reports indents in points, so the tolerance here is in points too. A value
                 // of 9999999 means Word found mixed indents, and such indents are not compared.
                 var indentWrong = first < Undefined && Math.Abs(first - Com.Cm(o.FirstLineIndentCm)) > IndentTolerancePt;
-                var drift = left < Undefined && Math.Abs(left) > IndentTolerancePt;
-                var shortLine = right < Undefined && Math.Abs(right) > IndentTolerancePt;
-                if (indentWrong || drift || shortLine)
+                var leftIndentWrong = left < Undefined && Math.Abs(left) > IndentTolerancePt;
+                var rightIndentWrong = right < Undefined && Math.Abs(right) > IndentTolerancePt;
+                if (indentWrong || leftIndentWrong || rightIndentWrong)
                     if (Com.GetInt(Com.Get(para.Range, "ListFormat"), "ListType") != 0)
                         listIndentSkipped++; // нумерованный или маркированный список: у него свои отступы
                     else
@@ -1053,10 +1053,10 @@ namespace WindowCapture.Integration
                                 ? "Выступ первой строки " + Cm(-first)
                                 : "Отступ первой строки " + Cm(first)) +
                                 ", нужен отступ " + Num(o.FirstLineIndentCm, "0.0#") + " см", para);
-                        if (drift)
+                        if (leftIndentWrong)
                             Add(CatBody, "body.leftindent", false, true,
                                 "Абзац сдвинут от левого поля на " + Cm(left), para);
-                        if (shortLine)
+                        if (rightIndentWrong)
                             Add(CatBody, "body.rightindent", false, true,
                                 "Абзац не доходит до правого поля на " + Cm(right), para);
                     }
@@ -1102,7 +1102,7 @@ namespace WindowCapture.Integration
                 var text = para.Text.Trim();
                 // Headings are quoted in messages cut to 40 characters, so long headings stay
                 // readable.
-                var norm = "«" + (text.Length > 40 ? text.Substring(0, 40) + "…" : text) + "»";
+                var quoted = "«" + (text.Length > 40 ? text.Substring(0, 40) + "…" : text) + "»";
                 var structural = DocumentFormatter.StructuralRe.IsMatch(text);
                 var structLab = Kind == WorkKind.Lab && DocumentFormatter.LabHeadingRe.IsMatch(text);
                 var align = Com.GetInt(pf, "Alignment");
@@ -1114,7 +1114,7 @@ namespace WindowCapture.Integration
                     {
                         if (align != AlignCenter)
                             Add(CatHeadings, "heading.lab.align", true, true,
-                                "Заголовок " + norm + " — посередине строки, как разделы лабораторной, а не " +
+                                "Заголовок " + quoted + " — посередине строки, как разделы лабораторной, а не " +
                                 AlignName(align), para);
                     }
                     else if (structural)
@@ -1122,11 +1122,11 @@ namespace WindowCapture.Integration
                         // Структурный элемент — посередине строки и с новой страницы.
                         if (align != AlignCenter)
                             Add(CatHeadings, "heading.struct.align", true, true,
-                                "Заголовок " + norm + " — посередине строки (структурный элемент " +
+                                "Заголовок " + quoted + " — посередине строки (структурный элемент " +
                                 "по ГОСТ 7.32), а не " + AlignName(align), para);
                         if (!StartsNewPage(para))
                             Add(CatHeadings, "heading.newpage", true, true,
-                                "Заголовок " + norm + " начинают с новой страницы", para);
+                                "Заголовок " + quoted + " начинают с новой страницы", para);
                     }
                     else
                     {
@@ -1137,11 +1137,11 @@ namespace WindowCapture.Integration
                         // indent checked.
                         if (align == AlignCenter || align == AlignRight)
                             Add(CatHeadings, "heading.center", true, true,
-                                "Заголовок раздела " + norm + " " + AlignName(align) +
+                                "Заголовок раздела " + quoted + " " + AlignName(align) +
                                 " — по ГОСТ 7.32 его начинают с абзацного отступа", para);
                         else if (first < Undefined && left < Undefined &&
                             Math.Abs(first + left - Com.Cm(o.FirstLineIndentCm)) > IndentTolerancePt)
-                            Add(CatHeadings, "heading.indent", true, true, "Заголовок раздела " + norm +
+                            Add(CatHeadings, "heading.indent", true, true, "Заголовок раздела " + quoted +
                                 " — с абзацного отступа " + Num(o.FirstLineIndentCm, "0.0#") +
                                 " см, а не " + Cm(first + left), para);
                     }
@@ -1152,14 +1152,14 @@ namespace WindowCapture.Integration
                 ReadFont(para, out font, out size);
                 if (!string.IsNullOrEmpty(font) && !SameFont(font, o.FontName))
                     Add(CatHeadings, "heading.font", true, true,
-                        "Шрифт заголовка " + norm + " «" + font + "», нужен «" + o.FontName + "»", para);
+                        "Шрифт заголовка " + quoted + " «" + font + "», нужен «" + o.FontName + "»", para);
 
                 // A heading size from the template takes priority. Without it, lab headings want
                 // 16 pt and others the body size.
                 var want = HeadingSize > 0 ? HeadingSize : (structLab ? 16f : o.BodySize);
                 if (size > 0 && size < Undefined && Math.Abs(size - want) > SizeTolerancePt)
                     Add(CatHeadings, "heading.size", true, !HeadingSizeFromTemplate,
-                        "Заголовок " + norm + " набран " + Pt(size) + ", нужно " + Pt(want) +
+                        "Заголовок " + quoted + " набран " + Pt(size) + ", нужно " + Pt(want) +
                         (HeadingSizeFromTemplate ? " (по методичке)" : ""), para);
 
                 // Word gives -1 for bold and 0 for not bold. Any other value, meaning a mix,
@@ -1167,10 +1167,10 @@ namespace WindowCapture.Integration
                 var bold = Com.GetInt(Com.Get(para.Range, "Font"), "Bold");
                 if (HeadingBold && bold == 0)
                     Add(CatHeadings, "heading.bold", false, true,
-                        "Заголовок " + norm + " не полужирный", para);
+                        "Заголовок " + quoted + " не полужирный", para);
                 else if (!HeadingBold && bold == -1)
                     Add(CatHeadings, "heading.bold", false, false,
-                        "Заголовок " + norm + " полужирный, а методичка просит обычный", para);
+                        "Заголовок " + quoted + " полужирный, а методичка просит обычный", para);
 
                 var rule = Com.GetInt(pf, "LineSpacingRule");
                 var value = Com.GetFloat(pf, "LineSpacing");
@@ -1183,7 +1183,7 @@ namespace WindowCapture.Integration
                     : -1f;
                 if (lines > 0 && Math.Abs(lines - o.LineSpacing) > SpacingTolerance)
                     Add(CatHeadings, "heading.spacing", false, true,
-                        "Междустрочный интервал заголовка " + norm + " " + Num(lines, "0.0#") +
+                        "Междустрочный интервал заголовка " + quoted + " " + Num(lines, "0.0#") +
                         ", нужен " + Num(o.LineSpacing, "0.0#"), para);
             }
 
@@ -1715,14 +1715,14 @@ namespace WindowCapture.Integration
                     numbered = EntryNumber(entries[i]) == i + 1;
 
                 // Сам список источников ссылками не считается.
-                var inList = heading == null ? int.MaxValue : heading.Start;
+                var listStart = heading == null ? int.MaxValue : heading.Start;
                 // The list region runs from the list heading to the end of its last entry.
                 // References inside it are not counted. With no heading, nothing is excluded.
-                var listEnd = entries.Count > 0 ? entries[entries.Count - 1].End : inList;
+                var listEnd = entries.Count > 0 ? entries[entries.Count - 1].End : listStart;
                 var cites = 0;
                 foreach (var p in paras)
                 {
-                    if (p.Start >= inList && p.Start < listEnd) continue;
+                    if (p.Start >= listStart && p.Start < listEnd) continue;
                     if (p.Raw.IndexOf('[') < 0) continue;
                     foreach (Match m in CiteRe.Matches(p.Raw))
                     {

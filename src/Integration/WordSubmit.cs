@@ -282,10 +282,10 @@ namespace WindowCapture.Integration
             }
             else
             {
-                int docs = Array.FindIndex(parts, p => p.Equals("Documents", StringComparison.OrdinalIgnoreCase));
+                int documentsAt = Array.FindIndex(parts, p => p.Equals("Documents", StringComparison.OrdinalIgnoreCase));
                 // For SharePoint the path after the «Documents» library is taken; with nothing
                 // after it there is no file.
-                if (docs >= 0 && docs + 1 < parts.Length) tail = string.Join("\\", parts, docs + 1, parts.Length - docs - 1);
+                if (documentsAt >= 0 && documentsAt + 1 < parts.Length) tail = string.Join("\\", parts, documentsAt + 1, parts.Length - documentsAt - 1);
             }
             if (string.IsNullOrEmpty(tail)) return null;
 
@@ -1031,8 +1031,8 @@ namespace WindowCapture.Integration
                     PerformanceLogger.Error("сдача", "разбор размеров рисунков", ex);
                     needs = new Dictionary<Uri, int>();
                 }
-                var byUri = package.GetParts().ToList();
-                foreach (PackagePart part in byUri)
+                var allParts = package.GetParts().ToList();
+                foreach (PackagePart part in allParts)
                 {
                     string type = (part.ContentType ?? "").ToLowerInvariant();
                     if (!IsRaster(type)) continue;
