@@ -127,9 +127,9 @@ internal sealed class RegionMap {
         int nr = (y >> 3) * bw;
         for (int x = 1; x < w; x++) {
             int wt = wR[row + x - 1];
-            bool jn = !noisy ? wt <= FlatStep :
+            bool joins = !noisy ? wt <= FlatStep :
                 Soft(wR, wD, wt, FlatLimit(noise[nr + ((x - 1) >> 3)], noise[nr + (x >> 3)]), row + x - 1, x - 1, row + x, x, w);
-            if (jn) {
+            if (joins) {
                 // Pixels joined along a row point straight at the row head, so the head's negative
                 // count grows by one per joined pixel.
                 uf[row + x] = head; uf[head]--;
@@ -153,9 +153,9 @@ internal sealed class RegionMap {
         int na = (y - 1 >> 3) * bw, nb = (y >> 3) * bw;
         for (int x = 0; x < w; x++) {
             int wt = wD[y1 + x];
-            bool jn = !noisy ? wt <= FlatStep :
+            bool joins = !noisy ? wt <= FlatStep :
                 Soft(wR, wD, wt, FlatLimit(noise[na + (x >> 3)], noise[nb + (x >> 3)]), y1 + x, x, y0 + x, x, w);
-            if (!jn) { hist[wt]++; continue; }
+            if (!joins) { hist[wt]++; continue; }
             int ia = y1 + x, ib = y0 + x;
             // Row pixels point straight at their head or are heads, so one lookup gives the row
             // head without Find.
@@ -220,8 +220,8 @@ internal sealed class RegionMap {
             var bp = (byte*)basePtr;
             // Eight slots per block column; slots 0..6 are the bins and slot 7 is never used.
             var hist = new int[bw * 8];
-            int qy1 = Math.Min(h, by * 8 + 8);
-            for (int y = by * 8; y < qy1; y++) {
+            int blockEndY = Math.Min(h, by * Block + Block);
+            for (int y = by * Block; y < blockEndY; y++) {
                 var row0 = (uint*)(bp + (long)y * stride);
                 var row1 = y + 1 < h ? (uint*)(bp + (long)(y + 1) * stride) : (uint*)null;
                 int rowBase = y * w;
@@ -229,34 +229,34 @@ internal sealed class RegionMap {
                     uint c = row0[x];
                     // xb is the block's histogram base, x rounded down to a multiple of 8; 255
                     // marks a missing neighbour so the flood never crosses the image edge.
-                    int xb = x >> 3 << 3, wt = 255, wq = 255;
+                    int xb = x >> 3 << 3, wt = 255, wtDown = 255;
                     if (x + 1 < w) { wt = Weight(c, row0[x + 1]); hist[xb + Bin(wt)]++; }
                     wR[rowBase + x] = (byte)wt;
-                    if (row1 != null) { wq = Weight(c, row1[x]); hist[xb + Bin(wq)]++; }
-                    wD[rowBase + x] = (byte)wq;
+                    if (row1 != null) { wtDown = Weight(c, row1[x]); hist[xb + Bin(wtDown)]++; }
+                    wD[rowBase + x] = (byte)wtDown;
                 }
             }
             int cnt = 0;
             for (int bx = 0; bx < bw; bx++) {
-                int qb = bx * 8;
-                int q = 0;
-                for (int i = 0; i < 7; i++) { q += hist[qb + i]; }
+                int histBase = bx * 8;
+                int stepCount = 0;
+                for (int i = 0; i < 7; i++) { stepCount += hist[histBase + i]; }
                 // Pass the noise probe only if most steps in the block exceed the flat rule.
-                if (q == 0 || hist[qb] * 2 >= q) { continue; }
+                if (stepCount == 0 || hist[histBase] * 2 >= stepCount) { continue; }
                 int sum = 0, k = 6;
                 // k is the first bin where the running count reaches 75% of the block's steps.
-                for (int i = 0; i < 7; i++) { sum += hist[qb + i]; if (sum * 4 >= q * 3) { k = i; break; } }
+                for (int i = 0; i < 7; i++) { sum += hist[histBase + i]; if (sum * 4 >= stepCount * 3) { k = i; break; } }
                 // A block still holding 30% flat steps stays quiet unless its 75% mark falls in
                 // bin 0 or 1.
-                if (hist[qb] * 10 >= q * 3 && k > 1) { continue; }
+                if (hist[histBase] * 10 >= stepCount * 3 && k > 1) { continue; }
                 // Upper bound is the smallest bin containing the 75% mark (bins 0..6
                 // = <=1, 2..3, 4..7, 8..15, 16..31, 32..63, 64+).
                 int val = k < 6 ? (2 << k) - 1 : 255;
                 // Where the coarse bins hold only a small share of the block, the value is
                 // capped at 3 so two flat fields across a dither seam stay mutually walkable.
-                int near = hist[qb + 5] + hist[qb + 6];
-                // Example: q=100 with 15 steps of weight 32 or more and val 15 drops to 3.
-                if (near > 0 && near * 5 <= q && val > 3) val = 3;
+                int near = hist[histBase + 5] + hist[histBase + 6];
+                // Example: stepCount=100 with 15 steps of weight 32 or more and val 15 drops to 3.
+                if (near > 0 && near * 5 <= stepCount && val > 3) val = 3;
                 noise[by * bw + bx] = (byte)val;
                 cnt++;
             }
@@ -282,8 +282,8 @@ internal sealed class RegionMap {
         bool noisy = noisyBlocks > 0;
 
         // Pass 2: each strip floods its own rows; the first row of a strip starts as self-roots.
-        double qms = p.Ms;
-        phase[0] = qms;
+        double prepareMs = p.Ms;
+        phase[0] = prepareMs;
         // The cancel check returns null before any map is built; callers must accept null.
         if (cancelled != null && cancelled()) return null;
         var uf = new int[area];
@@ -305,7 +305,7 @@ internal sealed class RegionMap {
         // Pass 3: the boundaries between strips are flooded serially, their rejected steps
         // tallied into the strip above.
         for (int s = 1; s < strips; s++) FlatDown(uf, inner, wR, wD, noise, histOf[s - 1], s * Strip, w, bw, noisy);
-        phase[1] = qms + sw.Elapsed.TotalMilliseconds;
+        phase[1] = prepareMs + sw.Elapsed.TotalMilliseconds;
 
         // Counting sort of the remaining edges by weight: the histograms give each weight's
         // start in one shared array.
@@ -350,13 +350,13 @@ internal sealed class RegionMap {
             }
         });
         wR = null; wD = null;   // seams carry the weights from here on
-        phase[2] = qms + sw.Elapsed.TotalMilliseconds;
+        phase[2] = prepareMs + sw.Elapsed.TotalMilliseconds;
 
         if (cancelled != null && cancelled()) return null;
         // Serial merge in increasing weight order.
         for (int wt = 2; wt < 256; wt++) {
-            int hi2 = baseOf[wt + 1], e = baseOf[wt];
-            for (; e < hi2; e++) {
+            int weightEnd = baseOf[wt + 1], e = baseOf[wt];
+            for (; e < weightEnd; e++) {
                 // Cancellation is polled once every 65536 edges to keep the check cheap.
                 if ((e & 0xffff) == 0 && cancelled != null && cancelled()) return null;
                 int packed = edges[e];
@@ -379,7 +379,7 @@ internal sealed class RegionMap {
             }
         }
         edges = null;
-        phase[3] = qms + sw.Elapsed.TotalMilliseconds;
+        phase[3] = prepareMs + sw.Elapsed.TotalMilliseconds;
 
         if (cancelled != null && cancelled()) return null;
         // Labelling in three parallel steps: each pixel's root and a per-strip root count, a
@@ -416,7 +416,7 @@ internal sealed class RegionMap {
             for (int i = lo; i < hi; i++) label[i] = uf[label[i]] - LabelMark;
         });
         uf = null;
-        phase[4] = qms + sw.Elapsed.TotalMilliseconds;
+        phase[4] = prepareMs + sw.Elapsed.TotalMilliseconds;
 
         if (cancelled != null && cancelled()) return null;
         var map = new RegionMap { W = w, H = h, Count = count, Label = label, Inner = innerOf,
@@ -448,7 +448,7 @@ internal sealed class RegionMap {
                 x++;
             }
         }
-        phase[5] = qms + sw.Elapsed.TotalMilliseconds;
+        phase[5] = prepareMs + sw.Elapsed.TotalMilliseconds;
         map.PhaseMs = phase;
         return map;
     }

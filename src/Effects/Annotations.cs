@@ -18,15 +18,15 @@ namespace WindowCapture.Effects
             // invisible pen.
             float w = arr.Width > 0.1f ? arr.Width : 3f;
             // Head size in image pixels, oriented along the Bezier tangent at the tip.
-            float headKeep = Math.Max(AnnotationScale.Px(12f), w * Settings.ArrowHeadScale);
+            float headLength = Math.Max(AnnotationScale.Px(12f), w * Settings.ArrowHeadScale);
             float headWide = Math.Max(AnnotationScale.Px(6f), w * Settings.ArrowHeadScale * 0.55f);
             PointF tangent = arr.GetBezierTangent(1f);
             PointF tip = new PointF((float)arr.End.X, (float)arr.End.Y);
             // The body ends at baseC, one head length back from the tip along the tangent, so the
             // round cap of the thick pen is hidden under the head rather than poking past the
             // point.
-            PointF baseC = new PointF(tip.X - tangent.X * headKeep,
-                                      tip.Y - tangent.Y * headKeep);
+            PointF baseC = new PointF(tip.X - tangent.X * headLength,
+                                      tip.Y - tangent.Y * headLength);
             // (-tangent.Y, tangent.X) is the tangent turned 90°, so the two wings sit headWide
             // either side of baseC. This assumes GetBezierTangent returns a unit vector.
             PointF wingL = new PointF(baseC.X + (-tangent.Y) * headWide,

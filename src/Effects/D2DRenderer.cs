@@ -303,7 +303,6 @@ namespace WindowCapture.Effects
                     if (reuse)
                     {
                         // Тот же размер — заливаем в существующий ID2D1Bitmap без CreateBitmap.
-                        var size = new D2D1_SIZE_U((uint)source.Width, (uint)source.Height);
                         int hrCopy = cachedBitmap!.CopyFromMemory(IntPtr.Zero, bmpData.Scan0, (uint)bmpData.Stride);
                         // A successful in-place copy ends the upload. On failure, control falls
                         // through to release the bitmap and recreate it.

@@ -193,7 +193,7 @@ namespace WindowCapture.Effects
                 int bands = (long)clip.Width * clip.Height > 400000
                             ? Math.Max(1, Math.Min(4, Environment.ProcessorCount)) : 1;
                 Rectangle whole = clip;
-                Action<int> painted = band => {
+                Action<int> paintBand = band => {
                     // Band edges use integer division over the clip height. With height 10 and 4
                     // bands the rows are split 2, 5, 7, 10, with no gaps and no overlap.
                     int by0 = whole.Y + (int)((long)whole.Height * band / bands);
@@ -229,7 +229,7 @@ namespace WindowCapture.Effects
                 };
                 // Bands cover disjoint row ranges of the locked target, so parallel triangles
                 // never write the same pixel.
-                if (bands == 1) painted(0); else Parallel.For(0, bands, painted);
+                if (bands == 1) paintBand(0); else Parallel.For(0, bands, paintBand);
             }
             finally {
                 target.UnlockBits(d);
@@ -242,19 +242,19 @@ namespace WindowCapture.Effects
         /// </summary>
         private int PickLevel(PointF[] grid, int cols, int rows)
         {
-            float cell = 0;
+            float rowLength = 0;
             // Only the top row of the grid is measured, so compression that happens only lower
             // down does not lower the level.
             for (int x = 0; x < cols; x++) {
                 PointF a = grid[x], b = grid[x + 1];
-                cell += (float)Math.Sqrt((b.X - a.X) * (b.X - a.X) + (b.Y - a.Y) * (b.Y - a.Y));
+                rowLength += (float)Math.Sqrt((b.X - a.X) * (b.X - a.X) + (b.Y - a.Y) * (b.Y - a.Y));
             }
             // The ratio is drawn width to frame width. Each halving of the level doubles it until
             // it reaches 0.55. A ratio of 0.2 doubles to 0.4 and then 0.8, which picks level 2.
-            float perTile = cell / Math.Max(1f, sourceWidth);
+            float widthRatio = rowLength / Math.Max(1f, sourceWidth);
             int l = 0;
-            while (l < levels.Length - 1 && perTile < 0.55f) {
-                perTile *= 2f;
+            while (l < levels.Length - 1 && widthRatio < 0.55f) {
+                widthRatio *= 2f;
                 l++;
             }
             return l;

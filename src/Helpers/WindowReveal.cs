@@ -408,7 +408,7 @@ namespace WindowCapture.Helpers
                         instance = new Curtain();
                         // Reading Handle creates the window on this thread, which the layered
                         // surface belongs to.
-                        var handle = instance.Handle;
+                        _ = instance.Handle;
                         ready.Set();
                         // A message loop with no main form keeps the thread alive so BeginInvoke
                         // calls can reach the curtain.
@@ -731,7 +731,7 @@ namespace WindowCapture.Helpers
                 int limit = Math.Min(Math.Min(width, height) / 2, (int)Math.Ceiling(radius) + 1);
 
                 // The outermost row and column on every side.
-                int* top = (int*)(void*)(IntPtr)dst.Scan0;
+                int* top = (int*)dst.Scan0;
                 int* bottom = (int*)((byte*)dst.Scan0 + (height - 1) * (long)dst.Stride);
                 for (int x = 0; x < width; x++) { top[x] = edge; bottom[x] = edge; }
                 for (int y = 0; y < height; y++)
@@ -754,10 +754,10 @@ namespace WindowCapture.Helpers
 
                     double distance = Math.Sqrt((radius - cx) * (radius - cx)
                                               + (radius - cy) * (radius - cy));
-                    // ring is how much of the pixel lies inside the rounded outline: 1 well
+                    // coverage is how much of the pixel lies inside the rounded outline: 1 well
                     // inside, 0 outside, with a one-pixel ramp at the arc.
-                    double ring = Clamp01(radius - distance + 0.5);
-                    double inside = Math.Min(ring, Clamp01(1 - Math.Abs(distance - (radius - 0.5))));
+                    double coverage = Clamp01(radius - distance + 0.5);
+                    double edgeShare = Math.Min(coverage, Clamp01(1 - Math.Abs(distance - (radius - 0.5))));
 
                     // Mirroring over both axes draws the same shape at its other three corners.
                     for (int mirror = 0; mirror < 4; mirror++)
@@ -766,9 +766,9 @@ namespace WindowCapture.Helpers
                         int py = (mirror & 2) == 0 ? y : height - 1 - y;
                         var from = (int*)((byte*)src.Scan0 + py * (long)src.Stride);
                         var to = (int*)((byte*)dst.Scan0 + py * (long)dst.Stride);
-                        // Outside the arc ring reaches 0, so the result is transparent, and the
+                        // Outside the arc coverage reaches 0, so the result is transparent, and the
                         // square corner of the print is cut away.
-                        to[px] = EdgePixel(inside, ring, from[px]);
+                        to[px] = EdgePixel(edgeShare, coverage, from[px]);
                     }
                 }
             }

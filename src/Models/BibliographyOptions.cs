@@ -18,7 +18,7 @@ namespace WindowCapture.Models
         public const int UntouchedCount = 12;
         public const int MaxCount = 50;
 
-        public int Count = 12;
+        public int Count = UntouchedCount;
         public bool Alphabetical;
         public bool Abbreviate;
         public int Years = 7;

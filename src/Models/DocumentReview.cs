@@ -69,9 +69,8 @@ namespace WindowCapture.Models {
                     sb.AppendLine();
                     sb.AppendLine("ЗАМЕЧАНИЯ");
                     foreach (string issue in Issues) {
-                        var issueText = issue;
-                        if (string.IsNullOrEmpty(issueText)) continue;
-                        sb.Append("  • ").AppendLine(issueText);
+                        if (string.IsNullOrEmpty(issue)) continue;
+                        sb.Append("  • ").AppendLine(issue);
                     }
                 } else {
                     // Groups print in critical, major, minor order. In graded mode an issue whose
@@ -86,8 +85,7 @@ namespace WindowCapture.Models {
                         sb.AppendLine();
                         sb.AppendLine(group[1]);
                         foreach (var issue in bucket) {
-                            var issueText = issue;
-                            sb.Append("  • ").AppendLine(issueText);
+                            sb.Append("  • ").AppendLine(issue);
                         }
                     }
                 }

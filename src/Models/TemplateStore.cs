@@ -6,7 +6,7 @@ using System.Runtime.Serialization.Json;
 
 namespace WindowCapture.Models
 {
-    /// <summary>Хранилище шаблонов методичек (#118): где лежат, какой выбран.</summary>
+    /// <summary>Хранилище шаблонов методичек: где лежат, какой выбран.</summary>
     public static class TemplateStore
     {
         private static readonly string Dir = Path.Combine(
@@ -21,7 +21,7 @@ namespace WindowCapture.Models
             {
                 if (!Directory.Exists(Dir)) return list;
                 var files = new List<string>(Directory.GetFiles(Dir, "*.json"));
-                // «Новые — сверху» (#122): по моменту последнего изменения.
+                // «Новые — сверху»: по моменту последнего изменения.
                 files.Sort(delegate(string a, string b)
                 {
                     // Arguments are swapped so the newest write time comes first.
@@ -48,14 +48,14 @@ namespace WindowCapture.Models
                 string f = Path.Combine(Dir, id + ".json");
                 if (!File.Exists(f)) return null;
                 FormatTemplate t = ReadFile(f);
-                // Пустой (#134) — не активный: выбор снимается.
+                // Пустой — не активный: выбор снимается.
                 if (t == null || !Usable(t, f)) { Select(""); return null; }
                 return t;
             }
             catch { return null; }
         }
 
-        /// <summary>Шаблон пригоден (заполнен) или перенесён в сторону (#134)?</summary>
+        /// <summary>Шаблон пригоден (заполнен) или перенесён в сторону?</summary>
         private static bool Usable(FormatTemplate t, string path)
         {
             // Checking a template has a side effect: an unfilled file is moved into "broken",
@@ -92,7 +92,7 @@ namespace WindowCapture.Models
         {
             if (t == null) return null;
             t.Normalize();
-            // Пустой (#134) не сохраняем.
+            // Пустой не сохраняем.
             if (!t.HasRequirements)
             {
                 App.PerformanceLogger.Event("методичка", "пустой шаблон не сохранён");
@@ -185,7 +185,7 @@ namespace WindowCapture.Models
             catch { return null; }
         }
 
-        /// <summary>Как назвать шаблон в списке (#118).</summary>
+        /// <summary>Как назвать шаблон в списке.</summary>
         public static string Title(FormatTemplate t)
         {
             // With no template, the national report standard is named.
