@@ -202,12 +202,18 @@ using WindowCapture.Models;
  				// A Bitmap cannot be created with zero or negative size, so empty rectangles are
  				// skipped.
  				if(rect.Width<=0 || rect.Height<=0) return;
- 				using(Bitmap bmp=new Bitmap(rect.Width,rect.Height)) {
+ 				using(Bitmap bmp=new Bitmap(rect.Width,rect.Height))
+ 				using(Graphics g=Graphics.FromImage(bmp)) {
+ 					// The control paints only the rectangle, as when that part is invalidated; the
+ 					// shift puts that part of the control on the bitmap.
+ 					g.TranslateTransform(-rect.X,-rect.Y);
+ 					System.Reflection.MethodInfo paint=typeof(Control).GetMethod("OnPaint",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic);
+ 					object[] args={new PaintEventArgs(g,rect)};
  					// The first, untimed draw warms up caches so that the timed average covers
  					// steady-state frames only.
- 					c.DrawToBitmap(bmp,rect);
+ 					paint.Invoke(c,args);
  					Stopwatch sw=Stopwatch.StartNew();
- 					for(int i=0;i<times;i++) c.DrawToBitmap(bmp,rect);
+ 					for(int i=0;i<times;i++) paint.Invoke(c,args);
  					sw.Stop();
  					PerformanceLogger.Event("диаг","{0}: {1,7:F2} мс на кадр ({2:N0} пикс)",what,sw.Elapsed.TotalMilliseconds/times,(long)rect.Width*rect.Height);
  				}
