@@ -19,11 +19,14 @@ namespace WindowCapture.Native
         /// <summary>
         /// Size in device-independent pixels (pixel size scaled by 96 / DPI).
         /// </summary>
-        D2D1_SIZE_F GetSize();
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        void GetSize(out D2D1_SIZE_F size);
 
-        D2D1_SIZE_U GetPixelSize();
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        void GetPixelSize(out D2D1_SIZE_U pixelSize);
 
-        D2D1_PIXEL_FORMAT GetPixelFormat();
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        void GetPixelFormat(out D2D1_PIXEL_FORMAT pixelFormat);
 
         [MethodImpl(MethodImplOptions.PreserveSig)]
         void GetDpi(out float dpiX, out float dpiY);

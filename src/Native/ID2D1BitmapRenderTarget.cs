@@ -165,10 +165,11 @@ namespace WindowCapture.Native
         int EndDraw(out ulong tag1, out ulong tag2);
         
         /// <summary>
-        /// Declared without PreserveSig so the struct comes back through a hidden out parameter
-        /// rather than a return register.
+        /// The native getter writes the struct through a hidden pointer and returns that pointer,
+        /// not an HRESULT, so the struct comes back through the out parameter.
         /// </summary>
-        D2D1_PIXEL_FORMAT GetPixelFormat();
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        void GetPixelFormat(out D2D1_PIXEL_FORMAT pixelFormat);
         
         [MethodImpl(MethodImplOptions.PreserveSig)]
         void SetDpi(float dpiX, float dpiY);
@@ -176,9 +177,11 @@ namespace WindowCapture.Native
         [MethodImpl(MethodImplOptions.PreserveSig)]
         void GetDpi(out float dpiX, out float dpiY);
 
-        D2D1_SIZE_F GetSize();
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        void GetSize(out D2D1_SIZE_F size);
 
-        D2D1_SIZE_U GetPixelSize();
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        void GetPixelSize(out D2D1_SIZE_U pixelSize);
         
         [MethodImpl(MethodImplOptions.PreserveSig)]
         uint GetMaximumBitmapSize();

@@ -20,10 +20,10 @@ namespace WindowCapture.Native
         void SetOpacity(float opacity);
 
         [MethodImpl(MethodImplOptions.PreserveSig)]
-        float GetOpacity();
+        void SetTransform(ref D2D1_MATRIX_3X2_F transform);
 
         [MethodImpl(MethodImplOptions.PreserveSig)]
-        void SetTransform(ref D2D1_MATRIX_3X2_F transform);
+        float GetOpacity();
 
         [MethodImpl(MethodImplOptions.PreserveSig)]
         void GetTransform(out D2D1_MATRIX_3X2_F transform);

@@ -204,11 +204,12 @@ namespace WindowCapture.Native
         int EndDraw(out ulong tag1, out ulong tag2);
         
         /// <summary>
-        /// No PreserveSig here, so the runtime treats the native signature as HRESULT-returning
-        /// with this struct as a trailing out parameter; the struct-returning native getters below
-        /// rely on that same mapping, and adding PreserveSig would change how the result is read.
+        /// The native getter writes the struct through a hidden pointer and returns that pointer,
+        /// not an HRESULT, so the struct comes back through the out parameter; the struct getters
+        /// below take the same form.
         /// </summary>
-        D2D1_PIXEL_FORMAT GetPixelFormat();
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        void GetPixelFormat(out D2D1_PIXEL_FORMAT pixelFormat);
         
         [MethodImpl(MethodImplOptions.PreserveSig)]
         void SetDpi(float dpiX, float dpiY);
@@ -216,9 +217,11 @@ namespace WindowCapture.Native
         [MethodImpl(MethodImplOptions.PreserveSig)]
         void GetDpi(out float dpiX, out float dpiY);
 
-        D2D1_SIZE_F GetSize();
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        void GetSize(out D2D1_SIZE_F size);
 
-        D2D1_SIZE_U GetPixelSize();
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        void GetPixelSize(out D2D1_SIZE_U pixelSize);
         
         /// <summary>
         /// The value is the largest width or height in pixels that CreateBitmap will accept on this

@@ -5,8 +5,8 @@ namespace WindowCapture.Native
     using System.Runtime.InteropServices;
 
     /// <summary>
-    /// Brush slots follow GetFactory in order: opacity, transform, then color; moving any member
-    /// breaks dispatch for all later slots.
+    /// Brush slots follow GetFactory in d2d1.h order: SetOpacity, SetTransform, GetOpacity,
+    /// GetTransform, then color; moving any member breaks dispatch for all later slots.
     /// </summary>
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
@@ -24,10 +24,10 @@ namespace WindowCapture.Native
         void SetOpacity(float opacity);
 
         [MethodImpl(MethodImplOptions.PreserveSig)]
-        float GetOpacity();
+        void SetTransform(ref D2D1_MATRIX_3X2_F transform);
 
         [MethodImpl(MethodImplOptions.PreserveSig)]
-        void SetTransform(ref D2D1_MATRIX_3X2_F transform);
+        float GetOpacity();
 
         [MethodImpl(MethodImplOptions.PreserveSig)]
         void GetTransform(out D2D1_MATRIX_3X2_F transform);
@@ -39,8 +39,10 @@ namespace WindowCapture.Native
         void SetColor(ref D2D1_COLOR_F color);
 
         /// <summary>
-        /// No PreserveSig here, so the color is returned through the marshalled out parameter.
+        /// The native method writes the color through a hidden pointer and returns that pointer,
+        /// not an HRESULT, so the color comes back through the out parameter.
         /// </summary>
-        D2D1_COLOR_F GetColor();
+        [MethodImpl(MethodImplOptions.PreserveSig)]
+        void GetColor(out D2D1_COLOR_F color);
     }
 }
